@@ -1,0 +1,36 @@
+namespace Md.Item
+{
+    using System;
+    using System.Reflection;
+    using MonoDetour;
+    using MonoDetour.Cil;
+    using MonoDetour.HookGen;
+
+    internal static class Update
+    {
+        public delegate void PostfixSignature(global::Item self);
+        public delegate void PrefixSignature(global::Item self);
+
+        /// <summary>
+        /// A null manager falls back to DefaultMonoDetourManager.Instance.
+        /// </summary>
+        public static MonoDetourHook Prefix(PrefixSignature hook, MonoDetourConfig? config = null, bool applyByDefault = true, MonoDetourManager? manager = null) =>
+            (manager ?? DefaultMonoDetourManager.Instance).Hook<DetourTypes.PrefixDetour>(Target(), hook, config, applyByDefault);
+
+        public static MonoDetourHook Postfix(PostfixSignature hook, MonoDetourConfig? config = null, bool applyByDefault = true, MonoDetourManager? manager = null) =>
+            (manager ?? DefaultMonoDetourManager.Instance).Hook<DetourTypes.PostfixDetour>(Target(), hook, config, applyByDefault);
+
+        public static MonoDetourHook ILHook(ILManipulationInfo.Manipulator manipulator, MonoDetourConfig? config = null, bool applyByDefault = true, MonoDetourManager? manager = null) =>
+            (manager ?? DefaultMonoDetourManager.Instance).ILHook(Target(), manipulator, config, applyByDefault);
+
+        public static MethodBase Target()
+        {
+            Type type = typeof(global::Item);
+            // Only a parameterless Update declared directly on Item matches; an Update inherited
+            // from a base type is skipped because of DeclaredOnly. A failed match throws
+            // MissingMethodException naming Item and Update.
+            MethodInfo? method = type.GetMethod("Update", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null) ?? throw new MissingMethodException("Item", "Update");
+            return method;
+        }
+    }
+}
