@@ -241,7 +241,7 @@ internal sealed class Settings
         FearStaminaRegenMultiplier = config.Bind("Fear", "StaminaRegenMultiplier", 0.5f, new ConfigDescription("Stamina regeneration speed from the Afraid tier up (1 = vanilla).", new AcceptableValueRange<float>(0f, 1f)));
         // Enum entries are stored by member name, so renaming a member of Fear.PanicReaction
         // leaves stored values that no longer match it.
-        FearPanicReaction = config.Bind("Fear", "PanicReaction", Fear.PanicReaction.DropAndStumble, "What happens when fear reaches maximum: drop the held item, stumble, both (drop first), or nothing (fear then stays at maximum).");
+        FearPanicReaction = config.Bind("Fear", "PanicReaction", Fear.PanicReaction.Both, "What happens when fear reaches maximum: drop the held item, stumble, both (drop first), or nothing (fear then stays at maximum).");
         FearPanicCooldown = config.Bind("Fear", "PanicCooldown", 45f, new ConfigDescription("Minimum seconds between two panics.", new AcceptableValueRange<float>(1f, 600f)));
         // At the defaults, fear climbs back from 0.5 to 1 in 45 seconds of full darkness, the same
         // length as the 45-second PanicCooldown.

@@ -7,7 +7,7 @@ namespace Common.Characters
     // it is held in hand.
     internal readonly struct CarriedItem
     {
-        public CarriedItem(ItemSlot slot, SlotKind kind, Item held, bool isSelected)
+        public CarriedItem(ItemSlot slot, SlotKind kind, Item held = null, bool isSelected = false)
         { Slot = slot; Kind = kind; Held = held; IsSelected = isSelected; }
 
         // Null for a held item that sits in no slot.

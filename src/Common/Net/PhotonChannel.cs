@@ -47,7 +47,7 @@ internal sealed class PhotonChannel(
         if (Online) Raise(payload, ToOthersOptions);
     }
 
-    public void ToPlayer(Player? target, object[] payload, Action applyLocally)
+    public void ToPlayer(Photon.Realtime.Player? target, object[] payload, Action applyLocally)
     {
         // A missing or local target, or offline mode, applies locally. Otherwise nothing applies
         // locally, and outside a room nothing is sent at all.
@@ -95,7 +95,7 @@ internal sealed class PhotonChannel(
             return PhotonNetwork.IsMasterClient;
         }
 
-        Player? raised = PhotonNetwork.CurrentRoom?.GetPlayer(sender);
+        Photon.Realtime.Player? raised = PhotonNetwork.CurrentRoom?.GetPlayer(sender);
         return raised != null && raised.IsMasterClient;
     }
 }

@@ -72,7 +72,7 @@ internal sealed class PublishedProperty<T>
     public void Forget() => Value = _none;
 
     // Reads what a player has published. Photon hands over nothing until the key has been set.
-    public bool TryRead(Player? owner, out object? value)
+    public bool TryRead(Photon.Realtime.Player? owner, out object? value)
     {
         // A key present with a null value counts as not published.
         if (owner != null && owner.CustomProperties.TryGetValue(_key, out object? raw) && raw != null)

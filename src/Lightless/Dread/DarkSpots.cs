@@ -1,4 +1,3 @@
-using Lightless.Common;
 using Lightless.Geometry;
 using Lightless.Lighting;
 using UnityEngine;
@@ -72,7 +71,7 @@ internal static class DarkSpots
             var placed = new WallSpot(hit.point.ToNumerics(), hit.normal.ToNumerics());
 
             Vector3 point = placed.Body.ToUnity();
-            Vector3 across = WallSampler.Basis(placed.Normal).Across.ToUnity();
+            Vector3 across = WallSampler.Basis(placed.Normal).V.ToUnity();
             // The capsule lies along the wall's across axis, centred on the body point: 0.9
             // between its ends plus a 0.3 radius. Any terrain inside it means there is no room.
             if (Physics.CheckCapsule(point - across * BodyHalfHeight, point + across * BodyHalfHeight, BodyRadius, mask, QueryTriggerInteraction.Ignore))

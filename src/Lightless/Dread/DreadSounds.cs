@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Lightless.Common.Lifecycle;
+using Common.Lifecycle;
 using Lightless.Geometry;
 using Lightless.Lighting;
 using Lightless.Stalker;

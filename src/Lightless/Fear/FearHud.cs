@@ -1,4 +1,5 @@
 using Common.Lifecycle;
+using Lightless.Models;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,21 +1,7 @@
 using System;
+using Lightless.Models;
 
 namespace Lightless.Fear;
-
-/// <summary>A plain RGB colour with a clamped linear blend.</summary>
-internal readonly record struct Rgb(float R, float G, float B)
-{
-    /// <summary>Pure white: the pulse's target.</summary>
-    public static readonly Rgb White = new(1f, 1f, 1f);
-
-    /// <summary>Linear blend between two colours by t in [0, 1].</summary>
-    public static Rgb Lerp(Rgb a, Rgb b, float t)
-    {
-        // Clamped, so a t outside [0, 1] never extrapolates past either colour.
-        t = t < 0f ? 0f : t > 1f ? 1f : t;
-        return new Rgb(a.R + (b.R - a.R) * t, a.G + (b.G - a.G) * t, a.B + (b.B - a.B) * t);
-    }
-}
 
 /// <summary>
 /// The meter's look and reactions, UI-free and renderer-free: the per-tier fill colours, the ease toward a changing

@@ -1,4 +1,4 @@
-using Lightless.Common.Lifecycle;
+using Common.Lifecycle;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;

@@ -1,5 +1,4 @@
 using System;
-using Common.Items;
 using Lightless.Flares;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -100,7 +99,7 @@ internal static class FlareGunItem
             // This is set on the template as well as in Shape.
             _item.Template.usingTimePrimary = 0f; // fires on press, not on hold
             UseSecondaryToLoad(_item.Template);
-            ItemModels.Apply(_item, Name, shape: true);
+            ItemModels.Apply(_item, Name);
 
             ItemCloner.AddGameText(LocalizedText.GetNameIndex(DisplayName), DisplayName);
             // Keys are built the same way as in FirePromptKey, so every count from 0 to 3 has

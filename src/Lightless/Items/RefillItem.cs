@@ -96,7 +96,7 @@ internal sealed class RefillItem
 
             // This may be null, and then Tick never applies the configured rarity.
             _loot = _item.Template.GetComponent<LootData>();
-            ItemModels.Apply(_item, _name, held: true);
+            ItemModels.Apply(_item, _name);
             ItemCloner.AddGameText(LocalizedText.GetNameIndex(DisplayName), DisplayName);
             ItemCloner.AddGameText(UsePromptKey, _usePrompt);
             ItemCloner.AddGameText(BlockedPromptKey, _blockedPrompt);

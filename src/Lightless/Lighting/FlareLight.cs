@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Common.Lifecycle;
-using Common.Runtime;
 using UnityEngine;
 
 namespace Lightless.Lighting;
@@ -257,7 +256,7 @@ internal static class FlareLight
 
     private static bool IsLit(Flare flare)
     {
-        return flare.HasData(DataEntryKey.Lit) && flare.GetData<BoolItemData>(DataEntryKey.Lit).Value;
+        return flare.HasData(DataEntryKey.FlareActive) && flare.GetData<BoolItemData>(DataEntryKey.FlareActive).Value;
     }
 
     private static Light CreateLight(Burn burn, Flare flare)

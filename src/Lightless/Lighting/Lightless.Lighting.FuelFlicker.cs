@@ -261,7 +261,7 @@ internal static class FuelFlicker
         var carried = Refills.CarriedLights.InPocket(local.player, StowedLanterns.LocalSlot);
 
         // The capacity test keeps Share from being read off an empty-capacity level.
-        return carried is { Kind: Refills.LightKind.Tanked, Level.Capacity: > 0 }
+        return carried is { Kind: Loadout.LightKind.Lantern, Level.Capacity: > 0 }
             ? carried.Value.Level.Share
             : float.NaN;
     }

@@ -105,7 +105,7 @@ internal static class FuelSync
         Refills.CarriedLights.WriteData(data, fuel, lantern.startingFuel, true);
 
         // An empty tank is also marked unlit.
-        if (fuel <= 0f && data.TryGetDataEntry(DataEntryKey.Lit, out BoolItemData lit))
+        if (fuel <= 0f && data.TryGetDataEntry(DataEntryKey.FlareActive, out BoolItemData lit))
         {
             lit.Value = false;
         }

@@ -193,7 +193,7 @@ internal static class StowedLanterns
         foreach (CarriedLight held in CarriedScratch)
         {
             // A selected lantern is in the hand, where the game already lights it.
-            if (held.Source.IsSelected || held.Kind != CarriedRefillKind.Lantern) continue;
+            if (held.Source.IsSelected || held.Kind != Loadout.LightKind.Lantern) continue;
             if (held.Source.Slot is not { } slot || held.Data is not { } data) continue;
             if (!data.TryGetDataEntry(DataEntryKey.FlareActive, out BoolItemData lit) || !lit.Value) continue;
 

@@ -1,6 +1,5 @@
 using UnityEngine;
 using Common.Spawning;
-using Lightless.Common;
 using Zorro.Core;
 
 namespace Lightless.Loadout {

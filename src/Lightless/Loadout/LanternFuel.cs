@@ -1,5 +1,4 @@
 using UnityEngine;
-using Lightless.Common;
 using Lightless.Lighting;
 
 namespace Lightless.Loadout {

@@ -444,7 +444,7 @@ internal static class LightStand
     /// when the caller asks for a non-solid block.
     /// </summary>
     /// <param name="solid">Whether the cube's default collider stays, for the table itself.</param>
-    internal static GameObject Block(Transform parent, string name, Vector3 centre, Vector3 size, Color color, Shader? shader, bool solid)
+    internal static GameObject Block(Transform parent, string name, Vector3 centre, Vector3 size, Color color, Shader? shader, bool solid = false, bool shadow = true)
     {
         var block = GameObject.CreatePrimitive(PrimitiveType.Cube);
         block.name = name;
@@ -458,6 +458,7 @@ internal static class LightStand
         }
 
         var renderer = block.GetComponent<MeshRenderer>();
+        if (!shadow) renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         if (shader == null)
         {
             // A solid block keeps its collider even with its renderer off.

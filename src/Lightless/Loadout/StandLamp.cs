@@ -1,4 +1,3 @@
-using Lightless.Common;
 using Lightless.Darkness;
 using Lightless.Items;
 using PEAKLib.Items;

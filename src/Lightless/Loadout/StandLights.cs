@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Lightless.Common.Characters;
+using Common.Characters;
 using Lightless.Items;
 using PEAKLib.Items;
 

@@ -277,7 +277,7 @@ internal static class StartingFlareGun
         // Only pockets are searched, matching the empty-pocket input to the grant. Returns null
         // when no pocket holds a Flare Gun.
         return CharacterSlots.TryFind(character, SlotScope.Pockets,
-            carried => carried.Kind == ItemLocation.Pocket &&
+            carried => carried.Kind == SlotKind.Pocket &&
                        FlareGunItem.Is(carried.Item), out var found)
             ? found.Slot.itemSlotID
             : null;

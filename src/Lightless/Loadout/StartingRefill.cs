@@ -1,6 +1,7 @@
 using Common.Characters;
 using Lightless.Items;
 using UnityEngine;
+using Zorro.Core;
 
 namespace Lightless.Loadout;
 
@@ -259,7 +260,7 @@ internal static class StartingRefill
         // Only pockets are searched, matching the empty-pocket check before the request. Returns
         // null when none holds the fuel.
         return CharacterSlots.TryFind(character, SlotScope.Pockets,
-            carried => carried.Kind == ItemLocation.Pocket &&
+            carried => carried.Kind == SlotKind.Pocket &&
                        refill.Is(carried.Item), out var found)
             ? found.Slot.itemSlotID
             : null;

@@ -47,14 +47,14 @@ internal static class BatteriesModel
         // with the top at 0.054.
         ProfilePoint[] profile =
         [
-            new(0f, 0f, Casing, capped: false),
-            new(0.013f, 0f, Casing, capped: false),
-            new(CellRadius, 0.002f, Casing, capped: false),
-            new(CellRadius, 0.032f, Band, capped: false),
-            new(CellRadius, 0.048f, Band, capped: false),
-            new(0.013f, 0.050f, Band, capped: false),
-            new(0.005f, 0.050f, Contact, capped: false),
-            new(0.005f, 0.054f, Contact, capped: false),      // a flat terminal cap
+            new(0f, 0f, Casing),
+            new(0.013f, 0f, Casing),
+            new(CellRadius, 0.002f, Casing),
+            new(CellRadius, 0.032f, Band),
+            new(CellRadius, 0.048f, Band),
+            new(0.013f, 0.050f, Band),
+            new(0.005f, 0.050f, Contact),
+            new(0.005f, 0.054f, Contact),      // a flat terminal cap
         ];
 
         // One slot for each of the four material indices.

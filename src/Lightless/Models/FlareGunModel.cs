@@ -75,15 +75,15 @@ internal static class FlareGunModel
         // The barrel, lathed along its length: the plain barrel, the flared nozzle and the black bore closed at its far end.
         ProfilePoint[] barrel =
         [
-            new(0f, 0f, Body, capped: false),
-            new(0.032f, 0f, Body, capped: false),
-            new(BarrelRadius, 0.004f, Body, capped: false),
-            new(BarrelRadius, 0.185f, Body, capped: false),
-            new(MuzzleRadius, 0.189f, Body, capped: false),
-            new(MuzzleRadius, BarrelLength, Body, capped: false),
-            new(BoreRadius, BarrelLength, Black, capped: false),
-            new(BoreRadius, BarrelLength - BoreDepth, Black, capped: false),
-            new(0f, BarrelLength - BoreDepth, Black, capped: false),
+            new(0f, 0f, Body),
+            new(0.032f, 0f, Body),
+            new(BarrelRadius, 0.004f, Body),
+            new(BarrelRadius, 0.185f, Body),
+            new(MuzzleRadius, 0.189f, Body),
+            new(MuzzleRadius, BarrelLength, Body),
+            new(BoreRadius, BarrelLength, Black),
+            new(BoreRadius, BarrelLength - BoreDepth, Black),
+            new(0f, BarrelLength - BoreDepth, Black),
         ];
 
         var builder = new MeshBuilder(2);

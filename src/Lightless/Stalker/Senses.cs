@@ -60,28 +60,28 @@ internal sealed class Senses
 
         // A stowed lantern's item counts as well as the one in hand.
         var stowed = CharacterSlots.Pocket(character.player, StowedLanterns.SlotOf(character));
-        // Added even when unlit. Only the lantern in hand sets lanternPosition.
+        // Added even when unlit. Only the lantern in hand sets HeldFlame.
         if (stowed?.data != null) keys.Add(stowed.data.guid);
 
         // The body is always sensed as Dark, with hunt level 0 and never alone.
         return new CharacterSense(
-            id: CharacterMap.IdOf(character),
-            name: character.characterName,
-            center: Vectors.ToNumerics(character.Center),
-            head: Vectors.ToNumerics(character.Head),
-            look: Vectors.ToNumerics(data.lookDirection),
-            isTheBody: isBody,
-            isBot: character.isBot,
-            dead: data.dead,
-            alive: alive,
-            incapacitated: data.passedOut || data.fullyPassedOut || data.fallSeconds > 0f,
-            exposure: isBody ? Exposure.Dark : ExposureOf(character),
-            huntLevel: isBody ? 0f : Hunt.LevelOf(character),
-            alone: !isBody && Hunt.IsAlone(character),
-            snuff: SnuffOf(character),
-            litItems: keys,
-            lanternPosition: lit,
-            climbNormal: data.isClimbing ? Vectors.ToNumerics(data.climbNormal) : null);
+            Id: CharacterMap.IdOf(character),
+            Name: character.characterName,
+            Center: Vectors.ToNumerics(character.Center),
+            Head: Vectors.ToNumerics(character.Head),
+            Look: Vectors.ToNumerics(data.lookDirection),
+            IsBody: isBody,
+            Bot: character.isBot,
+            Dead: data.dead,
+            Valid: alive,
+            Down: data.passedOut || data.fullyPassedOut || data.fallSeconds > 0f,
+            Exposure: isBody ? Exposure.Dark : ExposureOf(character),
+            Hunt: isBody ? 0f : Hunt.LevelOf(character),
+            Alone: !isBody && Hunt.IsAlone(character),
+            Snuff: SnuffOf(character),
+            OwnLanternKeys: keys,
+            HeldFlame: lit,
+            Wall: data.isClimbing ? Vectors.ToNumerics(data.climbNormal) : null);
     }
 
     /// <summary>

@@ -146,7 +146,7 @@ internal static class StalkerBodyEffects
         // The local callback shows it here, and the channel carries it to the other clients.
         Channel.ToAll(
             StalkerFryCodec.Pack((int)effect, at.x, at.y, at.z, burnSeconds),
-            local: () => Apply(effect, at, burnSeconds)
+            applyLocally: () => Apply(effect, at, burnSeconds)
         );
     }
 
@@ -431,7 +431,7 @@ internal static class StalkerBodyEffects
             return;
         }
 
-        _holder = Owned.Holder(HolderName, persist: true);
+        _holder = Owned.Holder(HolderName, persistent: true);
 
         if (_hiss is null)
         {

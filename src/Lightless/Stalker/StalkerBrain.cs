@@ -1,5 +1,5 @@
 using System;
-using Lightless.Common.Net;
+using Common.Net;
 using Lightless.Stalker.Mind;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-using Lightless.Common.Lifecycle;
+using Common.Lifecycle;
 using UnityEngine;
 
 namespace Lightless.Stalker;
@@ -104,7 +104,7 @@ internal static class StalkerCall
     {
         if (_holder == null)
         {
-            _holder = Owned.Holder(HolderName, destroyOnLoad: true);
+            _holder = Owned.Holder(HolderName, persistent: false);
             _whistleSource = AddSource(false);
             _droneSource = AddSource(true);
         }

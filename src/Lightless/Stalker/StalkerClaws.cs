@@ -1,4 +1,4 @@
-using Lightless.Common.Lifecycle;
+using Common.Lifecycle;
 using UnityEngine;
 
 namespace Lightless.Stalker;
@@ -153,7 +153,7 @@ internal static class StalkerClaws
     {
         if (_holder == null)
         {
-            _holder = Owned.Holder(HolderName, destroyOnLoad: true);
+            _holder = Owned.Holder(HolderName, persistent: false);
             _hands = new[] { AddHand("Left"), AddHand("Right") };
         }
         // Both weights are rebuilt together so neither array is left null.

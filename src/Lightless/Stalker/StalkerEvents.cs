@@ -1,5 +1,6 @@
 using System;
-using Lightless.Common.Net;
+using Common.Net;
+using Lightless.Fear;
 using UnityEngine;
 
 namespace Lightless.Stalker;

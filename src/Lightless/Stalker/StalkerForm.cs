@@ -262,7 +262,7 @@ internal static class StalkerForm
         EnsureAssets();
         _body = body;
 
-        _holder = Owned.Holder(HolderName, hideFromLocalCamera: false);
+        _holder = Owned.Holder(HolderName);
         _holder.AddComponent<StalkerFormDriver>();
         var holder = _holder.transform;
         var source = body.refs.mainRenderer;

@@ -13,16 +13,6 @@ namespace Lightless.Stalker
 	/// </summary>
 	internal static class StalkerFry
 	{
-		public enum Effect
-		{
-			Off,
-			Fry,
-			Fall,
-			Puff,
-			Singe,
-			Fade,
-		}
-
 		/// <summary>
 		/// The payload also carries Tag, so an event that arrives on this code from anything else
 		/// fails the shape check in OnEvent and is dropped.

@@ -1,4 +1,4 @@
-using Common.Math;
+using Motion = Lightless.Stalker.Mind.Motion;
 using Lightless.Stalker.Mind;
 using UnityEngine;
 using Vector3 = System.Numerics.Vector3;

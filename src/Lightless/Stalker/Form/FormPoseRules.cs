@@ -306,10 +306,10 @@ internal static class FormPoseRules
         var front = Vec3.Cross(right, Vec3.Up).Normalized();
 
         var frames = new Frame[BoneCount];
-        frames[(int)FormBone.Hip] = Trunk(joints, FormJoint.Hip, FormJoint.Mid, front);
-        frames[(int)FormBone.Waist] = Trunk(joints, FormJoint.Mid, FormJoint.Chest, front);
+        frames[(int)FormBone.Pelvis] = Trunk(joints, FormJoint.Hip, FormJoint.Mid, front);
+        frames[(int)FormBone.Spine] = Trunk(joints, FormJoint.Mid, FormJoint.Chest, front);
         frames[(int)FormBone.Chest] = Trunk(joints, FormJoint.Chest, FormJoint.Collar, front);
-        frames[(int)FormBone.Collar] = Trunk(joints, FormJoint.Collar, FormJoint.HeadBase, front);
+        frames[(int)FormBone.Neck] = Trunk(joints, FormJoint.Collar, FormJoint.HeadBase, front);
 
         // the head points where the player looks. The player's head-to-chest line is not free: the
         // creature keeps its geometry, so that line cannot carry look pitch and tilt down the chain.

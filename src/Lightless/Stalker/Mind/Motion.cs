@@ -12,7 +12,7 @@ internal enum MotionKind : byte
   Backstep,//move with the position, not toward it, while I face
 }
 
-internal readonly record struct Motion(
+internal record struct Motion(
   MotionKind Kind,
   Vector3 Goal,
   Vector3 LookAt,

@@ -2,8 +2,8 @@ namespace Lightless.Stalker.Mind;
 
 internal enum OrderKind
 {
-    Come,
-    Go,
+    Summon,
+    Fry,
 }
 
 /// <summary>

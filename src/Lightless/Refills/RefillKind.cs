@@ -1,0 +1,7 @@
+namespace Lightless.Refills;
+
+internal enum RefillKind
+{
+    LampOil,
+    Batteries,
+}
