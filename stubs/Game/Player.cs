@@ -65,9 +65,7 @@ public class Player : MonoBehaviourPun
 
     private static bool ItemIsBackpack(ushort itemID)
     {
-        foreach (var item in Item.ALL_ITEMS)
-            if (item != null && item.itemID == itemID) return item is Backpack;
-        return false;
+        return ItemDatabase.TryGetItem(itemID, out Item item) && item is Backpack;
     }
 
     public void SyncInventoryRPC(byte[] data, bool forceSync)
