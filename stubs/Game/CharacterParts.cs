@@ -77,6 +77,8 @@ public class CharacterItems : MonoBehaviourPun
     {
         var held = character != null ? character.data.currentItem : null;
         if (held == null) return;
+        // Stashing runs the item's stash hook (a lantern is put out) before the copy in hand goes.
+        held.onStashAction?.Invoke();
         UnAttachItem();
         character.data.currentItem = null;
         Object.Destroy(held.gameObject);
@@ -299,9 +301,52 @@ public class CharacterClimbing : MonoBehaviour
     }
 }
 
+// A held use-secondary reaches; a reach takes hold, once, of the nearest other character whose
+// centre is within GrabReach of the reaching arm, and the one held is dragged along until
+// RPCA_GrabUnattach lets go.
 public class CharacterGrabbing : MonoBehaviour
 {
+    private const float GrabReach = 2f;
+
     public bool isKickMode;
+    private Character _character;
+    private Vector3 _heldOffset;
+    private bool _grabbedThisReach;
+
+    private void Awake() => _character = GetComponent<Character>();
+
+    private void FixedUpdate()
+    {
+        if (_character == null) return;
+        var data = _character.data;
+        var reaching = _character.input.useSecondaryIsPressed && data.currentItem == null && _character.CanDoInput();
+        if (!reaching) _grabbedThisReach = false;
+        data.isReaching = reaching;
+
+        var held = data.grabbedPlayer;
+        if (held != null)
+        {
+            held.transform.position = transform.position + _heldOffset;
+            return;
+        }
+        if (!data.isReaching || _grabbedThisReach) return;
+
+        var arm = _character.GetBodypart(BodypartType.Arm_R);
+        var reachFrom = arm != null ? arm.transform.position : _character.Center;
+        Character nearest = null;
+        var best = GrabReach;
+        foreach (var other in Character.AllCharacters)
+        {
+            if (other == null || other == _character || other.data.dead) continue;
+            var distance = Vector3.Distance(other.Center, reachFrom);
+            if (distance <= best) { best = distance; nearest = other; }
+        }
+        if (nearest == null) return;
+        _grabbedThisReach = true;
+        data.grabbedPlayer = nearest;
+        nearest.data.grabbingPlayer = _character;
+        _heldOffset = nearest.transform.position - transform.position;
+    }
 }
 
 // The game's creature AI, on a Character's GameObject. The stand-in's AI does nothing.

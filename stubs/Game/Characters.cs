@@ -10,7 +10,8 @@ public class Character : MonoBehaviourPun
     public static List<Character> AllCharacters = new List<Character>();
     // The first character whose view is ours becomes the local one, unless a test set another.
     public static Character localCharacter;
-    public static Vector3 ScoutmasterHideySpot = new Vector3(0f, -500f, 0f);
+    // Far from the level across as well as below: the mod counts a body within 300 m across of it as parked.
+    public static Vector3 ScoutmasterHideySpot = new Vector3(2000f, -500f, 2000f);
 
     static Character()
     {
@@ -19,7 +20,7 @@ public class Character : MonoBehaviourPun
             AllCharacters.Clear();
             localCharacter = null;
             _observed = null;
-            ScoutmasterHideySpot = new Vector3(0f, -500f, 0f);
+            ScoutmasterHideySpot = new Vector3(2000f, -500f, 2000f);
         };
     }
 
@@ -260,6 +261,8 @@ public class Character : MonoBehaviourPun
             part.transform.localPosition = part.restLocalPosition;
             if (part.rig != null) part.rig.linearVelocity = Vector3.zero;
         }
+        // The warp lands the character's centre (its hip) on the position.
+        transform.position += position - Center;
     }
 
     public void StartClimbRpc(Vector3 climbPos, Vector3 climbNormal)

@@ -88,7 +88,24 @@ public class GUIManager : MonoBehaviour
     {
         var go = new GameObject(textName);
         go.transform.SetParent(transform, false);
-        return go.AddComponent<TextMeshPro>();
+        var text = go.AddComponent<TextMeshPro>();
+        text.font = UiFont;
+        return text;
+    }
+
+    // The game's UI font asset, with its distance-field material, shared by the GUI texts.
+    private static TMP_FontAsset _uiFont;
+    private static TMP_FontAsset UiFont
+    {
+        get
+        {
+            if (_uiFont != null) return _uiFont;
+            _uiFont = ScriptableObject.CreateInstance<TMP_FontAsset>();
+            _uiFont.name = "UI font";
+            var shader = Shader.Find("TextMeshPro/Distance Field") ?? Shader.Create("TextMeshPro/Distance Field", "_FaceColor", "_CullMode", "_MainTex");
+            _uiFont.material = new Material(shader) { name = "UI font material" };
+            return _uiFont;
+        }
     }
 
     private void Update()
@@ -111,7 +128,9 @@ public class GUIManager : MonoBehaviour
         if (itemPromptMain != null)
         {
             itemPromptMain.text = ui != null ? ui.mainInteractPrompt : "";
-            itemPromptMain.gameObject.SetActive(ui != null && !string.IsNullOrEmpty(ui.mainInteractPrompt));
+            // An item made unusable shows no main prompt.
+            bool usable = item != null && (item.overrideUsability.IsNone || item.overrideUsability.Value);
+            itemPromptMain.gameObject.SetActive(usable && !string.IsNullOrEmpty(ui.mainInteractPrompt));
         }
         if (itemPromptSecondary != null)
         {

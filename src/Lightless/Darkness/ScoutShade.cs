@@ -113,10 +113,12 @@ internal static class ScoutShade
 
         float darkBrightness = Plugin.Settings.UnlitScoutBrightness.Value;
 
-        // Every character, shaded by its light level.
+        Character? body = StalkerBrain.Body;
+
+        // Every character, shaded by its light level; the stalker's body is shaded below.
         foreach (Character pawn in Character.AllCharacters)
         {
-            if (pawn == null) continue;
+            if (pawn == null || pawn == body) continue;
             if (!Shades.TryGetValue(pawn, out Shade? shade))
             {
                 shade = new Shade(pawn);
@@ -125,8 +127,6 @@ internal static class ScoutShade
             // darkBrightness 0.3 at light level 0.5 gives 0.65.
             shade.Update(Mathf.Lerp(darkBrightness, 1f, LitQuery.LightLevel(pawn)));
         }
-
-        Character? body = StalkerBrain.Body;
 
         // When the stalker's body changes, clear the released body's
         // property blocks.

@@ -158,7 +158,10 @@ internal static class FearHud
 
     private static void Create(StaminaBar bar)
     {
+        // Restore would clear the tier Tick has just stored, and the next frame would pulse.
+        var lastTier = _lastTier;
         Restore();
+        _lastTier = lastTier;
         _bar = bar;
         ModObjects.DestroyStale(RootName);
         var rootObject = Owned.Track(new GameObject(RootName, typeof(RectTransform), typeof(CanvasGroup), typeof(LayoutElement)));

@@ -93,6 +93,9 @@ internal static class FaerieLight
 
         if (!lantern.lit)
         {
+            // What this lighting changed goes back, so the light it switched on is off again.
+            if (lit.Touched) light.intensity = lit.IntensityBefore;
+            if (lit.ActivatedLight) light.gameObject.SetActive(false);
             // Next switch-on ramps from zero.
             lit.Seconds = 0f;
             lit.Logged = false;

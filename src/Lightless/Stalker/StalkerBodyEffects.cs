@@ -204,8 +204,8 @@ internal static class StalkerBodyEffects
                 main.startSizeMultiplier = 0.7f + 0.9f * progress;
             }
 
-            // Goes from 0.7 * 0.7 = 0.49 at the start of a Fry to 0.7 * 1.3 = 0.91 at its end.
-            _hissSource.volume = HissVolume * (HissVolume + 0.6f * progress);
+            // Goes from 0.7, where the Fry started it, to 0.7 * 1.3 = 0.91 at its end.
+            _hissSource.volume = HissVolume * (1f + 0.3f * progress);
         }
     }
 

@@ -267,7 +267,8 @@ internal static class StalkerBrain
     {
         if (_body == null || _mind == null)
         {
-            return _vanilla != null
+            // While off, Tick never searches, so the scene's registry is asked as well.
+            return _vanilla != null || Scoutmaster.AllScoutmasters.Count > 0
                 ? "not active (Darkness or Stalker off, or not on the island)"
                 : "no Scoutmaster in this scene";
         }

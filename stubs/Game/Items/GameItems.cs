@@ -145,6 +145,8 @@ public static class GameItems
         var go = item.gameObject;
         var shooter = go.AddComponent<global::RopeShooter>();
         shooter.spawnPoint = Child(go.transform, "SpawnPoint", new Vector3(0f, 0.05f, 0.35f)).transform;
+        // The right hand's grip point, where the hold anchors the gun.
+        Child(go.transform, "Hand_R", new Vector3(0.114f, 0.032f, -0.093f));
         var body = Child(go.transform, "RopeCannon", Vector3.zero);
         Model(body, name + " body", new Vector3(0.1f, 0.1f, 0.5f), new Color(0.45f, 0.25f, 0.15f));
         shooter.gunshotVFX = Child(body.transform, "VFX_Gunshot", new Vector3(0f, 0.05f, 0.35f)).AddComponent<ParticleSystem>();
@@ -188,6 +190,8 @@ public static class GameItems
     {
         var go = Engine.NewPrefab(name);
         go.transform.SetParent(_holder.transform, false);
+        // Items lie on their own layer, out of the terrain and map masks.
+        go.layer = LayerMask.NameToLayer("Item");
         go.AddComponent<PhotonView>();
         var rig = go.AddComponent<Rigidbody>();
         var collider = go.AddComponent<BoxCollider>();

@@ -25,6 +25,13 @@ public class ItemComponent : MonoBehaviourPun
 public class Flare : ItemComponent
 {
     public Color flareColor = new Color(1f, 0.25f, 0.2f);
+
+    // A flare takes the colour its data carries (the colour of whoever lit it).
+    private void Update()
+    {
+        var data = item != null ? item.data : null;
+        if (data != null && data.TryGetDataEntry(DataEntryKey.Color, out ColorItemData color)) flareColor = color.Value;
+    }
 }
 
 public class Dynamite : ItemComponent

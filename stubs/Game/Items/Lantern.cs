@@ -1,4 +1,4 @@
-// Stand-in for the game: the lantern (a lit lantern burns fuel, lights its light and goes out when empty).
+// Stand-in for the game: the lantern (a lit lantern burns fuel, lights its light and goes out when empty or stashed).
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -38,6 +38,8 @@ public class Lantern : ItemComponent
         {
             _dataSeen = owner.data;
             ReadData(owner);
+            // Vanilla: putting a held lantern away puts it out.
+            owner.onStashAction += SnuffLantern;
         }
         currentLightIntensity = lit ? lightIntensity : 0f;
         ShowLight();

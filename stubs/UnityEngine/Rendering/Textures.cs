@@ -197,10 +197,29 @@ namespace UnityEngine
             dest.pixelStore = pixels;
         }
 
+        // Stand-in only: every DrawMesh call, with a copy of its property block as it was at the call. Cleared by Engine.Reset.
+        public static readonly System.Collections.Generic.List<DrawnMesh> drawnMeshes = new System.Collections.Generic.List<DrawnMesh>();
+
+        static Graphics() => Engine.AfterReset += drawnMeshes.Clear;
+
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera = null, int submeshIndex = 0,
             MaterialPropertyBlock properties = null, bool castShadows = true, bool receiveShadows = true, bool useLightProbes = true)
         {
+            var copy = new MaterialPropertyBlock();
+            copy.CopyFrom(properties);
+            drawnMeshes.Add(new DrawnMesh { mesh = mesh, matrix = matrix, material = material, layer = layer, camera = camera, properties = copy });
         }
+    }
+
+    // Stand-in only: one recorded Graphics.DrawMesh call.
+    public struct DrawnMesh
+    {
+        public Mesh mesh;
+        public Matrix4x4 matrix;
+        public Material material;
+        public int layer;
+        public Camera camera;
+        public MaterialPropertyBlock properties;
     }
 
     public sealed class Sprite : Object

@@ -37,14 +37,14 @@ internal static class Awareness
         return MathF.Acos(cosine) * (180f / MathF.PI);
     }
 
-    /// <summary>Whether any living character is looking at a place right now.</summary>
+    /// <summary>Whether any living character other than her is looking at a place right now.</summary>
     public static bool AnyoneCanSee(in Frame frame, IStalkerWorld world, Vector3 point)
     {
         foreach (var character in frame.Characters)
         {
             // The angle test runs first, so the line test only runs for characters facing the
-            // point; the loop returns on the first that passes.
-            if (character.Dead || Angle(point - character.Head, character.Look) > SeeAngle)
+            // point; the loop returns on the first that passes. Its own body does not count.
+            if (character.IsBody || character.Dead || Angle(point - character.Head, character.Look) > SeeAngle)
             {
                 continue;
             }
@@ -125,7 +125,7 @@ internal static class Awareness
         var count = 0;
         foreach (var character in frame.Characters)
         {
-            if (character.Id != target.Id && !character.Dead)
+            if (character.Id != target.Id && !character.IsBody && !character.Dead)
             {
                 center += character.Center;
                 count++;
