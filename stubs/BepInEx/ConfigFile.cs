@@ -12,8 +12,6 @@ namespace BepInEx.Configuration
         readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         readonly BepInPlugin _owner;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath ?? throw new ArgumentNullException(nameof(configPath)));
@@ -28,12 +26,6 @@ namespace BepInEx.Configuration
 
         // Values found in the file whose section and key nothing has bound; kept and written back.
         public Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
-
-        public ICollection<ConfigDefinition> Keys => _entries.Keys;
-
-        public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
-
-        public bool ContainsKey(ConfigDefinition key) => _entries.ContainsKey(key);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));

@@ -218,12 +218,6 @@ public class CharacterAfflictions : MonoBehaviour
         return true;
     }
 
-    public void SubtractStatus(STATUSTYPE statusType, float amount)
-    {
-        int i = (int)statusType;
-        currentStatuses[i] = Mathf.Max(0f, currentStatuses[i] - amount);
-    }
-
     // Weight follows the number of carried items (pockets, hand-only slot, backpack).
     public void UpdateWeight()
     {

@@ -32,8 +32,6 @@ public static class RunSettings
     public static int GetValue(SETTINGTYPE setting) =>
         Values.TryGetValue(setting, out var value) ? value : (int)LEVELSETTINGVALUE.ON;
 
-    public static void SetValue(SETTINGTYPE setting, int value) => Values[setting] = value;
-
     public static void Clear()
     {
         Values.Clear();

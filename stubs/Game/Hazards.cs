@@ -39,7 +39,6 @@ public class StatusFieldBase : MonoBehaviour
     }
 
     public CharacterAfflictions.STATUSTYPE statusType = CharacterAfflictions.STATUSTYPE.Poison;
-    public float statusAmount = 0.05f;
     public List<SubStatus> additionalStatuses = new List<SubStatus>();
 }
 
@@ -64,7 +63,6 @@ public class StatusTrigger : MonoBehaviour
     public bool addStatus = true;
     public bool poisonOverTime;
     public CharacterAfflictions.STATUSTYPE statusType = CharacterAfflictions.STATUSTYPE.Poison;
-    public float statusAmount = 0.1f;
 }
 
 public class AOE : MonoBehaviour

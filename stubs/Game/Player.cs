@@ -87,8 +87,6 @@ public static class PlayerHandler
 
     public static void Unregister(Player player) => Players.Remove(player);
 
-    public static IReadOnlyList<Player> AllPlayers => Players;
-
     // The player whose view the actor owns (a view without an owner counts as the local actor's when it is ours).
     public static Player GetPlayer(int actorNumber)
     {

@@ -116,8 +116,6 @@ public class DayNightManager : MonoBehaviour
     private static readonly int IsDayId = Shader.PropertyToID("IsDay");
     private static readonly int IsDayRealId = Shader.PropertyToID("IsDayReal");
 
-    public bool IsNight => isDay < 0.5f;
-
     private void Awake()
     {
         instance = this;
@@ -180,7 +178,6 @@ public class DayNightManager : MonoBehaviour
 
 public class AmbienceManager : MonoBehaviour
 {
-    public float ambienceVolume = 1f;
     public float lastUpdateTime;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -217,7 +214,6 @@ public class StormVisual : MonoBehaviour
 
 public class SingleItemSpawner : MonoBehaviour
 {
-    public GameObject prefab;
 }
 
 public enum Segment { Beach, Tropics, Alpine, Caldera, TheKiln, Peak }

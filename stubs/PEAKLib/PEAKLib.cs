@@ -38,15 +38,6 @@ namespace PEAKLib.Core
     {
         private static readonly Dictionary<string, GameObject> Prefabs = new Dictionary<string, GameObject>(StringComparer.Ordinal);
 
-        public static IEnumerable<string> RegisteredPaths
-        {
-            get
-            {
-                Prune();
-                return new List<string>(Prefabs.Keys);
-            }
-        }
-
         public static void RegisterNetworkPrefab(string path, GameObject prefab)
         {
             if (string.IsNullOrEmpty(path) || prefab == null) throw new ArgumentException("A network prefab needs a path and a prefab.");

@@ -13,7 +13,6 @@ namespace ExitGames.Client.Photon
     public struct SendOptions
     {
         public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
 
         public bool Reliability { get; set; }
     }
@@ -22,7 +21,6 @@ namespace ExitGames.Client.Photon
     public class Hashtable : Dictionary<object, object>
     {
         public Hashtable() { }
-        public Hashtable(IDictionary<object, object> from) : base(from) { }
 
         public new object this[object key]
         {

@@ -38,8 +38,6 @@ namespace Photon.Pun
             ? Array.Empty<Player>()
             : CurrentRoom.Players.Values.OrderBy(p => p.ActorNumber).ToArray();
 
-        public static Player[] PlayerListOthers => PlayerList.Where(p => !p.IsLocal).ToArray();
-
         // Delivers to this client's EventReceived when the receivers include it, and records every
         // event in SentEvents.
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
@@ -63,13 +61,6 @@ namespace Photon.Pun
             copy.SetActive(true);
             return copy;
         }
-
-        public static void AddCallbackTarget(object target)
-        {
-            if (target != null && !CallbackTargets.Contains(target)) CallbackTargets.Add(target);
-        }
-
-        public static void RemoveCallbackTarget(object target) => CallbackTargets.Remove(target);
 
         internal static void RaisePlayerPropertiesUpdate(Player player, Hashtable changed)
         {

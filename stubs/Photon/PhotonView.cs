@@ -23,11 +23,6 @@ namespace Photon.Pun
         AllBufferedViaServer,
     }
 
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed class PunRPC : Attribute
-    {
-    }
-
     public class PhotonView : MonoBehaviour
     {
         static readonly Dictionary<int, PhotonView> Views = new Dictionary<int, PhotonView>();

@@ -12,11 +12,6 @@ namespace UnityEngine
 
         public bool isTrigger { get; set; }
         public PhysicsMaterial sharedMaterial { get; set; }
-        public PhysicsMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
-        public float contactOffset { get; set; } = 0.01f;
-        public LayerMask excludeLayers { get; set; }
-        public LayerMask includeLayers { get; set; }
-        public bool providesContacts { get; set; }
 
         public Rigidbody attachedRigidbody => transform == null ? null : GetComponentInParent<Rigidbody>(true);
 
@@ -56,8 +51,6 @@ namespace UnityEngine
             return t.TransformPoint(clamped);
         }
 
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-
         internal float DistanceTo(Vector3 p) => (ClosestPoint(p) - p).magnitude;
 
         // A ray (radius 0) or a sphere swept along a unit direction; a start inside the shape is no hit.
@@ -79,9 +72,6 @@ namespace UnityEngine
             hit.m_Collider = this;
             return true;
         }
-
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-            => Cast(ray.origin, ray.direction, 0f, maxDistance, out hitInfo);
     }
 
     public class BoxCollider : Collider
@@ -184,19 +174,7 @@ namespace UnityEngine
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
         public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
-        public bool freezeRotation { get; set; }
-        public float maxAngularVelocity { get; set; } = 50f;
-        public float maxLinearVelocity { get; set; } = 1e16f;
-        public float sleepThreshold { get; set; } = 0.005f;
         public LayerMask excludeLayers { get; set; }
-        public LayerMask includeLayers { get; set; }
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public RigidbodyConstraints constraints { get; set; }
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        public Vector3 inertiaTensor { get; set; } = Vector3.one;
 
         public bool isKinematic
         {
@@ -218,8 +196,6 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-
         public Vector3 angularVelocity
         {
             get => m_angularVelocity;
@@ -230,18 +206,8 @@ namespace UnityEngine
             }
         }
 
-        public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
-
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-
-        public bool IsSleeping() => m_sleeping;
-        public void Sleep() => m_sleeping = true;
-        public void WakeUp() => m_sleeping = false;
 
         private Vector3 Change(Vector3 force, ForceMode mode)
         {
@@ -260,49 +226,11 @@ namespace UnityEngine
             m_velocity += Change(force, mode);
             m_sleeping = false;
         }
-
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) => AddForce(force, mode);
-
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            if (m_isKinematic) return;
-            m_angularVelocity += Change(torque, mode);
-            m_sleeping = false;
-        }
-
-        public void AddTorque(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddTorque(new Vector3(x, y, z), mode);
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
-
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
-        {
-            var d = position - explosionPosition;
-            var dist = d.magnitude;
-            if (explosionRadius > 0f && dist > explosionRadius) return;
-            var falloff = explosionRadius > 0f ? 1f - dist / explosionRadius : 1f;
-            var dir = (d.normalized + Vector3.up * upwardsModifier).normalized;
-            AddForce(dir * (explosionForce * falloff), mode);
-        }
-
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => m_velocity + Vector3.Cross(m_angularVelocity, worldPoint - worldCenterOfMass);
-        public void ResetCenterOfMass() => centerOfMass = Vector3.zero;
-        public void ResetInertiaTensor() { }
     }
 
     public class Joint : Component
     {
         public Rigidbody connectedBody { get; set; }
-        public float breakForce { get; set; } = float.PositiveInfinity;
-        public float breakTorque { get; set; } = float.PositiveInfinity;
-        public bool enableCollision { get; set; }
-        public bool enablePreprocessing { get; set; } = true;
-        public bool autoConfigureConnectedAnchor { get; set; } = true;
-        public Vector3 anchor { get; set; }
-        public Vector3 connectedAnchor { get; set; }
-        public Vector3 axis { get; set; } = Vector3.right;
-        public float massScale { get; set; } = 1f;
-        public float connectedMassScale { get; set; } = 1f;
     }
 
     public class FixedJoint : Joint { }

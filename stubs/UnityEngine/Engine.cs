@@ -115,13 +115,6 @@ namespace UnityEngine
             if (before) ActivationChanged(go, false);
         }
 
-        public static bool IsPrefab(GameObject go)
-        {
-            for (var t = go.m_transform; t != null; t = t.m_parent)
-                if (t.m_gameObject.m_isAsset) return true;
-            return false;
-        }
-
         // ---- registries ----
 
         internal static void RegisterGameObject(GameObject go) => s_objects.Add(go);
@@ -257,12 +250,6 @@ namespace UnityEngine
             if (result is IEnumerator routine && target is MonoBehaviour mb && mb.m_gameObject != null && mb.m_gameObject.activeInHierarchy)
                 StartCoroutine(mb, routine);
             return result;
-        }
-
-        internal static void SendMessageTo(GameObject go, string name, object arg)
-        {
-            foreach (var c in go.m_components.ToArray())
-                if (!c.m_destroyed) SendMessage(c, name, arg, true);
         }
 
         // Sends a message (with one argument) to the components of a GameObject that are awake and enabled.
@@ -479,13 +466,6 @@ namespace UnityEngine
             s_coroutines.Add(co);
             Advance(co);
             return co;
-        }
-
-        internal static void StopCoroutine(MonoBehaviour owner, Coroutine co, IEnumerator routine)
-        {
-            foreach (var c in s_coroutines.ToArray())
-                if (c.m_owner == (object)owner && (c == (object)co || (routine != null && c.m_root == routine)))
-                    Finish(c);
         }
 
         internal static void StopAllCoroutines(MonoBehaviour owner)

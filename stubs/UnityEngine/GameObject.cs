@@ -50,7 +50,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
 
         public int layer
         {
@@ -63,10 +62,7 @@ namespace UnityEngine
         }
 
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string tag) => this.tag == tag;
         public bool isStatic { get; set; }
-
-        public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
 
         public bool activeSelf => m_activeSelf;
 
@@ -188,12 +184,6 @@ namespace UnityEngine
             return component != null;
         }
 
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -208,24 +198,9 @@ namespace UnityEngine
                 if (c is T t && !c.m_destroyed) results.Add(t);
         }
 
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            foreach (var c in m_components)
-                if (type.IsInstanceOfType(c) && !c.m_destroyed) list.Add(c);
-            return list.ToArray();
-        }
-
-        public T GetComponentInChildren<T>() => m_transform.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => m_transform.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_transform.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => m_transform.GetComponentsInChildren(includeInactive, result);
-        public T GetComponentInParent<T>() => m_transform.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => m_transform.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_transform.GetComponentsInParent<T>(includeInactive);
-
-        public void SendMessage(string methodName, object value = null) => Engine.SendMessageTo(this, methodName, value);
 
         // Active objects only; a path "a/b" is looked up from the roots.
         public static GameObject Find(string name)
@@ -246,13 +221,6 @@ namespace UnityEngine
             }
             foreach (var go in Engine.SceneObjectsSnapshot())
                 if (go.m_name == name && go.activeInHierarchy) return go;
-            return null;
-        }
-
-        public static GameObject FindWithTag(string tag)
-        {
-            foreach (var go in Engine.SceneObjectsSnapshot())
-                if (go.tag == tag && go.activeInHierarchy) return go;
             return null;
         }
 

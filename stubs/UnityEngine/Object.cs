@@ -85,8 +85,6 @@ namespace UnityEngine
             else target.m_dontDestroyOnLoad = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
-
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
 
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
@@ -104,9 +102,6 @@ namespace UnityEngine
             return (T)Cloner.Clone(original, parent, true, position, rotation);
         }
 
-        public static Object Instantiate(Object original) => Instantiate<Object>(original);
-        public static Object Instantiate(Object original, Transform parent) => Instantiate<Object>(original, parent);
-
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
             => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
 
@@ -118,12 +113,6 @@ namespace UnityEngine
             return result.ToArray();
         }
 
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode)
-            => Engine.FindAll(type, false).ToArray();
-
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode)
-            => Engine.FindAll(type, findObjectsInactive == FindObjectsInactive.Include).ToArray();
-
         public static T FindAnyObjectByType<T>() where T : Object => FindAnyObjectByType<T>(FindObjectsInactive.Exclude);
 
         public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
@@ -132,9 +121,5 @@ namespace UnityEngine
                 return (T)o;
             return null;
         }
-
-        public static T FindFirstObjectByType<T>() where T : Object => FindAnyObjectByType<T>();
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
-            => FindAnyObjectByType<T>(findObjectsInactive);
     }
 }

@@ -35,21 +35,7 @@ namespace UnityEngine.SceneManagement
         public string name { get; }
         public SceneHandle handle => (SceneHandle)m_handle;
         public int buildIndex { get; }
-        public string path => "Assets/Scenes/" + name + ".unity";
-        public bool isLoaded => m_handle != 0;
-        public bool IsValid() => m_handle != 0;
-        public int rootCount => GetRootGameObjects().Length;
 
-        public GameObject[] GetRootGameObjects()
-        {
-            var list = new List<GameObject>();
-            foreach (var go in Engine.SceneObjectsSnapshot())
-                if (go.m_transform.m_parent == null) list.Add(go);
-            return list.ToArray();
-        }
-
-        public static bool operator ==(Scene a, Scene b) => a.m_handle == b.m_handle;
-        public static bool operator !=(Scene a, Scene b) => a.m_handle != b.m_handle;
         public bool Equals(Scene other) => m_handle == other.m_handle;
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
         public override int GetHashCode() => m_handle;
@@ -64,8 +50,6 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
-
-        public static int sceneCount => 1;
 
         public static Scene GetActiveScene() => s_active;
 

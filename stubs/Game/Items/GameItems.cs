@@ -38,8 +38,6 @@ public static class GameItems
         if (_wanted) EnsurePrefabs();
     };
 
-    public static GameObject Holder => _holder;
-
     // The built prefab of that name, or null.
     public static Item Prefab(string name) => Built.TryGetValue(name, out var item) && item != null ? item : null;
 

@@ -151,8 +151,6 @@ public class CookingBehavior_Explode : CookingBehavior
 public class SFX_Instance
 {
     public string name = "";
-    public AudioClip[] clips = Array.Empty<AudioClip>();
-    public float volume = 1f;
     public int playCount;
     public Vector3 lastPosition;
 

@@ -89,6 +89,4 @@ public static class ItemInstanceDataHandler
     {
         if (data != null) Instances[data.guid] = data;
     }
-
-    public static bool TryGetInstanceData(Guid guid, out ItemInstanceData data) => Instances.TryGetValue(guid, out data);
 }

@@ -57,18 +57,12 @@ namespace UnityEngine
         public bool playOnAwake { get; set; } = true;
         public bool mute { get; set; }
         public float spatialBlend { get; set; }
-        public bool bypassEffects { get; set; }
-        public bool bypassListenerEffects { get; set; }
         public bool bypassReverbZones { get; set; }
         public float dopplerLevel { get; set; } = 1f;
         public float spread { get; set; }
-        public int priority { get; set; } = 128;
-        public float panStereo { get; set; }
-        public float reverbZoneMix { get; set; } = 1f;
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        public bool ignoreListenerPause { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         // Stand-in only: what was played, for tests.
@@ -76,12 +70,6 @@ namespace UnityEngine
         public AudioClip lastOneShotClip { get; private set; }
         public float lastOneShotVolumeScale { get; private set; }
         public int oneShotCount { get; private set; }
-
-        public float time
-        {
-            get => _playing ? (Time.time - _playStart) * Math.Abs(pitch) % Math.Max(clip != null ? clip.length : 1f, 1e-6f) : 0f;
-            set => _playStart = Time.time - value / Math.Max(Math.Abs(pitch), 1e-6f);
-        }
 
         // A clip that does not loop stops once its length (scaled by pitch) has passed on the engine clock; one-shots count too.
         public bool isPlaying
@@ -111,14 +99,7 @@ namespace UnityEngine
             playCount++;
         }
 
-        public void Play(ulong delay) => Play();
-        public void PlayDelayed(float delay) { Play(); _playStart += delay; }
-
         public void Stop() { _playing = false; _oneShotsUntil = float.NegativeInfinity; }
-        public void Pause() => _playing = false;
-        public void UnPause() => _playing = clip != null;
-
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
 
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
@@ -129,14 +110,6 @@ namespace UnityEngine
             oneShotCount++;
             _oneShotsUntil = Math.Max(_oneShotsUntil, Time.time + Duration(clip));
         }
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f) { }
-    }
-
-    public class AudioListener : AudioBehaviour
-    {
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
     }
 }
 
@@ -144,16 +117,9 @@ namespace UnityEngine.Audio
 {
     public class AudioMixerGroup : Object
     {
-        public AudioMixer audioMixer { get; set; }
     }
 
     public class AudioMixer : Object
     {
-        private readonly System.Collections.Generic.Dictionary<string, float> _floats = new System.Collections.Generic.Dictionary<string, float>();
-
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public bool SetFloat(string name, float value) { _floats[name] = value; return true; }
-        public bool GetFloat(string name, out float value) => _floats.TryGetValue(name, out value);
-        public bool ClearFloat(string name) => _floats.Remove(name);
     }
 }

@@ -18,15 +18,6 @@ namespace UnityEngine
         public float spotAngle { get; set; } = 30f;
         public float innerSpotAngle { get; set; } = 21.8f;
         public LightShadows shadows { get; set; } = LightShadows.None;
-        public float shadowStrength { get; set; } = 1f;
-        public float shadowBias { get; set; } = 0.05f;
-        public float shadowNormalBias { get; set; } = 0.4f;
-        public LightRenderMode renderMode { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public float bounceIntensity { get; set; } = 1f;
-        public bool useColorTemperature { get; set; }
-        public float colorTemperature { get; set; } = 6570f;
-        public uint renderingLayerMask { get; set; } = 1u;
     }
 
     public class Camera : Behaviour
@@ -43,35 +34,7 @@ namespace UnityEngine
         }
 
         public float fieldOfView { get; set; } = 60f;
-        public float aspect { get; set; } = 16f / 9f;
         public int cullingMask { get; set; } = -1;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public float depth { get; set; }
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
-        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
-        public int pixelWidth { get; set; } = 1920;
-        public int pixelHeight { get; set; } = 1080;
-
-        public static float VerticalToHorizontalFieldOfView(float verticalFieldOfView, float aspectRatio)
-            => (float)(2.0 * Math.Atan(Math.Tan(verticalFieldOfView * Math.PI / 360.0) * aspectRatio) * 180.0 / Math.PI);
-
-        public static float HorizontalToVerticalFieldOfView(float horizontalFieldOfView, float aspectRatio)
-            => (float)(2.0 * Math.Atan(Math.Tan(horizontalFieldOfView * Math.PI / 360.0) / aspectRatio) * 180.0 / Math.PI);
-
-        // Viewport x, y in 0..1 across the view, z the distance along the camera's forward.
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            Vector3 local = transform.InverseTransformPoint(position);
-            Vector3 scale = transform.lossyScale;
-            local = new Vector3(local.x * scale.x, local.y * scale.y, local.z * scale.z);
-            if (orthographic)
-                return new Vector3(0.5f + local.x / (2f * orthographicSize * aspect), 0.5f + local.y / (2f * orthographicSize), local.z);
-            float tan = (float)Math.Tan(fieldOfView * Math.PI / 360.0);
-            if (Math.Abs(local.z) < 1e-6f) local.z = 1e-6f;
-            return new Vector3(0.5f + local.x / (local.z * tan * aspect) * 0.5f, 0.5f + local.y / (local.z * tan) * 0.5f, local.z);
-        }
     }
 
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
@@ -85,7 +48,6 @@ namespace UnityEngine
         }
 
         public static Color ambientLight { get; set; }
-        public static Color ambientSkyColor { get => ambientLight; set => ambientLight = value; }
         public static Color ambientEquatorColor { get; set; }
         public static Color ambientGroundColor { get; set; }
         public static float ambientIntensity { get; set; }
@@ -135,50 +97,12 @@ namespace UnityEngine
         private GradientColorKey[] _colors = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         private GradientAlphaKey[] _alphas = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
 
-        public GradientMode mode { get; set; }
-        public GradientColorKey[] colorKeys { get => (GradientColorKey[])_colors.Clone(); set => SetKeys(value, _alphas); }
-        public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])_alphas.Clone(); set => SetKeys(_colors, value); }
-
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
             _colors = (GradientColorKey[])(colorKeys ?? Array.Empty<GradientColorKey>()).Clone();
             _alphas = (GradientAlphaKey[])(alphaKeys ?? Array.Empty<GradientAlphaKey>()).Clone();
             Array.Sort(_colors, (a, b) => a.time.CompareTo(b.time));
             Array.Sort(_alphas, (a, b) => a.time.CompareTo(b.time));
-        }
-
-        public Color Evaluate(float time)
-        {
-            Color c = Color.white;
-            float a = 1f;
-            if (_colors.Length > 0)
-            {
-                int i = Segment(_colors.Length, k => _colors[k].time, time, out float t);
-                c = t <= 0f ? _colors[i].color : Mix(_colors[i].color, _colors[i + 1].color, t);
-            }
-            if (_alphas.Length > 0)
-            {
-                int i = Segment(_alphas.Length, k => _alphas[k].time, time, out float t);
-                a = t <= 0f ? _alphas[i].alpha : _alphas[i].alpha + (_alphas[i + 1].alpha - _alphas[i].alpha) * t;
-            }
-            return new Color(c.r, c.g, c.b, a);
-        }
-
-        private Color Mix(Color x, Color y, float t) => mode == GradientMode.Fixed ? y : new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
-
-        // The key at or before time, and how far towards the next one (0 when clamped to an end).
-        private static int Segment(int count, Func<int, float> timeOf, float time, out float t)
-        {
-            t = 0f;
-            if (time <= timeOf(0)) return 0;
-            for (int i = 0; i < count - 1; i++)
-                if (time < timeOf(i + 1))
-                {
-                    float span = timeOf(i + 1) - timeOf(i);
-                    t = span > 0f ? (time - timeOf(i)) / span : 1f;
-                    return i;
-                }
-            return count - 1;
         }
     }
 
@@ -202,11 +126,7 @@ namespace UnityEngine
         public AnimationCurve() { }
         public AnimationCurve(params Keyframe[] keys) { if (keys != null) foreach (var k in keys) AddKey(k); }
 
-        public Keyframe[] keys { get => _keys.ToArray(); set { _keys.Clear(); if (value != null) foreach (var k in value) AddKey(k); } }
         public int length => _keys.Count;
-        public Keyframe this[int index] => _keys[index];
-        public WrapMode preWrapMode { get; set; }
-        public WrapMode postWrapMode { get; set; }
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
@@ -216,8 +136,6 @@ namespace UnityEngine
 
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
             => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
-
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
 
         public int AddKey(Keyframe key)
         {

@@ -40,7 +40,6 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public int renderQueue { get => _renderQueue >= 0 ? _renderQueue : 2000; set => _renderQueue = value; }
         public bool enableInstancing { get; set; }
-        public string[] shaderKeywords { get { var k = new string[_keywords.Count]; _keywords.CopyTo(k); return k; } set { _keywords.Clear(); if (value != null) foreach (var s in value) _keywords.Add(s); } }
 
         private static int Id(string name) => Shader.PropertyToID(name);
 
@@ -52,35 +51,19 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => SetFloat(Id(name), value);
         public float GetFloat(int id) => _floats.TryGetValue(id, out var v) ? v : _ints.TryGetValue(id, out var i) ? i : 0f;
         public float GetFloat(string name) => GetFloat(Id(name));
-        public void SetInt(int id, int value) => _ints[id] = value;
-        public void SetInt(string name, int value) => SetInt(Id(name), value);
-        public int GetInt(int id) => _ints.TryGetValue(id, out var v) ? v : (int)GetFloat(id);
-        public int GetInt(string name) => GetInt(Id(name));
 
         // An unset colour the shader declares reads as white (a shader's usual default); one it doesn't, as clear.
         public void SetColor(int id, Color value) => _colors[id] = value;
         public void SetColor(string name, Color value) => SetColor(Id(name), value);
         public Color GetColor(int id) => _colors.TryGetValue(id, out var v) ? v : HasProperty(id) ? Color.white : new Color(0f, 0f, 0f, 0f);
         public Color GetColor(string name) => GetColor(Id(name));
-        public void SetVector(int id, Vector4 value) => _vectors[id] = value;
-        public void SetVector(string name, Vector4 value) => SetVector(Id(name), value);
-        public Vector4 GetVector(int id) => _vectors.TryGetValue(id, out var v) ? v : default;
-        public Vector4 GetVector(string name) => GetVector(Id(name));
 
         public void SetTexture(int id, Texture value) => _textures[id] = value;
         public void SetTexture(string name, Texture value) => SetTexture(Id(name), value);
         public Texture GetTexture(int id) => _textures.TryGetValue(id, out var v) ? v : null;
         public Texture GetTexture(string name) => GetTexture(Id(name));
-        public void SetTextureScale(string name, Vector2 value) => _scales[Id(name)] = value;
-        public void SetTextureOffset(string name, Vector2 value) => _offsets[Id(name)] = value;
         public Vector2 GetTextureScale(string name) => _scales.TryGetValue(Id(name), out var v) ? v : new Vector2(1f, 1f);
         public Vector2 GetTextureOffset(string name) => _offsets.TryGetValue(Id(name), out var v) ? v : new Vector2(0f, 0f);
-
-        public Color color { get => GetColor(MainColorId()); set => SetColor(MainColorId(), value); }
-        public Texture mainTexture { get => GetTexture(MainTextureId()); set => SetTexture(MainTextureId(), value); }
-
-        private int MainColorId() => HasProperty("_BaseColor") || !HasProperty("_Color") ? Id("_BaseColor") : Id("_Color");
-        private int MainTextureId() => HasProperty("_BaseMap") || !HasProperty("_MainTex") ? Id("_BaseMap") : Id("_MainTex");
 
         // The shader's texture properties, then any other texture that was set, in the order set.
         public string[] GetTexturePropertyNames()
@@ -97,17 +80,7 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string value) { if (string.IsNullOrEmpty(value)) _tags.Remove(tag); else _tags[tag] = value; }
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => _tags.TryGetValue(tag, out var v) ? v : defaultValue;
-        public void CopyPropertiesFromMaterial(Material source)
-        {
-            foreach (var p in source._floats) _floats[p.Key] = p.Value;
-            foreach (var p in source._ints) _ints[p.Key] = p.Value;
-            foreach (var p in source._colors) _colors[p.Key] = p.Value;
-            foreach (var p in source._vectors) _vectors[p.Key] = p.Value;
-            foreach (var p in source._textures) _textures[p.Key] = p.Value;
-        }
     }
 
     public sealed class MaterialPropertyBlock
@@ -121,18 +94,10 @@ namespace UnityEngine
         public void Clear() { _floats.Clear(); _colors.Clear(); _vectors.Clear(); _textures.Clear(); }
         public void SetFloat(int id, float value) => _floats[id] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public float GetFloat(int id) => _floats.TryGetValue(id, out var v) ? v : 0f;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public void SetColor(int id, Color value) => _colors[id] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int id) => _colors.TryGetValue(id, out var v) ? v : new Color(0f, 0f, 0f, 0f);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public void SetVector(int id, Vector4 value) => _vectors[id] = value;
-        public Vector4 GetVector(int id) => _vectors.TryGetValue(id, out var v) ? v : default;
-        public void SetTexture(int id, Texture value) => _textures[id] = value;
-        public Texture GetTexture(int id) => _textures.TryGetValue(id, out var v) ? v : null;
-        public bool HasFloat(int id) => _floats.ContainsKey(id);
-        public bool HasColor(int id) => _colors.ContainsKey(id);
 
         internal void CopyFrom(MaterialPropertyBlock other)
         {

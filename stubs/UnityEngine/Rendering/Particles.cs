@@ -10,19 +10,17 @@ namespace UnityEngine
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
     public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
         private sealed class MainData
         {
-            public float duration = 5f, simulationSpeed = 1f;
+            public float duration = 5f;
             public bool loop = true, prewarm, playOnAwake = true;
-            public MinMaxCurve startDelay = 0f, startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation = 0f, gravityModifier = 0f;
+            public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation = 0f, gravityModifier = 0f;
             public MinMaxGradient startColor = Color.white;
             public ParticleSystemSimulationSpace simulationSpace;
-            public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
             public int maxParticles = 1000;
         }
 
@@ -31,12 +29,12 @@ namespace UnityEngine
         {
             public bool enabled = true;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
-            public float angle = 25f, radius = 1f, arc = 360f, radiusThickness = 1f;
+            public float angle = 25f, radius = 1f, arc = 360f;
             public Vector3 scale = Vector3.one, position, rotation;
         }
         private sealed class ColorData { public bool enabled; public MinMaxGradient color = Color.white; }
         private sealed class SizeData { public bool enabled; public MinMaxCurve size = 1f; }
-        private sealed class NoiseData { public bool enabled; public MinMaxCurve strength = 1f, scrollSpeed = 0f; public float frequency = 0.5f; public int octaveCount = 1; }
+        private sealed class NoiseData { public bool enabled; public MinMaxCurve strength = 1f; public float frequency = 0.5f; }
 
         private MainData _main = new MainData();
         private EmissionData _emission = new EmissionData();
@@ -56,10 +54,6 @@ namespace UnityEngine
 
         public bool isPlaying => _playing;
         public bool isEmitting => _emitting;
-        public bool isStopped => !_playing && !_paused;
-        public bool isPaused => _paused;
-        public int particleCount => _particles;
-        public float time { get; set; }
         // Stand-in only: particles asked for with Emit, and the last EmitParams given.
         public int emittedCount { get; private set; }
         public EmitParams lastEmitParams { get; private set; }
@@ -78,7 +72,6 @@ namespace UnityEngine
         }
 
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
@@ -89,12 +82,6 @@ namespace UnityEngine
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) s._particles = 0;
             }
         }
-
-        public void Pause(bool withChildren = true) { foreach (var s in Systems(withChildren)) { s._paused = true; s._playing = false; } }
-        public void Clear(bool withChildren = true) { foreach (var s in Systems(withChildren)) s._particles = 0; }
-        public bool IsAlive(bool withChildren = true) { foreach (var s in Systems(withChildren)) if (s._playing || s._particles > 0) return true; return false; }
-
-        public void Emit(int count) => Emit(new EmitParams(), count);
 
         public void Emit(EmitParams emitParams, int count)
         {
@@ -114,24 +101,17 @@ namespace UnityEngine
         {
             private readonly ParticleSystem _s;
             internal MainModule(ParticleSystem s) { _s = s; }
-            public float duration { get => _s._main.duration; set => _s._main.duration = value; }
             public bool loop { get => _s._main.loop; set => _s._main.loop = value; }
             public bool prewarm { get => _s._main.prewarm; set => _s._main.prewarm = value; }
             public bool playOnAwake { get => _s._main.playOnAwake; set => _s._main.playOnAwake = value; }
-            public MinMaxCurve startDelay { get => _s._main.startDelay; set => _s._main.startDelay = value; }
             public MinMaxCurve startLifetime { get => _s._main.startLifetime; set => _s._main.startLifetime = value; }
             public MinMaxCurve startSpeed { get => _s._main.startSpeed; set => _s._main.startSpeed = value; }
             public MinMaxCurve startSize { get => _s._main.startSize; set => _s._main.startSize = value; }
             public MinMaxCurve startRotation { get => _s._main.startRotation; set => _s._main.startRotation = value; }
             public MinMaxCurve gravityModifier { get => _s._main.gravityModifier; set => _s._main.gravityModifier = value; }
             public MinMaxGradient startColor { get => _s._main.startColor; set => _s._main.startColor = value; }
-            public float startLifetimeMultiplier { get => _s._main.startLifetime.Multiplier; set => _s._main.startLifetime = _s._main.startLifetime.WithMultiplier(value); }
-            public float startSpeedMultiplier { get => _s._main.startSpeed.Multiplier; set => _s._main.startSpeed = _s._main.startSpeed.WithMultiplier(value); }
             public float startSizeMultiplier { get => _s._main.startSize.Multiplier; set => _s._main.startSize = _s._main.startSize.WithMultiplier(value); }
-            public float gravityModifierMultiplier { get => _s._main.gravityModifier.Multiplier; set => _s._main.gravityModifier = _s._main.gravityModifier.WithMultiplier(value); }
             public ParticleSystemSimulationSpace simulationSpace { get => _s._main.simulationSpace; set => _s._main.simulationSpace = value; }
-            public ParticleSystemScalingMode scalingMode { get => _s._main.scalingMode; set => _s._main.scalingMode = value; }
-            public float simulationSpeed { get => _s._main.simulationSpeed; set => _s._main.simulationSpeed = value; }
             public int maxParticles { get => _s._main.maxParticles; set => _s._main.maxParticles = value; }
         }
 
@@ -141,7 +121,6 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem s) { _s = s; }
             public bool enabled { get => _s._emission.enabled; set => _s._emission.enabled = value; }
             public MinMaxCurve rateOverTime { get => _s._emission.rateOverTime; set => _s._emission.rateOverTime = value; }
-            public MinMaxCurve rateOverDistance { get => _s._emission.rateOverDistance; set => _s._emission.rateOverDistance = value; }
             public float rateOverTimeMultiplier { get => _s._emission.rateOverTime.Multiplier; set => _s._emission.rateOverTime = _s._emission.rateOverTime.WithMultiplier(value); }
             public float rateOverDistanceMultiplier { get => _s._emission.rateOverDistance.Multiplier; set => _s._emission.rateOverDistance = _s._emission.rateOverDistance.WithMultiplier(value); }
         }
@@ -154,11 +133,7 @@ namespace UnityEngine
             public ParticleSystemShapeType shapeType { get => _s._shape.shapeType; set => _s._shape.shapeType = value; }
             public float angle { get => _s._shape.angle; set => _s._shape.angle = value; }
             public float radius { get => _s._shape.radius; set => _s._shape.radius = value; }
-            public float radiusThickness { get => _s._shape.radiusThickness; set => _s._shape.radiusThickness = value; }
-            public float arc { get => _s._shape.arc; set => _s._shape.arc = value; }
             public Vector3 scale { get => _s._shape.scale; set => _s._shape.scale = value; }
-            public Vector3 position { get => _s._shape.position; set => _s._shape.position = value; }
-            public Vector3 rotation { get => _s._shape.rotation; set => _s._shape.rotation = value; }
         }
 
         public struct ColorOverLifetimeModule
@@ -175,7 +150,6 @@ namespace UnityEngine
             internal SizeOverLifetimeModule(ParticleSystem s) { _s = s; }
             public bool enabled { get => _s._size.enabled; set => _s._size.enabled = value; }
             public MinMaxCurve size { get => _s._size.size; set => _s._size.size = value; }
-            public float sizeMultiplier { get => _s._size.size.Multiplier; set => _s._size.size = _s._size.size.WithMultiplier(value); }
         }
 
         public struct NoiseModule
@@ -184,29 +158,16 @@ namespace UnityEngine
             internal NoiseModule(ParticleSystem s) { _s = s; }
             public bool enabled { get => _s._noise.enabled; set => _s._noise.enabled = value; }
             public MinMaxCurve strength { get => _s._noise.strength; set => _s._noise.strength = value; }
-            public float strengthMultiplier { get => _s._noise.strength.Multiplier; set => _s._noise.strength = _s._noise.strength.WithMultiplier(value); }
             public float frequency { get => _s._noise.frequency; set => _s._noise.frequency = value; }
-            public MinMaxCurve scrollSpeed { get => _s._noise.scrollSpeed; set => _s._noise.scrollSpeed = value; }
-            public int octaveCount { get => _s._noise.octaveCount; set => _s._noise.octaveCount = value; }
         }
 
         public struct EmitParams
         {
-            private Vector3 _position, _velocity;
-            private float _startSize, _startLifetime;
-            private Color32 _startColor;
+            private Vector3 _position;
             public Vector3 position { get => _position; set { _position = value; positionSet = true; } }
-            public Vector3 velocity { get => _velocity; set { _velocity = value; velocitySet = true; } }
-            public float startSize { get => _startSize; set { _startSize = value; startSizeSet = true; } }
-            public float startLifetime { get => _startLifetime; set { _startLifetime = value; startLifetimeSet = true; } }
-            public Color32 startColor { get => _startColor; set { _startColor = value; startColorSet = true; } }
             public bool applyShapeToPosition { get; set; }
             // Stand-in only: which values were given.
             public bool positionSet { get; private set; }
-            public bool velocitySet { get; private set; }
-            public bool startSizeSet { get; private set; }
-            public bool startLifetimeSet { get; private set; }
-            public bool startColorSet { get; private set; }
         }
 
         public struct MinMaxCurve
@@ -216,12 +177,10 @@ namespace UnityEngine
             public AnimationCurve curveMin, curveMax;
             // As in the engine, the single value shares its storage with the max.
             public float constant { get => constantMax; set => constantMax = value; }
-            public AnimationCurve curve { get => curveMax; set => curveMax = value; }
 
             public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMax = constant; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; curveMax = curve; }
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this() { mode = ParticleSystemCurveMode.TwoCurves; curveMultiplier = multiplier; curveMin = min; curveMax = max; }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
 
@@ -242,19 +201,6 @@ namespace UnityEngine
                 }
                 return c;
             }
-
-            public float Evaluate(float time, float lerpFactor = 1f)
-            {
-                switch (mode)
-                {
-                    case ParticleSystemCurveMode.Constant: return constant;
-                    case ParticleSystemCurveMode.TwoConstants: return constantMin + (constantMax - constantMin) * lerpFactor;
-                    case ParticleSystemCurveMode.Curve: return curve == null ? 0f : curve.Evaluate(time) * curveMultiplier;
-                    default:
-                        float a = curveMin?.Evaluate(time) ?? 0f, b = curveMax?.Evaluate(time) ?? 0f;
-                        return (a + (b - a) * lerpFactor) * curveMultiplier;
-                }
-            }
         }
 
         public struct MinMaxGradient
@@ -263,7 +209,6 @@ namespace UnityEngine
             public Color colorMin, colorMax;
             public Gradient gradientMin, gradientMax;
             public Color color { get => colorMax; set => colorMax = value; }
-            public Gradient gradient { get => gradientMax; set => gradientMax = value; }
 
             public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; colorMax = color; }
             public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
@@ -272,19 +217,6 @@ namespace UnityEngine
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
-
-            public Color Evaluate(float time, float lerpFactor = 1f)
-            {
-                switch (mode)
-                {
-                    case ParticleSystemGradientMode.Color: return color;
-                    case ParticleSystemGradientMode.TwoColors: return Mix(colorMin, colorMax, lerpFactor);
-                    case ParticleSystemGradientMode.Gradient: return gradient?.Evaluate(time) ?? Color.white;
-                    default: return Mix(gradientMin?.Evaluate(time) ?? Color.white, gradientMax?.Evaluate(time) ?? Color.white, lerpFactor);
-                }
-            }
-
-            private static Color Mix(Color a, Color b, float t) => new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
         }
     }
 
@@ -293,11 +225,6 @@ namespace UnityEngine
         public ParticleSystemRenderMode renderMode { get; set; }
         public float lengthScale { get; set; } = 2f;
         public float velocityScale { get; set; }
-        public float cameraVelocityScale { get; set; }
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
-        public Mesh mesh { get; set; }
-        public Material trailMaterial { get; set; }
         internal override Mesh LocalMesh() => null;
     }
 }

@@ -11,7 +11,6 @@ namespace UnityEngine.Rendering
     public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
     public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
     public enum CullMode { Off = 0, Front = 1, Back = 2 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
 
     public class RenderPipelineAsset : ScriptableObject { }
 
@@ -34,8 +33,6 @@ namespace UnityEngine.Rendering
             set { _assigned = value; _isAssigned = true; }
         }
 
-        public static RenderPipelineAsset defaultRenderPipeline { get => currentRenderPipeline; set => currentRenderPipeline = value; }
-
         // Stand-in only: back to the default asset.
         public static void ResetPipeline() { _assigned = null; _isAssigned = false; }
     }
@@ -56,19 +53,14 @@ namespace UnityEngine.Rendering
         public virtual T value { get => m_Value; set => m_Value = value; }
         public void Override(T x) { overrideState = true; value = x; }
         internal override VolumeParameter CloneParameter() => (VolumeParameter)MemberwiseClone();
-        public static implicit operator T(VolumeParameter<T> prop) => prop.m_Value;
         public override string ToString() => $"{value} ({overrideState})";
     }
 
-    public class BoolParameter : VolumeParameter<bool> { public BoolParameter(bool value, bool overrideState = false) : base(value, overrideState) { } }
     public class FloatParameter : VolumeParameter<float> { public FloatParameter(float value, bool overrideState = false) : base(value, overrideState) { } }
-    public class Vector2Parameter : VolumeParameter<Vector2> { public Vector2Parameter(Vector2 value, bool overrideState = false) : base(value, overrideState) { } }
 
     public class ColorParameter : VolumeParameter<Color>
     {
-        public bool hdr, showAlpha = true;
         public ColorParameter(Color value, bool overrideState = false) : base(value, overrideState) { }
-        public ColorParameter(Color value, bool hdr, bool showAlpha, bool showEyeDropper, bool overrideState = false) : base(value, overrideState) { this.hdr = hdr; this.showAlpha = showAlpha; }
     }
 
     public class ClampedFloatParameter : FloatParameter
@@ -80,9 +72,6 @@ namespace UnityEngine.Rendering
 
     public class VolumeComponent : ScriptableObject
     {
-        public bool active { get; set; } = true;
-        public string displayName { get; set; } = "";
-
         // The parameter fields, in declaration order (base types first).
         public IReadOnlyList<VolumeParameter> parameters
         {
@@ -93,15 +82,6 @@ namespace UnityEngine.Rendering
                     if (f.GetValue(this) is VolumeParameter p) list.Add(p);
                 return list;
             }
-        }
-
-        internal VolumeComponent CloneComponent()
-        {
-            var copy = (VolumeComponent)CreateInstance(GetType());
-            copy.active = active;
-            foreach (var f in Fields(GetType()))
-                if (f.GetValue(this) is VolumeParameter p) f.SetValue(copy, p.CloneParameter());
-            return copy;
         }
 
         public virtual void SetAllOverridesTo(bool state) { foreach (var p in parameters) p.overrideState = state; }
@@ -133,7 +113,6 @@ namespace UnityEngine.Rendering
             return component;
         }
 
-        public bool Has<T>() where T : VolumeComponent => Has(typeof(T));
         public bool Has(Type type) { foreach (var c in components) if (c != null && c.GetType() == type) return true; return false; }
 
         public bool TryGet<T>(out T component) where T : VolumeComponent
@@ -143,39 +122,14 @@ namespace UnityEngine.Rendering
             component = null;
             return false;
         }
-
-        public void Remove<T>() where T : VolumeComponent => Remove(typeof(T));
-        public void Remove(Type type) { components.RemoveAll(c => c is null || c.GetType() == type); isDirty = true; }
-        public void Reset() => isDirty = true;
     }
 
     public class Volume : MonoBehaviour
     {
-        private VolumeProfile _profile;
-
         public bool isGlobal { get; set; } = true;
         public float priority { get; set; }
         public float weight { get; set; } = 1f;
-        public float blendDistance { get; set; }
         public VolumeProfile sharedProfile { get; set; }
-        public bool HasInstantiatedProfile() => _profile != null;
-
-        // The instance profile: a copy of the shared one, made on first use.
-        public VolumeProfile profile
-        {
-            get
-            {
-                if (_profile == null && sharedProfile != null)
-                {
-                    _profile = ScriptableObject.CreateInstance<VolumeProfile>();
-                    _profile.name = sharedProfile.name + " (Instance)";
-                    foreach (var c in sharedProfile.components)
-                        if (c != null) _profile.components.Add(c.CloneComponent());
-                }
-                return _profile;
-            }
-            set => _profile = value;
-        }
     }
 }
 
@@ -184,26 +138,18 @@ namespace UnityEngine.Rendering.Universal
     public sealed class UniversalRenderPipelineAsset : RenderPipelineAsset
     {
         public int maxAdditionalLightsCount { get; set; } = 4;
-        public bool supportsHDR { get; set; } = true;
-        public float renderScale { get; set; } = 1f;
-        public float shadowDistance { get; set; } = 50f;
     }
 
     public sealed class Vignette : VolumeComponent
     {
         public ColorParameter color = new ColorParameter(Color.black);
-        public Vector2Parameter center = new Vector2Parameter(new Vector2(0.5f, 0.5f));
         public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
         public ClampedFloatParameter smoothness = new ClampedFloatParameter(0.2f, 0.01f, 1f);
-        public BoolParameter rounded = new BoolParameter(false);
     }
 
     public sealed class ColorAdjustments : VolumeComponent
     {
         public FloatParameter postExposure = new FloatParameter(0f);
-        public ClampedFloatParameter contrast = new ClampedFloatParameter(0f, -100f, 100f);
-        public ColorParameter colorFilter = new ColorParameter(Color.white, true, false, true);
-        public ClampedFloatParameter hueShift = new ClampedFloatParameter(0f, -180f, 180f);
         public ClampedFloatParameter saturation = new ClampedFloatParameter(0f, -100f, 100f);
     }
 

@@ -15,7 +15,6 @@ namespace UnityEngine
         private readonly Dictionary<int, MaterialPropertyBlock> _blocks = new Dictionary<int, MaterialPropertyBlock>();
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject != null && gameObject.activeInHierarchy;
         public bool forceRenderingOff { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
@@ -24,7 +23,6 @@ namespace UnityEngine
         public uint renderingLayerMask { get; set; } = 1u;
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
         public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public int sortingOrder { get; set; }
 
         public Material sharedMaterial
         {
@@ -85,7 +83,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
     }
 
     public class SkinnedMeshRenderer : Renderer
@@ -102,7 +99,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public sealed class Mesh : Object
@@ -119,7 +115,6 @@ namespace UnityEngine
         public BoneWeight[] boneWeights { get; set; } = Array.Empty<BoneWeight>();
         public Matrix4x4[] bindposes { get; set; } = Array.Empty<Matrix4x4>();
         public int vertexCount => _vertices.Count;
-        public bool isReadable => true;
 
         public int subMeshCount
         {
@@ -132,22 +127,11 @@ namespace UnityEngine
         }
 
         public Vector3[] vertices { get => _vertices.ToArray(); set { _vertices.Clear(); if (value != null) _vertices.AddRange(value); } }
-        public Vector3[] normals { get => _normals.ToArray(); set { _normals.Clear(); if (value != null) _normals.AddRange(value); } }
-        public Color32[] colors32 { get => _colors.ToArray(); set { _colors.Clear(); if (value != null) _colors.AddRange(value); } }
-        public Vector2[] uv { get => _uvs[0]?.ToArray() ?? Array.Empty<Vector2>(); set => _uvs[0] = value == null ? null : new List<Vector2>(value); }
-
-        public int[] triangles
-        {
-            get { var all = new List<int>(); foreach (var s in _submeshes) all.AddRange(s); return all.ToArray(); }
-            set { _submeshes.Clear(); _submeshes.Add(value == null ? Array.Empty<int>() : (int[])value.Clone()); }
-        }
 
         public void SetVertices(List<Vector3> inVertices) { _vertices.Clear(); _vertices.AddRange(inVertices); }
         public void SetNormals(List<Vector3> inNormals) { _normals.Clear(); _normals.AddRange(inNormals); }
         public void SetColors(List<Color32> inColors) { _colors.Clear(); _colors.AddRange(inColors); }
         public void SetUVs(int channel, List<Vector2> uvs) => _uvs[channel] = new List<Vector2>(uvs);
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); if (_uvs[channel] != null) uvs.AddRange(_uvs[channel]); }
-        public int[] GetTriangles(int submesh) => (int[])_submeshes[submesh].Clone();
 
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true, int baseVertex = 0)
         {
@@ -176,21 +160,5 @@ namespace UnityEngine
             }
             bounds = new Bounds((min + max) * 0.5f, max - min);
         }
-
-        public void RecalculateNormals()
-        {
-            var sums = new Vector3[_vertices.Count];
-            foreach (var tris in _submeshes)
-                for (int i = 0; i + 2 < tris.Length; i += 3)
-                {
-                    Vector3 a = _vertices[tris[i]], b = _vertices[tris[i + 1]], c = _vertices[tris[i + 2]];
-                    Vector3 n = Vector3.Cross(b - a, c - a);
-                    sums[tris[i]] = sums[tris[i]] + n; sums[tris[i + 1]] = sums[tris[i + 1]] + n; sums[tris[i + 2]] = sums[tris[i + 2]] + n;
-                }
-            _normals.Clear();
-            foreach (var s in sums) _normals.Add(s.normalized);
-        }
-
-        public void Clear() { _vertices.Clear(); _normals.Clear(); _colors.Clear(); Array.Clear(_uvs, 0, _uvs.Length); _submeshes.Clear(); _submeshes.Add(Array.Empty<int>()); bounds = default; }
     }
 }

@@ -19,7 +19,6 @@ namespace UnityEngine
         private static readonly Dictionary<int, float> GlobalFloats = new Dictionary<int, float>();
         private static readonly Dictionary<int, Color> GlobalColors = new Dictionary<int, Color>();
         private static readonly Dictionary<int, int> GlobalInts = new Dictionary<int, int>();
-        private static readonly Dictionary<int, Vector4> GlobalVectors = new Dictionary<int, Vector4>();
 
         private static readonly string[] UrpSurface = { "_Surface", "_Blend", "_SrcBlend", "_DstBlend", "_SrcBlendAlpha", "_DstBlendAlpha", "_ZWrite", "_Cull", "_AlphaClip", "_Cutoff", "_QueueOffset" };
 
@@ -39,10 +38,8 @@ namespace UnityEngine
         private Shader() { }
 
         public bool isSupported => true;
-        public int maximumLOD { get; set; } = -1;
 
-        // Stand-in only: the property names this shader declares (textures included) and its texture properties.
-        public IReadOnlyList<string> propertyNames => Known.TryGetValue(name ?? "", out var d) ? d.Properties : Array.Empty<string>();
+        // Stand-in only: the texture properties this shader declares.
         public IReadOnlyList<string> texturePropertyNames => Known.TryGetValue(name ?? "", out var d) ? d.Textures : Array.Empty<string>();
 
         internal bool Declares(int id)
@@ -74,9 +71,6 @@ namespace UnityEngine
             Register(name, propertyNames ?? Array.Empty<string>(), textureNames ?? Array.Empty<string>());
             return Find(name);
         }
-
-        // Stand-in only: makes Find return null for this name.
-        public static void Forget(string name) => Known.Remove(name);
 
         private static void Register(string name, string[] properties, string[] textures)
         {
@@ -121,12 +115,6 @@ namespace UnityEngine
         public static Color GetGlobalColor(string name) => GetGlobalColor(PropertyToID(name));
         public static void SetGlobalInt(int id, int value) => GlobalInts[id] = value;
         public static void SetGlobalInt(string name, int value) => SetGlobalInt(PropertyToID(name), value);
-        public static int GetGlobalInt(int id) => GlobalInts.TryGetValue(id, out var v) ? v : 0;
-        public static int GetGlobalInt(string name) => GetGlobalInt(PropertyToID(name));
-        public static void SetGlobalVector(int id, Vector4 value) => GlobalVectors[id] = value;
-        public static void SetGlobalVector(string name, Vector4 value) => SetGlobalVector(PropertyToID(name), value);
-        public static Vector4 GetGlobalVector(int id) => GlobalVectors.TryGetValue(id, out var v) ? v : default;
-        public static Vector4 GetGlobalVector(string name) => GetGlobalVector(PropertyToID(name));
 
         // Stand-in only: clears the global store (property ids stay, since the mod keeps them in static fields).
         public static void ResetGlobals()
@@ -134,7 +122,6 @@ namespace UnityEngine
             GlobalFloats.Clear();
             GlobalColors.Clear();
             GlobalInts.Clear();
-            GlobalVectors.Clear();
         }
     }
 }

@@ -17,8 +17,6 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public int anisoLevel { get; set; } = 1;
-        public bool isReadable => true;
 
         internal static Color32 ToColor32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
         internal static Color ToColor(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
@@ -84,16 +82,7 @@ namespace UnityEngine
 
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixelStore[y * width + x] = ToColor32(color); }
         public Color GetPixel(int x, int y) => ToColor(pixelStore[Math.Max(0, Math.Min(height - 1, y)) * width + Math.Max(0, Math.Min(width - 1, x))]);
-        public Color GetPixelBilinear(float u, float v) => ToColor(Sample(u, v));
         public Color32[] GetPixels32() => (Color32[])pixelStore.Clone();
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
-
-        public Color[] GetPixels()
-        {
-            var result = new Color[pixelStore.Length];
-            for (int i = 0; i < result.Length; i++) result[i] = ToColor(pixelStore[i]);
-            return result;
-        }
 
         public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
 
@@ -102,12 +91,6 @@ namespace UnityEngine
             if (miplevel != 0) return;
             if (colors == null || colors.Length < pixelStore.Length) throw new ArgumentException("Texture2D.SetPixels32: the array is smaller than the texture.");
             Array.Copy(colors, pixelStore, pixelStore.Length);
-        }
-
-        public void SetPixels(Color[] colors)
-        {
-            if (colors == null || colors.Length < pixelStore.Length) throw new ArgumentException("Texture2D.SetPixels: the array is smaller than the texture.");
-            for (int i = 0; i < pixelStore.Length; i++) pixelStore[i] = ToColor32(colors[i]);
         }
 
         // RGBA32 bytes, bottom row first; only mip level 0 is kept.
@@ -120,13 +103,6 @@ namespace UnityEngine
                 throw new ArgumentException("Texture2D.SetPixelData: the data is smaller than the mip level.");
             for (int i = 0, j = sourceDataStartIndex; i < pixelStore.Length; i++, j += 4)
                 pixelStore[i] = new Color32(data[j], data[j + 1], data[j + 2], data[j + 3]);
-        }
-
-        public byte[] GetRawTextureData()
-        {
-            var data = new byte[pixelStore.Length * 4];
-            for (int i = 0; i < pixelStore.Length; i++) { var c = pixelStore[i]; data[i * 4] = c.r; data[i * 4 + 1] = c.g; data[i * 4 + 2] = c.b; data[i * 4 + 3] = c.a; }
-            return data;
         }
 
         // Copies from RenderTexture.active (left as is when nothing is active or it holds no pixels).
@@ -149,8 +125,6 @@ namespace UnityEngine
 
     public sealed class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             this.width = width;
@@ -177,15 +151,10 @@ namespace UnityEngine
             temp.pixelStore = null;
             if (active == temp) active = null;
         }
-
-        public bool Create() => true;
-        public void Release() { released = true; pixelStore = null; }
     }
 
     public static class Graphics
     {
-        public static void Blit(Texture source, RenderTexture dest) => Blit(source, dest, new Vector2(1f, 1f), new Vector2(0f, 0f));
-
         // Each target texel takes the source texel nearest to uv * scale + offset.
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset)
         {
@@ -225,11 +194,5 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; set; }
-        public Rect rect { get; set; }
-        public Vector2 pivot { get; set; }
-        public float pixelsPerUnit { get; set; } = 100f;
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
-            => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = "" };
     }
 }

@@ -19,7 +19,6 @@ namespace TMPro
     public class TMP_FontAsset : ScriptableObject
     {
         public Material material;
-        public Texture2D atlasTexture { get; set; }
     }
 
     public static class TMP_Settings
@@ -35,32 +34,16 @@ namespace TMPro
         public string text { get; set; } = "";
         public TMP_FontAsset font { get => _font; set { _font = value; if (value != null && _sharedMaterial == null) _sharedMaterial = value.material; } }
         public Material fontSharedMaterial { get => _sharedMaterial ?? _font?.material; set => _sharedMaterial = value; }
-        public Material fontMaterial { get => fontSharedMaterial; set => fontSharedMaterial = value; }
-        public float fontSize { get; set; } = 36f;
-        public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
-        public TextOverflowModes overflowMode { get; set; }
         public bool enableAutoSizing { get; set; }
         public float fontSizeMin { get; set; } = 18f;
         public float fontSizeMax { get; set; } = 72f;
         public float characterSpacing { get; set; }
-        public float lineSpacing { get; set; }
-        public float wordSpacing { get; set; }
-        public bool richText { get; set; } = true;
-        public Color faceColor { get; set; } = Color.white;
-        public float outlineWidth { get; set; }
-        public Color outlineColor { get; set; } = Color.black;
-        public Vector4 margin { get; set; }
-        public void SetText(string sourceText) => text = sourceText;
-        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
     }
 
     [RequireComponent(typeof(MeshRenderer))]
     public class TextMeshPro : TMP_Text
     {
-        public Renderer renderer => GetComponent<Renderer>();
     }
-
-    public class TextMeshProUGUI : TMP_Text { }
 }
