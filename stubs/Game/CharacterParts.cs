@@ -199,7 +199,7 @@ public class CharacterItems : MonoBehaviourPun
 
 public class CharacterAfflictions : MonoBehaviour
 {
-    public enum STATUSTYPE { Injury, Hunger, Cold, Poison, Crab, Curse, Drowsy, Weight, Hot, Thorns, Spores, Web }
+    public enum STATUSTYPE { Injury, Poison, Weight, Hot, Spores }
 
     public Character character;
     public bool isStruggling;

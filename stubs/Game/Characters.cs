@@ -247,7 +247,6 @@ public class Character : MonoBehaviourPun
         data.fullyConscious = true;
         data.fallSeconds = 0f;
         data.currentStamina = 1f;
-        if (applyStatus && refs.afflictions != null) refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Hunger, 0.05f, false);
     }
 
     public void WarpPlayerRPC(Vector3 position, bool poof)

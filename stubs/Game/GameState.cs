@@ -19,7 +19,7 @@ public static class LoadingScreenHandler
 
 public static class RunSettings
 {
-    public enum SETTINGTYPE { Scoutmaster, Hunger, Weather, ItemSpawns }
+    public enum SETTINGTYPE { Scoutmaster }
     public enum LEVELSETTINGVALUE { OFF, ON }
 
     private static readonly Dictionary<SETTINGTYPE, int> Values = new Dictionary<SETTINGTYPE, int>();
@@ -48,7 +48,7 @@ public static class Ascents
 
 public static class LocalizedText
 {
-    public enum Language { English, French, Italian, German, SpanishSpain, SpanishLatam, BRPortuguese, Russian, Ukrainian, SimplifiedChinese, TraditionalChinese, Japanese, Korean, Polish, Turkish }
+    public enum Language { English, French, German }
 
     public static Language CURRENT_LANGUAGE = Language.English;
 
@@ -74,7 +74,7 @@ public static class LocalizedText
 
 public static class HelperFunctions
 {
-    public enum LayerType { AllPhysical, TerrainMap, Terrain, Map, AllPhysicalExceptCharacter, CharacterAndDefault }
+    public enum LayerType { TerrainMap, AllPhysicalExceptCharacter }
 
     public static LayerMask GetMask(LayerType type)
     {
@@ -85,10 +85,7 @@ public static class HelperFunctions
         switch (type)
         {
             case LayerType.TerrainMap: return def | terrain | map;
-            case LayerType.Terrain: return def | terrain;
-            case LayerType.Map: return def | map;
             case LayerType.AllPhysicalExceptCharacter: return ~character;
-            case LayerType.CharacterAndDefault: return def | character;
             default: return ~0;
         }
     }

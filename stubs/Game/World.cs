@@ -205,7 +205,7 @@ public class SpecialDayZone : MonoBehaviour
 
 public class StormVisual : MonoBehaviour
 {
-    public enum StormType { Rain, Snow, Wind }
+    public enum StormType { Rain, Snow }
 
     public StormType stormType;
     public ParticleSystem[] part = new ParticleSystem[0];
@@ -216,7 +216,7 @@ public class SingleItemSpawner : MonoBehaviour
 {
 }
 
-public enum Segment { Beach, Tropics, Alpine, Caldera, TheKiln, Peak }
+public enum Segment { Beach, Later }
 
 public class MapHandler : Singleton<MapHandler>
 {

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public enum Rarity { Common, Uncommon, Rare, Epic, Legendary, Mythic, Disabled }
+public enum Rarity { Common, Uncommon, Rare, Disabled }
 
 // One bit per pool; the stand-in does not name them.
 [Flags]
@@ -40,7 +40,7 @@ public class LootData : MonoBehaviour
     public bool excludeBasedOnCustomRunSetting;
     public Item useOtherItemForSpawningValidity;
 
-    // Stand-in weights: Common 100, Uncommon 50, Rare 25, Epic 10, Legendary 5, Mythic 1, Disabled 0.
+    // Stand-in weights: Common 100, Uncommon 50, Rare 25, Disabled 0.
     public static int WeightOf(Rarity rarity)
     {
         switch (rarity)
@@ -48,9 +48,6 @@ public class LootData : MonoBehaviour
             case Rarity.Common: return 100;
             case Rarity.Uncommon: return 50;
             case Rarity.Rare: return 25;
-            case Rarity.Epic: return 10;
-            case Rarity.Legendary: return 5;
-            case Rarity.Mythic: return 1;
             default: return 0;
         }
     }

@@ -59,7 +59,7 @@ public class BeachFannyPacksTests : LoadoutRun
 
     [Theory]
     [InlineData(false, Segment.Beach, true)]
-    [InlineData(true, Segment.Tropics, true)]
+    [InlineData(true, Segment.Later, true)]
     [InlineData(true, Segment.Beach, false)]
     public void NoPacksOffTheBeachForAGuestOrWhenOff(bool host, Segment segment, bool enabled)
     {

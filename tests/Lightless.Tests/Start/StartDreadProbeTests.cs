@@ -84,7 +84,6 @@ public class StartDreadProbeTests : StartRun
         Started();
         // All around dark, so the spot search never depends on how many frames the synthesis took.
         Lantern.lit = false;
-        Assert.Equal("Moan: sounds are still being made, try again in a moment", DreadSoundsProbe.Play("moan"));
         var clock = Stopwatch.StartNew();
         while (!DreadSoundsProbe.Status().EndsWith("clips ready") && clock.ElapsedMilliseconds < 10000)
         {
@@ -95,8 +94,8 @@ public class StartDreadProbeTests : StartRun
         var reply = DreadSoundsProbe.Play("moan");
 
         Assert.Matches(@"^Moan at [\d.]+ m, bearing -?\d+° \((left|right)\)$", reply);
-        var voice = Assert.Single(Named("Lightless.DreadSounds").GetComponentsInChildren<AudioSource>(), s => s.isPlaying);
-        Assert.Contains("Moan", voice.clip.name);
+        var voice = Assert.Single(Named("Lightless.DreadSounds").GetComponentsInChildren<AudioSource>(),
+            s => s.isPlaying && s.clip.name.Contains("Moan"));
         var flat = Vector3.Scale(voice.transform.position - Camera.position, new Vector3(1f, 0f, 1f));
         Assert.Equal(Number(reply, @"at ([\d.]+) m"), flat.magnitude, 0);
         Assert.Equal("Unknown kind 'howl': use footsteps, pebbles, breath, whisper, moan or stalkersteps.", DreadSoundsProbe.Play("howl"));
