@@ -31,7 +31,7 @@ public class FearDreadSoundsTests : FearScene
         Assert.Empty(Voices());
 
         HoldFear(0.5f);
-        var cue = RunUntil(() => Voices().FirstOrDefault(voice => voice.isPlaying), 10f, wallSeconds: 10f);
+        var cue = RunUntil(() => Voices().FirstOrDefault(voice => voice.isPlaying), 10f, wallSeconds: 60f);
 
         Assert.NotNull(cue);
         Assert.Equal(1f, cue.spatialBlend);

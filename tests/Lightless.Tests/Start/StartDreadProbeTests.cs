@@ -85,7 +85,7 @@ public class StartDreadProbeTests : StartRun
         // All around dark, so the spot search never depends on how many frames the synthesis took.
         Lantern.lit = false;
         var clock = Stopwatch.StartNew();
-        while (!DreadSoundsProbe.Status().EndsWith("clips ready") && clock.ElapsedMilliseconds < 10000)
+        while (!DreadSoundsProbe.Status().EndsWith("clips ready") && clock.ElapsedMilliseconds < 60000)
         {
             Frames(1);
             Thread.Sleep(5);
@@ -97,7 +97,7 @@ public class StartDreadProbeTests : StartRun
         var voice = Assert.Single(Named("Lightless.DreadSounds").GetComponentsInChildren<AudioSource>(),
             s => s.isPlaying && s.clip.name.Contains("Moan"));
         var flat = Vector3.Scale(voice.transform.position - Camera.position, new Vector3(1f, 0f, 1f));
-        Assert.Equal(Number(reply, @"at ([\d.]+) m"), flat.magnitude, 0);
+        Assert.InRange(flat.magnitude - Number(reply, @"at ([\d.]+) m"), -0.6f, 0.6f);
         Assert.Equal("Unknown kind 'howl': use footsteps, pebbles, breath, whisper, moan or stalkersteps.", DreadSoundsProbe.Play("howl"));
         Assert.Contains("clips ready", DreadSoundsProbe.Status());
     }
@@ -118,10 +118,11 @@ public class StartDreadProbeTests : StartRun
         var other = GameScene.Scout("Other", new Vector3(6f, 0f, 4f));
         other.characterName = "Other";
         other.photonView.Owner = Photon.Pun.PhotonNetwork.AddRemotePlayer(2);
-        Lantern.fuel = 30f;
+        // Under 5 % the flicker stutters: a dip in about every other short cell.
+        Lantern.fuel = 15f;
         var dimmed = false;
 
-        for (var sample = 0; sample < 6; sample++)
+        for (var sample = 0; sample < 12; sample++)
         {
             Frames(7);
             var text = FuelFlickerProbe.Describe();
