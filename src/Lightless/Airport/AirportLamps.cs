@@ -1,5 +1,6 @@
 using Common.Lifecycle;
 using Lightless.Darkness;
+using Lightless.Loadout;
 using UnityEngine;
 
 namespace Lightless.Airport;
@@ -71,12 +72,7 @@ internal static class AirportLamps
 
     private static void Build()
     {
-        AirportCheckInKiosk? kiosk = null;
-        foreach (var found in Object.FindObjectsByType<AirportCheckInKiosk>(FindObjectsSortMode.None))
-        {
-            kiosk = found;
-            break;
-        }
+        AirportCheckInKiosk? kiosk = LightStand.FindKiosk();
         if (kiosk == null) return;
 
         // The kiosk's facing, levelled, so the lamps hang at the same height whatever its tilt.

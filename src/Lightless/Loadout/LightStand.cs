@@ -138,7 +138,7 @@ internal static class LightStand
     /// Picks the kiosk with the lowest view id, so every client anchors to the same one. Costs one scene
     /// scan per second, and only until the stand is up.
     /// </summary>
-    private static AirportCheckInKiosk? FindKiosk()
+    internal static AirportCheckInKiosk? FindKiosk()
     {
         AirportCheckInKiosk? found = null;
         int foundView = int.MaxValue;

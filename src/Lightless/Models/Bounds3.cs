@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Lightless.Models;
 
@@ -21,6 +22,21 @@ internal readonly struct Bounds3
 
     /// <summary>A box of zero size at the point.</summary>
     public static Bounds3 Around(Vec3 point) => new(point, point);
+
+    /// <summary>The box round every point; a box at the origin when there are none.</summary>
+    public static Bounds3 Of(IReadOnlyList<Vec3> points)
+    {
+        if (points.Count == 0)
+        {
+            return Around(Vec3.Zero);
+        }
+        Bounds3 bounds = Around(points[0]);
+        for (int i = 1; i < points.Count; i++)
+        {
+            bounds = bounds.Encapsulate(points[i]);
+        }
+        return bounds;
+    }
 
     /// <summary>This box grown to take in the point, as a new value.</summary>
     public Bounds3 Encapsulate(Vec3 point) => new(

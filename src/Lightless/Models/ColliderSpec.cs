@@ -26,14 +26,8 @@ internal readonly struct ColliderSpec
 
     public static ColliderSpec Box(Vec3 centre, Vec3 size) => new(ColliderShape.Box, centre, size, 0, 0f, 0f);
 
-    public static ColliderSpec Capsule(Vec3 centre, int axis, float radius, float height)
-    {
-        if (axis < 0 || axis > 2)
-        {
-            throw new ArgumentOutOfRangeException(nameof(axis), "A capsule runs along axis 0, 1 or 2.");
-        }
-        return new(ColliderShape.Capsule, centre, Vec3.Zero, axis, radius, height);
-    }
+    public static ColliderSpec Capsule(Vec3 centre, int axis, float radius, float height) =>
+        new(ColliderShape.Capsule, centre, Vec3.Zero, axis, radius, height);
 
     /// <summary>
     /// The collider round a box: the box itself scaled about its centre, or a capsule along its

@@ -1,4 +1,4 @@
-using System.Collections.Generic;
+using System.Linq;
 
 namespace Lightless.Models;
 
@@ -14,7 +14,7 @@ internal static class ModelFitting
     {
         ModelFit fit = model.Fit;
         Placement turn = Placement.At(Vec3.Zero, fit.Rotation);
-        Bounds3 turned = TurnedBounds(model.Mesh.Positions, turn);
+        Bounds3 turned = Bounds3.Of(model.Mesh.Positions.Select(turn.Rotate).ToArray());
 
         // A source without a mesh has a box of zero size; the scale then stays absolute rather
         // than shrinking the model to a point.
@@ -43,19 +43,5 @@ internal static class ModelFitting
         Placement placement = Placement.At(position, fit.Rotation, new Vec3(scale, scale, scale));
         ModelMesh mesh = model.Mesh.Placed(placement);
         return new FittedModel(mesh, ColliderSpec.Around(mesh.Bounds, fit.Collider, fit.ColliderScale), placement, used);
-    }
-
-    private static Bounds3 TurnedBounds(IReadOnlyList<Vec3> positions, Placement turn)
-    {
-        if (positions.Count == 0)
-        {
-            return Bounds3.Around(Vec3.Zero);
-        }
-        Bounds3 bounds = Bounds3.Around(turn.Rotate(positions[0]));
-        for (int i = 1; i < positions.Count; i++)
-        {
-            bounds = bounds.Encapsulate(turn.Rotate(positions[i]));
-        }
-        return bounds;
     }
 }

@@ -48,7 +48,7 @@ internal sealed class ModelMesh
         _normals = normals;
         _groups = groups;
         TriangleCount = count;
-        Bounds = BoundsOf(positions);
+        Bounds = Bounds3.Of(positions);
     }
 
     public IReadOnlyList<Vec3> Positions => _positions;
@@ -72,25 +72,7 @@ internal sealed class ModelMesh
             positions[i] = placement.Point(_positions[i]);
             normals[i] = placement.Normal(_normals[i]);
         }
-        int[][] groups = new int[_groups.Length][];
-        for (int g = 0; g < groups.Length; g++)
-        {
-            groups[g] = (int[])_groups[g].Clone();
-        }
-        return new ModelMesh(positions, normals, groups);
-    }
-
-    private static Bounds3 BoundsOf(Vec3[] positions)
-    {
-        if (positions.Length == 0)
-        {
-            return Bounds3.Around(Vec3.Zero);
-        }
-        Bounds3 bounds = Bounds3.Around(positions[0]);
-        for (int i = 1; i < positions.Length; i++)
-        {
-            bounds = bounds.Encapsulate(positions[i]);
-        }
-        return bounds;
+        // The triangles never change, so the placed mesh shares them.
+        return new ModelMesh(positions, normals, _groups);
     }
 }

@@ -4,7 +4,7 @@ using System.Globalization;
 namespace Lightless.Models;
 
 /// <summary>A point or direction in model space, free of the engine's own vector.</summary>
-internal readonly struct Vec3 : IEquatable<Vec3>
+internal readonly struct Vec3
 {
     public Vec3(float x, float y, float z)
     {
@@ -42,16 +42,8 @@ internal readonly struct Vec3 : IEquatable<Vec3>
 
     public static Vec3 operator +(Vec3 a, Vec3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Vec3 operator -(Vec3 a, Vec3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-    public static Vec3 operator -(Vec3 a) => new(-a.X, -a.Y, -a.Z);
     public static Vec3 operator *(Vec3 a, float s) => new(a.X * s, a.Y * s, a.Z * s);
-    public static Vec3 operator *(float s, Vec3 a) => new(a.X * s, a.Y * s, a.Z * s);
     public static Vec3 operator /(Vec3 a, float s) => new(a.X / s, a.Y / s, a.Z / s);
-    public static bool operator ==(Vec3 a, Vec3 b) => a.Equals(b);
-    public static bool operator !=(Vec3 a, Vec3 b) => !a.Equals(b);
-
-    public bool Equals(Vec3 other) => X.Equals(other.X) && Y.Equals(other.Y) && Z.Equals(other.Z);
-    public override bool Equals(object? obj) => obj is Vec3 other && Equals(other);
-    public override int GetHashCode() => HashCode.Combine(X, Y, Z);
 
     /// <summary>Logged, so the same in every locale: "(0.06, 0.23, -0.075)".</summary>
     public override string ToString() => $"({Format(X)}, {Format(Y)}, {Format(Z)})";
