@@ -43,7 +43,7 @@ namespace MonoDetour
             {
                 list = new List<MonoDetourHook>();
                 Registered[target] = list;
-                bool hasValue = target is MethodInfo info && info.ReturnType != typeof(void);
+                bool hasValue = HasValue(target);
                 Harmony.Patch(target,
                     prefix: hasValue ? PrefixValue : PrefixVoid,
                     postfix: hasValue ? PostfixValue : PostfixVoid);
@@ -70,7 +70,7 @@ namespace MonoDetour
             list.Remove(hook);
             if (list.Count > 0) return;
             Registered.Remove(hook.Target);
-            bool hasValue = hook.Target is MethodInfo info && info.ReturnType != typeof(void);
+            bool hasValue = HasValue(hook.Target);
             Harmony.Unpatch(hook.Target, (hasValue ? PrefixValue : PrefixVoid).method);
             Harmony.Unpatch(hook.Target, (hasValue ? PostfixValue : PostfixVoid).method);
         }
@@ -91,6 +91,8 @@ namespace MonoDetour
                 }
             }
         }
+
+        static bool HasValue(MethodBase target) => target is MethodInfo info && info.ReturnType != typeof(void);
 
         static HarmonyMethod Shared(string name)
             => new HarmonyMethod(typeof(MonoDetourManager).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic));
@@ -136,7 +138,7 @@ namespace MonoDetour
             return list.Where(h => h.IsApplied && h.IsPrefix == prefix).ToArray();
         }
 
-        // The delegate takes (self?, args..., returnValue?) all but self by ref; DynamicInvoke writes
+        // The delegate takes (self?, args..., returnValue?) all but self by ref; Invoke writes
         // ref arguments back into the array, and from there into Harmony's __args and __result.
         static object Call(MonoDetourHook hook, object instance, object[] args, MethodBase original, ref object result, bool withResult)
         {
@@ -148,21 +150,11 @@ namespace MonoDetour
             for (int i = 0; i < args.Length && self + i < count; i++) call[self + i] = args[i];
             if (passResult) call[count - 1] = result;
 
-            object returned = Invoke(hook.Hook, call);
+            object returned = Invoke(hook.Hook.Method, hook.Hook.Target, call);
 
             for (int i = 0; i < args.Length && self + i < count; i++) args[i] = call[self + i];
             if (passResult) result = call[count - 1];
             return returned;
-        }
-
-        static object Invoke(Delegate hook, object[] call)
-        {
-            try { return hook.DynamicInvoke(call); }
-            catch (TargetInvocationException e) when (e.InnerException != null)
-            {
-                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
-                throw;
-            }
         }
 
         static object Invoke(MethodInfo method, object target, object[] call)
