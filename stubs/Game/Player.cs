@@ -51,6 +51,9 @@ public class Player : MonoBehaviourPun
         if (itemSlot == null) return;
         itemSlot.prefab = null;
         itemSlot.data = null;
+        // A synced emptying announces the new inventory to the others.
+        if (sync) view.RPC("SyncInventoryRPC", RpcTarget.Others,
+            Zorro.Core.Serizalization.IBinarySerializable.ToManagedArray(new InventorySyncData(itemSlots, backpackSlot, tempFullSlot)), false);
     }
 
     // A free pocket for the item (a backpack needs the free backpack slot).

@@ -31,7 +31,7 @@ public class BackpackSlot : ItemSlot
     public BackpackSlot(byte slotID) : base(slotID) { }
 }
 
-// Written as: slot count, then per slot (pockets, backpack, hand-only) its item id (0 when empty) and data guid.
+// Written as: slot count, then per slot (pockets, backpack, hand-only) its item id (0 when empty) and its data (guid and entries) as text.
 public class InventorySyncData : IBinarySerializable
 {
     public ItemSlot[] slots;
@@ -53,7 +53,7 @@ public class InventorySyncData : IBinarySerializable
         {
             bool full = slot != null && !slot.IsEmpty();
             writer.Write(full ? slot.prefab.itemID : (ushort)0);
-            writer.Write((full && slot.data != null ? slot.data.guid : Guid.Empty).ToByteArray());
+            writer.Write(full && slot.data != null ? slot.data.ToString() : "");
         }
     }
 }

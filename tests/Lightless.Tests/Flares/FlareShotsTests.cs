@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using Lightless.Flares;
 using Photon.Pun;
 using Photon.Realtime;
@@ -102,6 +104,13 @@ public class FlaresShotsTests : FlaresRun
         PhotonNetwork.DeliverEvent(FlareEvent, FlareGunCodec.PackLoad(slot.itemSlotID, slot.data.guid), 2);
         Assert.Equal(2, Loaded(gun));
         Assert.True(slot.IsEmpty());
+        // One inventory sync to the others, carrying the gun's new count and the emptied pocket.
+        var sync = Assert.Single(PhotonView.SentRpcs, r => r.MethodName == "SyncInventoryRPC" && r.View == other.player.view);
+        Assert.Equal(RpcTarget.Others, sync.Target);
+        using var reader = new BinaryReader(new MemoryStream((byte[])sync.Parameters[0]));
+        var slots = Enumerable.Range(0, reader.ReadInt32()).Select(_ => (Id: reader.ReadUInt16(), Data: reader.ReadString())).ToArray();
+        Assert.Contains(slots, s => s.Data.StartsWith(gun.data.guid.ToString()) && s.Data.Contains("LuggageCount=2"));
+        Assert.Equal(((ushort)0, ""), slots[slot.itemSlotID]);
         Assert.Contains($"Info: Flare Gun: Other loaded a Flare from slot {slot.itemSlotID} (2/3).", Logged);
     }
 
