@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using BepInEx.Logging;
 using UnityEngine;
@@ -45,6 +46,16 @@ public abstract class ModRun : IDisposable
         UnityEngine.Object.Destroy(Host);
         Host = null;
         Engine.Step();
+    }
+
+    // The named item put straight into a pocket (the given one, else the first empty one) with data of its own.
+    protected static ItemSlot Pocket(Character scout, string itemName, int? index = null)
+    {
+        Assert.True(ItemDatabase.TryGetItem(itemName, out var prefab), itemName);
+        var slot = index is int i ? scout.player.itemSlots[i] : scout.player.itemSlots.First(s => s.IsEmpty());
+        slot.prefab = prefab;
+        slot.data = new ItemInstanceData(Guid.NewGuid());
+        return slot;
     }
 
     protected static void Frames(int count) => Engine.Run(count);

@@ -67,9 +67,7 @@ public abstract class FlaresRun : ModRun
     // A spare flare in the scout's first empty pocket.
     protected static ItemSlot PocketFlare(Character scout, bool lit = false)
     {
-        var slot = scout.player.itemSlots.First(s => s.IsEmpty());
-        slot.prefab = GameItems.Prefab("Flare");
-        slot.data = new ItemInstanceData(System.Guid.NewGuid());
+        var slot = Pocket(scout, "Flare");
         if (lit) slot.data.RegisterEntry(DataEntryKey.FlareActive, new BoolItemData { Value = true });
         return slot;
     }

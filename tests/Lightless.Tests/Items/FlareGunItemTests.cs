@@ -10,11 +10,7 @@ public class FlareGunItemTests : ItemsRun
     // The flare gun in hand with that many flares in its magazine.
     Item HoldGun(int loaded)
     {
-        WriteConfig();
-        GameScene.Island(23f);
-        _scout = GameScene.Scout("Scout", Vector3.zero, local: true);
-        Load();
-        Frames(1);
+        _scout = StartIsland();
         var gun = GameScene.Hold(_scout, "FlareGun");
         gun.data.RegisterEntry(DataEntryKey.LuggageCount, new IntItemData { Value = loaded });
         Frames(2);

@@ -9,11 +9,7 @@ public class HandJointsTests : ItemsRun
     [Fact]
     public void AfterASwapEachHandHoldsOnlyTheJointToTheNewItem()
     {
-        WriteConfig();
-        GameScene.Island(23f);
-        var scout = GameScene.Scout("Scout", Vector3.zero, local: true);
-        Load();
-        Frames(1);
+        var scout = StartIsland();
         var right = scout.GetBodypartRig(BodypartType.Hand_R);
         var left = scout.GetBodypartRig(BodypartType.Hand_L);
 

@@ -9,14 +9,7 @@ public class ItemModelsTests : ItemsRun
 {
     Character _scout;
 
-    void Start()
-    {
-        WriteConfig();
-        GameScene.Island(23f);
-        _scout = GameScene.Scout("Scout", Vector3.zero, local: true);
-        Load();
-        Frames(1);
-    }
+    void Start() => _scout = StartIsland();
 
     static Transform Model(Item item) => item.transform.Find("Lightless.Model");
 

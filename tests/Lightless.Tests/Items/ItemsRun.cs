@@ -1,6 +1,4 @@
-using System;
 using System.IO;
-using System.Linq;
 using UnityEngine;
 
 namespace Lightless.Tests.Items;
@@ -15,14 +13,23 @@ public abstract class ItemsRun : ModRun
             "[General]\nConfigVersion = 2\n\n[Loadout]\nGrantStartingLight = false\nGrantStartingRefill = false\n\n" + sections);
     }
 
+    // The night island with the local scout, the plug-in loaded on the default config and a frame run.
+    protected Character StartIsland()
+    {
+        WriteConfig();
+        GameScene.Island(23f);
+        var scout = GameScene.Scout("Scout", Vector3.zero, local: true);
+        Load();
+        Frames(1);
+        return scout;
+    }
+
     protected static Item Prefab(string name) => ItemDatabase.TryGetItem(name, out var item) ? item : null;
 
     // The named item in the character's first empty pocket, holding that much fuel when given.
     protected static ItemSlot Stow(Character character, string name, float? fuel = null)
     {
-        var slot = character.player.itemSlots.First(s => s.IsEmpty());
-        slot.prefab = Prefab(name);
-        slot.data = new ItemInstanceData(Guid.NewGuid());
+        var slot = Pocket(character, name);
         if (fuel is float value) slot.data.RegisterEntry(DataEntryKey.Fuel, new FloatItemData { Value = value });
         return slot;
     }

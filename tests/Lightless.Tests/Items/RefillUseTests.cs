@@ -8,14 +8,7 @@ public class RefillUseTests : ItemsRun
 {
     Character _scout;
 
-    void Start()
-    {
-        WriteConfig();
-        GameScene.Island(23f);
-        _scout = GameScene.Scout("Scout", Vector3.zero, local: true);
-        Load();
-        Frames(1);
-    }
+    void Start() => _scout = StartIsland();
 
     [Fact]
     public void RefusedWithItsBlockedPromptWhileNoLightOfItsKindNeedsFuel()

@@ -19,7 +19,7 @@ public class LanternsCarriedLightsTests : LanternRun
                 held.item.data.RegisterEntry(DataEntryKey.Fuel, fuel);
                 break;
             case "pocket":
-                Pocket(scout, 2).data.RegisterEntry(DataEntryKey.Fuel, fuel);
+                Pocket(scout, GameItems.Lantern, 2).data.RegisterEntry(DataEntryKey.Fuel, fuel);
                 break;
             default:
                 var pack = scout.player.backpackSlot;
@@ -63,8 +63,8 @@ public class LanternsCarriedLightsTests : LanternRun
     {
         GameScene.Island();
         var scout = Local();
-        Pocket(scout, 0, GameItems.SportsDrink);
-        Pocket(scout, 1);
+        Pocket(scout, GameItems.SportsDrink, 0);
+        Pocket(scout, GameItems.Lantern, 1);
         Load();
         Frames(2);
 

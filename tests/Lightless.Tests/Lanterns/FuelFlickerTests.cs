@@ -57,7 +57,7 @@ public class LanternsFuelFlickerTests : LanternRun
         Local();
         var other = Remote(2, new Vector3(4f, 0f, 0f));
         var held = HoldLit(other);
-        Pocket(other, 1);
+        Pocket(other, GameItems.Lantern, 1);
         Load();
         Frames(2);
         var unpublished = Dimmest(held.lanternLight, 0.5f);

@@ -53,7 +53,7 @@ public class LanternsFuelSyncTests : LanternRun
         }
         else
         {
-            slot = Pocket(other, 1);
+            slot = Pocket(other, GameItems.Lantern, 1);
             slot.data.RegisterEntry(DataEntryKey.FlareActive, new BoolItemData { Value = true });
         }
         Load();

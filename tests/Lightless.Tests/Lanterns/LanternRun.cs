@@ -30,15 +30,6 @@ public abstract class LanternRun : ModRun
     // Puts the held item back into its pocket, as switching to an empty hand does.
     protected static void Stow(Character scout) => scout.refs.items.EquipSlot(Optionable<byte>.None);
 
-    // The lantern prefab placed straight into a pocket with its own data.
-    protected static ItemSlot Pocket(Character scout, int index, string itemName = GameItems.Lantern)
-    {
-        var slot = scout.player.itemSlots[index];
-        slot.prefab = GameItems.Prefab(itemName);
-        slot.data = new ItemInstanceData(System.Guid.NewGuid());
-        return slot;
-    }
-
     protected static Light HipLight(Character scout)
     {
         var hip = scout.GetBodypart(BodypartType.Hip).transform.Find(HipLightName);

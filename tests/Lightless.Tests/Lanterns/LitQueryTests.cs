@@ -29,7 +29,7 @@ public class LanternsLitQueryTests : LanternRun
         GameScene.Island();
         var me = Local();
         var other = Remote(2, new Vector3(5f, 0f, 0f));
-        Pocket(other, 1);
+        Pocket(other, GameItems.Lantern, 1);
         Load();
         Frames(2);
         Publish(other, HipLightName, 1);

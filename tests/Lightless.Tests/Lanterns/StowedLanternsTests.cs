@@ -58,7 +58,7 @@ public class LanternsStowedTests : LanternRun
     {
         GameScene.Island();
         var scout = Local();
-        var slot = Pocket(scout, 1);
+        var slot = Pocket(scout, GameItems.Lantern, 1);
         slot.data.RegisterEntry(DataEntryKey.Fuel, new FloatItemData { Value = 300f });
         Load();
         Seconds(0.5f);
@@ -73,7 +73,7 @@ public class LanternsStowedTests : LanternRun
         GameScene.Island();
         Local();
         var other = Remote(2, new Vector3(5f, 0f, 0f));
-        Pocket(other, 1);
+        Pocket(other, GameItems.Lantern, 1);
         Load();
         Frames(2);
 

@@ -23,7 +23,7 @@ public class LightPickTests : LoadoutRun
         Load();
         Plugin.Settings.DefaultLight.Value = given == "Lantern" ? LightChoice.Flashlight : LightChoice.Lantern;
         GameScene.Hold(scout, carried[0]);
-        for (byte i = 1; i < carried.Length; i++) Stow(scout, i, carried[i]);
+        for (byte i = 1; i < carried.Length; i++) Pocket(scout, carried[i], i);
         Frames(2);
 
         var islander = Depart();

@@ -77,7 +77,7 @@ public class LightStandTests : LoadoutRun
         if (carried != null)
         {
             for (byte pocket = 0; pocket < 3; pocket++)
-                if (carried == "Heat Pack" || pocket == 1) Stow(scout, pocket, carried);
+                if (carried == "Heat Pack" || pocket == 1) Pocket(scout, carried, pocket);
         }
 
         Assert.Equal(prompt, Offer(offer).GetInteractionText());

@@ -26,15 +26,6 @@ public abstract class LoadoutRun : ModRun
         return scout;
     }
 
-    // Puts the named item into a pocket, as if picked up earlier.
-    protected static void Stow(Character scout, byte pocket, string prefabName)
-    {
-        Xunit.Assert.True(ItemDatabase.TryGetItem(prefabName, out var prefab), prefabName);
-        var slot = scout.player.itemSlots[pocket];
-        slot.prefab = prefab;
-        slot.data = new ItemInstanceData(Guid.NewGuid());
-    }
-
     protected static void DropHeld(Character scout) =>
         scout.refs.items.DropItemRpc(0f, Selected(scout).Value, new Vector3(2f, 0f, 0f), Vector3.zero, Quaternion.identity, null, false);
 

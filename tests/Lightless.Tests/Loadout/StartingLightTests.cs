@@ -37,7 +37,7 @@ public class StartingLightTests : LoadoutRun
     public void APlayerCarryingALightIsGivenNone()
     {
         var scout = OnIsland();
-        Stow(scout, 2, "Lantern");
+        Pocket(scout, "Lantern", 2);
         Seconds(3f);
 
         Assert.Null(Held(scout));

@@ -45,7 +45,7 @@ public class StartingRefillTests : LoadoutRun
     public void APlayerWhoAlreadyCarriedALightGetsNoFuel()
     {
         var scout = WakingOnTheBeach("Lantern");
-        Stow(scout, 1, "Flashlight");
+        Pocket(scout, "Flashlight", 1);
         Seconds(5f);
 
         Assert.Equal(new[] { null, "Flashlight", null }, Pockets(scout));
