@@ -54,7 +54,7 @@ internal static class ItemModels
     private static readonly int[] DetailColourProperties =
     [
         Shader.PropertyToID("_Color1"),
-        Shader.PropertyToID("_Color21"),
+        Shader.PropertyToID("_Color2"),
         Shader.PropertyToID("_Color3")
     ];
 
@@ -446,13 +446,13 @@ internal static class ItemModels
     /// <summary>Keeps a held dressed item's rigidbody from colliding with characters.</summary>
     public static void AfterStateChanged(Item item, ItemState state)
     {
-        // Held items only. The exclusion is cleared again in Undress.
-        if (state != ItemState.Held || item == null || !IsDressed(item))
+        // Set while held and cleared in any other state. The exclusion is also cleared in Undress.
+        if (item == null || !IsDressed(item))
         {
             return;
         }
 
-        ExcludeCharacterCollisions(item, exclude: true);
+        ExcludeCharacterCollisions(item, exclude: state == ItemState.Held);
     }
 
     private static bool IsDressed(Item item)

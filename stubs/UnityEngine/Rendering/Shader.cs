@@ -30,7 +30,7 @@ namespace UnityEngine
             Register("Universal Render Pipeline/Unlit", Concat(new[] { "_BaseColor" }, UrpSurface), new[] { "_BaseMap" });
             Register("Universal Render Pipeline/Particles/Unlit", Concat(new[] { "_BaseColor", "_EmissionColor", "_ColorMode", "_SoftParticlesEnabled", "_CameraFadingEnabled" }, UrpSurface),
                 new[] { "_BaseMap", "_EmissionMap" });
-            Register("W/Peak_Standard", new[] { "_Tint", "_BaseColor", "_BaseTexAmount", "_UseUV2", "_BaseMetallic", "_BaseSmooth", "_AddSpecular", "_SpecularPower", "_VertexColorAmount", "_Color1", "_Color21", "_Color3" },
+            Register("W/Peak_Standard", new[] { "_Tint", "_BaseColor", "_BaseTexAmount", "_UseUV2", "_BaseMetallic", "_BaseSmooth", "_AddSpecular", "_SpecularPower", "_VertexColorAmount", "_Color1", "_Color2", "_Color3" },
                 new[] { "_BaseTexture" });
             Register("W/Character", new[] { "_Tint", "_SkinColor", "_BaseColor", "_BaseSmooth" }, new[] { "_BaseTexture" });
         }

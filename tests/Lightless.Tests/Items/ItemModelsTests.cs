@@ -67,6 +67,9 @@ public class ItemModelsTests : ItemsRun
 
         var batteries = GameScene.Hold(_scout, "Batteries");
         Assert.NotEqual(0, batteries.rig.excludeLayers & character);
+        // Dropped, it collides with characters again.
+        batteries.SetState(ItemState.Ground, _scout);
+        Assert.Equal(0, batteries.rig.excludeLayers & character);
 
         // Lamp Oil wears no model and keeps the game's collisions.
         var lampOil = GameScene.Hold(_scout, "LampOil");
