@@ -107,6 +107,7 @@ internal static class StalkerCall
             _holder = Owned.Holder(HolderName, persistent: false);
             _whistleSource = AddSource(false);
             _droneSource = AddSource(true);
+            _droneSource.clip = _drone;
         }
         if (_whistles == null)
         {

@@ -28,6 +28,11 @@ public class StalkerCallTests : StalkerOnClient
         MoveBody(new Vector3(0f, 0f, 10f));
         Frames(1);
         Assert.Equal(1, whistle.oneShotCount);
+
+        // A scene load takes the holder but not the clips: the rebuilt drone still plays.
+        Object.DestroyImmediate(GameObject.Find("Lightless.StalkerCall"));
+        Seconds(2f);
+        Assert.True(GameObject.Find("Lightless.StalkerCall").GetComponents<AudioSource>()[1].isPlaying);
     }
 
     [Fact]
