@@ -58,7 +58,7 @@ internal static class DreadSynth
         var grains = new List<(float At, float Gain, float Frequency, float Q, float Decay, float Knock)>();
         // The upper bound is exclusive, so there are one to three bursts.
         var bursts = rng.Next(1, 4);
-        var from = 0f;
+        var latestStart = 0f;
         for (var burst = 0; burst < bursts; burst++)
         {
             // The first burst starts at 30 ms. Later bursts start at an absolute 50 to 500 ms, so
@@ -79,14 +79,14 @@ internal static class DreadSynth
                     Range(rng, 0.004f, 0.009f), knock));
                 // Tracks the latest grain start, so the buffer covers every grain plus a 0.25 s
                 // tail, longer than a click's 60 ms window.
-                from = MathF.Max(from, t);
+                latestStart = MathF.Max(latestStart, t);
                 t += interval * Range(rng, 0.8f, 1.2f);
                 interval *= decay;
                 gain *= Range(rng, 0.55f, 0.75f);
             }
         }
 
-        var samples = new float[Samples(from + 0.25f)];
+        var samples = new float[Samples(latestStart + 0.25f)];
         foreach (var g in grains)
         {
             // Clicks draw their noise from the same generator, but only after every grain
@@ -117,16 +117,16 @@ internal static class DreadSynth
         var mouth = Bandpass(Range(rng, 600f, 850f), 2f);
         var nose = Bandpass(Range(rng, 1_600f, 2_200f), 2.5f);
         var flutter = new Flutter(rng, 0.05f, 0.15f);
-        // startow holds a 600 Hz one-pole low-pass of the noise, and subtracting it from the noise
+        // lowpass holds a 600 Hz one-pole low-pass of the noise, and subtracting it from the noise
         // leaves the upper part.
-        var startow = 0f;
+        var lowpass = 0f;
         var feed = OnePole(600f);
         for (var i = 0; i < samples.Length; i++)
         {
             var time = i / (float)SampleRate;
             var white = Noise(rng);
-            startow += feed * (white - startow);
-            var highpass = white - startow;
+            lowpass += feed * (white - lowpass);
+            var highpass = white - lowpass;
             // Swell is zero outside 0..1, so each phase sounds only in its own window. Skew 1.4
             // peaks the inhale at about 61% of its length, and 0.6 peaks the exhale at about 32%.
             var inward = Swell((time - inhaleStart) / inhale, 1.4f);
@@ -156,13 +156,12 @@ internal static class DreadSynth
         // glides[^1] exist. The last syllable may start just before the limit and run past it.
         while (cursor < 0.08f + speech)
         {
-            var lift = Range(rng, 0.14f, 0.26f);
-            var glide = rng.NextDouble() < 0.3 ? Range(rng, 0.06f, 0.11f) : 0f;
+            var transition = Range(rng, 0.14f, 0.26f);
+            var lead = rng.NextDouble() < 0.3 ? Range(rng, 0.06f, 0.11f) : 0f;
             var brightness = rng.NextDouble() < 0.5 ? Range(rng, 4_500f, 6_500f) : Range(rng, 2_500f, 3_500f);
-            // The local glide becomes Lead and lift becomes Transition. About 30% of syllables get
-            // a 60 to 110 ms lead-in.
-            glides.Add((cursor, lift, Range(rng, 0.5f, 1f), rng.Next(Vowels.Length), glide, brightness));
-            cursor += glide + lift + Range(rng, 0f, 0.06f);
+            // About 30% of syllables get a 60 to 110 ms lead-in.
+            glides.Add((cursor, transition, Range(rng, 0.5f, 1f), rng.Next(Vowels.Length), lead, brightness));
+            cursor += lead + transition + Range(rng, 0f, 0.06f);
         }
 
         var last = glides[^1];
@@ -256,7 +255,7 @@ internal static class DreadSynth
 
         var basePitch = Range(rng, 75f, 130f);
         var wobble = Range(rng, 4.5f, 5.5f);
-        var depth = Range(rng, 0.2f, 0.4f);
+        var pulseRate = Range(rng, 0.2f, 0.4f);
 
         var partials = new float[6];
         for (var i = 0; i < partials.Length; i++)
@@ -298,9 +297,9 @@ internal static class DreadSynth
             phaseB = Wrap(phaseB + Tau * frequency * 1.006f / SampleRate);
 
             var glottal = 0f;
-            for (var i2 = 0; i2 < partials.Length; i2++)
+            for (var harmonic = 0; harmonic < partials.Length; harmonic++)
             {
-                glottal += partials[i2] * (MathF.Sin((i2 + 1) * phase) + 0.5f * MathF.Sin((i2 + 1) * phaseB));
+                glottal += partials[harmonic] * (MathF.Sin((harmonic + 1) * phase) + 0.5f * MathF.Sin((harmonic + 1) * phaseB));
             }
 
             hiss += noiseSlope * (Noise(rng) - hiss);
@@ -311,8 +310,8 @@ internal static class DreadSynth
                 : time > open + hold
                     ? 0.5f + 0.5f * MathF.Cos(MathF.PI * (time - open - hold) / fold)
                     : 1f;
-            // Here depth is the rate in Hz of a ±10% pulse, 0.2 to 0.4 cycles per second.
-            strength *= 1f + 0.1f * MathF.Sin(Tau * depth * time);
+            // pulseRate is the rate in Hz of a ±10% pulse, 0.2 to 0.4 cycles per second.
+            strength *= 1f + 0.1f * MathF.Sin(Tau * pulseRate * time);
 
             var voiced = glottal + 1.5f * hiss;
             samples[i] = strength * (0.5f * voiced + 1.5f * chest.Process(voiced));
@@ -427,14 +426,14 @@ internal static class DreadSynth
     {
         // DC-blocking: the breath and the moan can park a little offset in the buffer.
         var heldPrevious = 0f;
-        var heldLow = 0f;
+        var dcBlocked = 0f;
         for (var i = 0; i < samples.Length; i++)
         {
             var current = samples[i];
             // First-order DC blocker; with 0.9995 its corner sits near 3.5 Hz.
-            heldLow = current - heldPrevious + 0.9995f * heldLow;
+            dcBlocked = current - heldPrevious + 0.9995f * dcBlocked;
             heldPrevious = current;
-            samples[i] = heldLow;
+            samples[i] = dcBlocked;
         }
 
         // Any remaining mean is subtracted below.
