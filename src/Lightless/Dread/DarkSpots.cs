@@ -56,7 +56,7 @@ internal static class DarkSpots
     {
         LayerMask mask = HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
         // Distance is measured from the origin, so InRange bounds how far the wall may be from it.
-        Vector3 surfaceBody = query.Origin.ToUnity();
+        Vector3 origin = query.Origin.ToUnity();
 
         for (int attempt = 0; attempt < query.Attempts; attempt++)
         {
@@ -64,7 +64,7 @@ internal static class DarkSpots
             if (!TryCastWall(from.ToUnity(), to.ToUnity(), mask, out RaycastHit hit))
                 continue;
 
-            float distance = Vector3.Distance(hit.point, surfaceBody);
+            float distance = Vector3.Distance(hit.point, origin);
             if (!WallSampler.InRange(query, distance))
                 continue;
 

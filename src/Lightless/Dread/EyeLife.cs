@@ -126,9 +126,9 @@ internal sealed class EyeLife
             return 1f - time / EyeRules.LidSeconds;
         }
 
-        var holding = time - EyeRules.LidSeconds - EyeRules.BlinkShutSeconds;
+        var reopening = time - EyeRules.LidSeconds - EyeRules.BlinkShutSeconds;
         // Past the reopen time, the clamp holds openness at 1.
-        return holding <= 0f ? 0f : EyeRules.Clamp01(holding / EyeRules.LidSeconds);
+        return reopening <= 0f ? 0f : EyeRules.Clamp01(reopening / EyeRules.LidSeconds);
     }
 
     private float NextBlink() => EyeRules.Lerp(EyeRules.MinBlinkGap, EyeRules.MaxBlinkGap,

@@ -76,15 +76,15 @@ internal sealed class LightStandOffer : MonoBehaviour, IInteractibleConstant
 
         var toRemove = new List<CarriedItem>(2);
         // Verdict fills toRemove with the carried light to take away on a swap.
-        var done = Verdict(interactor, toRemove);
-        if (!Gives(done))
+        var verdict = Verdict(interactor, toRemove);
+        if (!Gives(verdict))
         {
             return;
         }
 
         // The pattern with var always matches, so this branch depends only on the verdict and on
         // the offer being a light.
-        if (done == StandVerdict.Swap
+        if (verdict == StandVerdict.Swap
             && LightKindOf is { } kind
             && StandLights.NameOf(StandRules.Other(kind)) is var swapped)
         {

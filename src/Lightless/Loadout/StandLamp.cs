@@ -96,10 +96,10 @@ internal static class StandLamp
 
         // The arm runs from the post at frontZ to the shade centre at ShadeOverTable, a length of
         // frontZ − ShadeOverTable, and is centred halfway between them.
-        float shadeZ = frontZ - ShadeOverTable;
+        float armLength = frontZ - ShadeOverTable;
         LightStand.Block(lamp.transform, "Arm",
             new Vector3(0f, Height, (frontZ + ShadeOverTable) * 0.5f),
-            new Vector3(PostThickness, PostThickness, shadeZ), PostColor, shader, shadow: false);
+            new Vector3(PostThickness, PostThickness, armLength), PostColor, shader, shadow: false);
         // Centred half its height down, so the shade's top is level with the arm at Height.
         LightStand.Block(lamp.transform, "Shade",
             new Vector3(0f, Height - ShadeHeight / 2f, ShadeOverTable),

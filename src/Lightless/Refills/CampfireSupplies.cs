@@ -128,7 +128,7 @@ internal static class CampfireSupplies
 
         // The spare light's index in prefabNames. It is -1 when there is no spare or light
         // supplies are off.
-        var sparePrefab = Plugin.Settings.CampfireSuppliesEnabled.Value
+        var spareIndex = Plugin.Settings.CampfireSuppliesEnabled.Value
             ? AddLightSupplies(campfire, prefabNames)
             : -1;
 
@@ -153,14 +153,14 @@ internal static class CampfireSupplies
         // spawned is read by the same index as prefabNames.
         var spawned = GroundSpawn.Ring(Plugin.Log, Label, campfire.transform.position, prefabNames, MinRadius, Spacing);
 
-        if (sparePrefab < 0)
+        if (spareIndex < 0)
         {
             return;
         }
 
         // If the spare failed to spawn, there is nothing to set. A spare that did spawn keeps the
         // fuel it spawned with unless it is set below.
-        var item = spawned[sparePrefab];
+        var item = spawned[spareIndex];
 
         if (item is null)
         {
@@ -171,7 +171,7 @@ internal static class CampfireSupplies
 
         CarriedLights.SetSpawnedFuelShare(item, share);
 
-        Plugin.Log.LogInfo($"{Label}: spare {prefabNames[sparePrefab]} set to {share:P0} fuel.");
+        Plugin.Log.LogInfo($"{Label}: spare {prefabNames[spareIndex]} set to {share:P0} fuel.");
     }
 
     /// <summary>
@@ -220,7 +220,7 @@ internal static class CampfireSupplies
             prefabNames.Add(prefabName);
         }
 
-        var spareLight = -1;
+        var spareIndex = -1;
 
         if (Plugin.Settings.CampfireSpareLight.Value)
         {
@@ -228,12 +228,12 @@ internal static class CampfireSupplies
 
             // The index is taken before the Add, so it points at the spare, which is always the
             // last entry.
-            spareLight = prefabNames.Count;
+            spareIndex = prefabNames.Count;
 
             prefabNames.Add(sparePrefabName);
         }
 
-        return spareLight;
+        return spareIndex;
     }
 
     /// <summary>A flashlight or a lantern as the roll decides; a lantern when the Flashlight is not registered to spawn.</summary>

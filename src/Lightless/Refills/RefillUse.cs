@@ -41,7 +41,7 @@ internal static class RefillUse
         }
 
         // True on the first frame holding this item, because Restore has just cleared _held.
-        var holdingRefill = item != _held;
+        var newlyHeld = item != _held;
 
         _held = item;
 
@@ -54,7 +54,7 @@ internal static class RefillUse
         item.UIData.mainInteractPrompt = blocked ? refill.BlockedPromptKey : refill.UsePromptKey;
 
         // Prompts are rebuilt only on the first frame or when the block flips, not every frame.
-        if (holdingRefill || blocked != _blocked)
+        if (newlyHeld || blocked != _blocked)
         {
             _blocked = blocked;
 
