@@ -184,10 +184,10 @@ internal static class LightStand
 
         // With three offers they sit at -0.7, 0 and 0.7 on a 2.1 wide table. With two they sit at
         // -0.35 and 0.35 on a 1.4 wide table. The Flare Gun uses OfferSpacing, so it lands on 0.7.
-        bool afterThree = flareGun != null;
-        float tableWidth = afterThree ? 2.1f : TableWidth;
-        float lanternX = afterThree ? -0.7f : -OfferSpacing / 2f;
-        float flashlightX = afterThree ? 0f : OfferSpacing / 2f;
+        bool threeOffers = flareGun != null;
+        float tableWidth = threeOffers ? 2.1f : TableWidth;
+        float lanternX = threeOffers ? -OfferSpacing : -OfferSpacing / 2f;
+        float flashlightX = threeOffers ? 0f : OfferSpacing / 2f;
 
         // When the Lantern has no tinted item material this is null and every block is drawn
         // invisibly.
@@ -337,7 +337,7 @@ internal static class LightStand
         holder.transform.SetParent(parent, false);
 
         var source = prefab.transform;
-        var toParent = source.worldToLocalMatrix;
+        var worldToRoot = source.worldToLocalMatrix;
 
         var copied = new List<Renderer>();
         var bounds = new Bounds();
@@ -351,7 +351,7 @@ internal static class LightStand
 
             // Maps mesh space into the prefab root's space, so the copy keeps each part's pose
             // relative to the root wherever the prefab is.
-            var matrix = toParent * meshFilter.transform.localToWorldMatrix;
+            var matrix = worldToRoot * meshFilter.transform.localToWorldMatrix;
             var child = new GameObject(meshFilter.name);
             child.transform.SetParent(holder.transform, false);
             child.transform.localPosition = matrix.GetColumn(3);
@@ -372,16 +372,16 @@ internal static class LightStand
             {
                 var point = local.center + Vector3.Scale(local.extents,
                     new Vector3((corner & 1) == 0 ? -1f : 1f, (corner & 2) == 0 ? -1f : 1f, (corner & 4) == 0 ? -1f : 1f));
-                var world = matrix.MultiplyPoint3x4(point);
+                var rootPoint = matrix.MultiplyPoint3x4(point);
                 // The first corner seeds the bounds. A default Bounds would sit at the origin and
                 // be stretched to include it.
                 if (copied.Count == 1 && corner == 0)
                 {
-                    bounds = new Bounds(world, Vector3.zero);
+                    bounds = new Bounds(rootPoint, Vector3.zero);
                 }
                 else
                 {
-                    bounds.Encapsulate(world);
+                    bounds.Encapsulate(rootPoint);
                 }
             }
         }
