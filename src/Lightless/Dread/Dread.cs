@@ -455,13 +455,12 @@ internal static class DreadEyes
         if (_texture != null) return _texture;
 
         // The texture is linear with mipmaps, so the glow values are not gamma-converted.
-        Texture2D texture = new(TextureSize, TextureSize, TextureFormat.RGBA32, true, true)
+        _texture = Owned.Track(new Texture2D(TextureSize, TextureSize, TextureFormat.RGBA32, true, true)
         {
             name = "Lightless.DreadEyes.Glow",
             wrapMode = TextureWrapMode.Clamp,
             filterMode = FilterMode.Bilinear,
-        };
-        _texture = Owned.Track(texture);
+        });
 
         Color32[] pixels = new Color32[TextureSize * TextureSize];
         float half = TextureSize * 0.5f;

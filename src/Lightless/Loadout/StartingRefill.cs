@@ -150,7 +150,6 @@ internal static class StartingRefill
         // it is the carried item.
         var inventory = character.refs.items;
         var currentItem = character.data.currentItem;
-        LightKind kind;
         if (currentItem == null ||
             Refills.CarriedLights.KindOf(currentItem, out _) is not { } carriedKind)
         {
@@ -160,8 +159,6 @@ internal static class StartingRefill
             return;
         }
 
-        kind = carriedKind;
-
         // This has no time limit. It is retried each frame until the last slot change is
         // HeldSeconds old and the player is not climbing.
         if (inventory.lastEquippedSlotTime + HeldSeconds > Time.time ||
@@ -169,7 +166,7 @@ internal static class StartingRefill
             return;
 
         // Any light kind other than the Flashlight gets lamp oil.
-        var fuel = kind == LightKind.Flashlight ? RefillItems.Batteries : RefillItems.LampOil;
+        var fuel = carriedKind == LightKind.Flashlight ? RefillItems.Batteries : RefillItems.LampOil;
         if (fuel.PrefabName == null)
         {
             Finish($"{fuel.DisplayName} is not spawnable");
