@@ -247,7 +247,7 @@ internal static class DreadSounds
 		{
 			SpotQuery query = new(view.ToNumerics(), eye.forward.ToNumerics(),
 				tuning.MinDistance, tuning.MaxDistance, tuning.MinBearing, tuning.MaxBearing, tuning.MaxRise,
-				SpotAttempts, side, 15f, 40f);
+				SpotAttempts, side, SpotSampler.DefaultProbeHeight, SpotSampler.DefaultProbeDepth);
 			if (!DarkSpots.TryFind(query, null, out point))
 			{
 				description = "no dark spot found";
@@ -397,10 +397,9 @@ internal static class DreadSounds
 			point = hit.point + Vector3.up * TuningFor(voice.Kind).Lift;
 		}
 
-		Vector3 stride = voice.Stride;
 		// The next step continues from the snapped point, so the walk follows the slope. The
 		// stride itself is level.
-		voice.StepAt = point + stride;
+		voice.StepAt = point + voice.Stride;
 		AudioClip[] set = Clips[voice.Kind];
 		// The last footstep lands a little softer.
 		bool landing = voice.Kind == DreadSoundKind.Footsteps && voice.StepsLeft == 1;
@@ -519,7 +518,7 @@ internal static class DreadSounds
 				float[] data = samples[setIndex][i];
 				// Mono at 44100 Hz, so 44100 samples make one second. Tracked so Restore destroys
 				// them.
-				clips[i] = Owned.Track(AudioClip.Create($"{HolderName}.{set.Name}{i}", data.Length, 1, 44100, false));
+				clips[i] = Owned.Track(AudioClip.Create($"{HolderName}.{set.Name}{i}", data.Length, 1, DreadSynth.SampleRate, false));
 				clips[i].SetData(data, 0);
 			}
 
@@ -534,8 +533,7 @@ internal static class DreadSounds
 			{
 				// Order is set by ClipSets, so the Breath entry becomes [breath 0, breath 1,
 				// whisper 0, whisper 1]. Probe and TryPlay rely on breath coming first.
-				AudioClip[] combined = [.. existing, .. clips];
-				Clips[set.Kind] = combined;
+				Clips[set.Kind] = [.. existing, .. clips];
 			}
 		}
 	}

@@ -60,7 +60,7 @@ internal static class EyeRules
     }
 
     /// <summary>The distance at which the eye counts as approached — what <see cref="VanishReason"/> tests.</summary>
-    public static float VanishDistance(float minDistance) => Math.Max(0f, Math.Min(8f, minDistance - NearMargin));
+    public static float VanishDistance(float minDistance) => Math.Max(0f, Math.Min(NearDistance, minDistance - NearMargin));
 
     /// <summary>
     /// The reachable range of the eye's bearing off the view direction. The near edge is

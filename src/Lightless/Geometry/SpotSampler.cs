@@ -17,8 +17,8 @@ internal readonly record struct SpotQuery(
     float MaxRise,
     int Attempts,
     int Side = 0,
-    float ProbeHeight = 15f,
-    float ProbeDepth = 40f)
+    float ProbeHeight = SpotSampler.DefaultProbeHeight,
+    float ProbeDepth = SpotSampler.DefaultProbeDepth)
 {
 }
 

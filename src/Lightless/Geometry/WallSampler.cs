@@ -10,9 +10,9 @@ internal readonly record struct WallQuery(
     float MinDistance,
     float MaxDistance,
     int Attempts,
-    float StandOff = 3f,
-    float Reach = 7f,
-    float MaxTilt = 20f)
+    float StandOff = WallSampler.DefaultStandOff,
+    float Reach = WallSampler.DefaultReach,
+    float MaxTilt = WallSampler.DefaultMaxTilt)
 {
 }
 
