@@ -575,8 +575,8 @@ internal static class ItemModels
         // A model child left from an earlier dressing holds the item's current visibility and
         // takes priority. Otherwise the source's first active model renderer decides, so an item
         // that is hidden stays hidden.
-        if (existing != null && existing.TryGetComponent(out MeshRenderer? line))
-            renderersEnabled = line.enabled;
+        if (existing != null && existing.TryGetComponent(out MeshRenderer? modelRenderer))
+            renderersEnabled = modelRenderer.enabled;
         else
             renderersEnabled = FirstModelRendererEnabled(survey, root);
 
@@ -685,14 +685,14 @@ internal static class ItemModels
         collider.layer = survey.ColliderLayer;
 
         ColliderSpec spec = dressing.Collider;
-        foreach (Collider held in collider.GetComponents<Collider>())
+        foreach (Collider existingCollider in collider.GetComponents<Collider>())
         {
-            if (spec.Shape == ColliderShape.Box ? held is not BoxCollider : held is not CapsuleCollider)
+            if (spec.Shape == ColliderShape.Box ? existingCollider is not BoxCollider : existingCollider is not CapsuleCollider)
             {
                 // Immediate, so GetOrAdd below cannot hand back a collider that is only queued for
                 // destruction. Switching from Box to Capsule, for example, removes the box and
                 // adds a capsule.
-                UnityEngine.Object.DestroyImmediate(held);
+                UnityEngine.Object.DestroyImmediate(existingCollider);
             }
         }
 
@@ -785,7 +785,7 @@ internal static class ItemModels
         // On a live copy that still has our collider, that collider stays on. The source colliders
         // switched back on below are left disabled, so the copy never ends up with both sets
         // enabled at once.
-        bool keepOnQuit = live && ourCollider != null;
+        bool keepOurCollider = live && ourCollider != null;
 
         foreach (string path in survey.ParkPaths)
         {
@@ -793,13 +793,13 @@ internal static class ItemModels
             if (child is not null)
             {
                 child.gameObject.SetActive(true);
-                foreach (Collider held in child.GetComponents<Collider>())
+                foreach (Collider sourceCollider in child.GetComponents<Collider>())
                 {
                     // Each reactivated collider takes the enabled and trigger state from our
                     // collider, or on and solid if ours is gone. On a live copy that keeps ours,
                     // every one of them stays off.
-                    held.enabled = sourceEnabled && !keepOnQuit;
-                    held.isTrigger = sourceTrigger;
+                    sourceCollider.enabled = sourceEnabled && !keepOurCollider;
+                    sourceCollider.isTrigger = sourceTrigger;
                 }
             }
         }
@@ -809,24 +809,24 @@ internal static class ItemModels
             Transform? child = Find(root, path);
             // Parked and merely disabled model renderers alike follow the model child's
             // visibility.
-            if (child is not null && child.TryGetComponent(out Renderer? line))
-                line.enabled = renderersEnabled;
+            if (child is not null && child.TryGetComponent(out Renderer? modelRenderer))
+                modelRenderer.enabled = renderersEnabled;
         }
 
         // Hidden looks take the model child's visibility, not whatever state they had before.
         foreach (string path in survey.OtherLookPaths)
         {
             Transform? child = Find(root, path);
-            if (child is not null && child.TryGetComponent(out Renderer? line))
-                line.enabled = renderersEnabled;
+            if (child is not null && child.TryGetComponent(out Renderer? lookRenderer))
+                lookRenderer.enabled = renderersEnabled;
         }
 
         if (ours != null)
         {
             // Stale materials not in the current dressing are destroyed with the object.
-            if (ours.TryGetComponent(out MeshRenderer? line))
+            if (ours.TryGetComponent(out MeshRenderer? ourRenderer))
             {
-                foreach (Material made in line.sharedMaterials)
+                foreach (Material made in ourRenderer.sharedMaterials)
                 {
                     if (Array.IndexOf(dressing.Materials, made) < 0)
                     {
@@ -846,7 +846,7 @@ internal static class ItemModels
         }
 
         // Ours is kept where it would be the only collider left.
-        if (!keepOnQuit && ourCollider != null && CountColliders(root, except: ourCollider) > 0)
+        if (!keepOurCollider && ourCollider != null && CountColliders(root, except: ourCollider) > 0)
         {
             UnityEngine.Object.DestroyImmediate(ourCollider.gameObject);
         }
@@ -864,11 +864,11 @@ internal static class ItemModels
             }
         }
 
-        ModelFit model = dressing.Model.Fit;
+        ModelFit modelFit = dressing.Model.Fit;
         // Grip and child points go back to the source's local poses, not to whatever the target
         // had before.
         Transform source = dressing.Item.Source.transform;
-        foreach (ChildPoint child in model.ChildPoints)
+        foreach (ChildPoint child in modelFit.ChildPoints)
         {
             Transform? point = Find(root, child.Path);
             if (point is not null && point != root)
@@ -882,12 +882,12 @@ internal static class ItemModels
         }
 
         // Grips are restored only when the model moved them.
-        if (model.GripRight != null)
+        if (modelFit.GripRight != null)
         {
             RestoreGrip(root, source, "Hand_R");
         }
 
-        if (model.GripLeft != null)
+        if (modelFit.GripLeft != null)
         {
             RestoreGrip(root, source, "Hand_L");
         }
@@ -955,8 +955,8 @@ internal static class ItemModels
         Material? created = null;
         if (basis == null)
         {
-            Shader? pack = Shader.Find(BaseShaderName);
-            if (pack == null)
+            Shader? shader = Shader.Find(BaseShaderName);
+            if (shader == null)
             {
                 throw new InvalidOperationException(
                     $"The source has no {ItemShaderPrefix}* material and {BaseShaderName} is not loaded.");
@@ -964,7 +964,7 @@ internal static class ItemModels
 
             // This material only serves as the pattern for the copies and is destroyed once they
             // are made.
-            basis = created = new Material(pack);
+            basis = created = new Material(shader);
             log.Append($"base material: new {BaseShaderName}");
         }
         else
@@ -1192,9 +1192,9 @@ internal static class ItemModels
     /// </summary>
     private static (bool Enabled, bool Trigger) ColliderState(SourceSurvey survey, Transform root, Transform? ours)
     {
-        if (ours != null && ours.TryGetComponent(out Collider? line))
+        if (ours != null && ours.TryGetComponent(out Collider? ourCollider))
         {
-            return (line.enabled, line.isTrigger);
+            return (ourCollider.enabled, ourCollider.isTrigger);
         }
 
         foreach (string path in survey.ColliderPaths)
@@ -1351,14 +1351,14 @@ internal static class ItemModels
 
     private static bool ActiveUnder(Transform transform, Transform root)
     {
-        for (Transform? line = transform; line != null; line = line.parent)
+        for (Transform? node = transform; node != null; node = node.parent)
         {
-            if (!line.gameObject.activeSelf)
+            if (!node.gameObject.activeSelf)
             {
                 return false;
             }
 
-            if (ReferenceEquals(line, root))
+            if (ReferenceEquals(node, root))
             {
                 return true;
             }
@@ -1377,16 +1377,16 @@ internal static class ItemModels
         }
 
         List<string> segments = [];
-        for (Transform? line = target; line != null; line = line.parent)
+        for (Transform? node = target; node != null; node = node.parent)
         {
-            if (ReferenceEquals(line, root))
+            if (ReferenceEquals(node, root))
             {
                 // Segments are gathered leaf first. For example, "Lid" under "Body" gives
                 // "Body/Lid", and the root itself gives an empty path.
                 segments.Reverse();
                 return string.Join("/", segments);
             }
-            segments.Add(line.name);
+            segments.Add(node.name);
         }
 
         // Reached only when the root is not an ancestor of the target.
@@ -1400,7 +1400,7 @@ internal static class ItemModels
             Dressing dressing, FittedModel fitted, StringBuilder materials, int liveCount)
     {
         SourceSurvey survey = dressing.Survey;
-        ModelFit model = dressing.Model.Fit;
+        ModelFit modelFit = dressing.Model.Fit;
 
         StringBuilder text = new();
         // Invariant formatting keeps decimal points the same in every locale.
@@ -1410,16 +1410,16 @@ internal static class ItemModels
             $"; model renderers [{survey.Describe(survey.ModelRendererPaths)}]"));
         text.Append(FormattableString.Invariant(
             $"; other renderers [{string.Join(", ", survey.OtherRendererNames)}]"));
-        if (model.HideOtherLooks)
+        if (modelFit.HideOtherLooks)
         {
             text.Append(FormattableString.Invariant(
                 $"; other looks hidden [{string.Join(", ", survey.OtherLookPaths)}]"));
         }
 
-        if (model.ChildPoints.Count > 0)
+        if (modelFit.ChildPoints.Count > 0)
         {
             List<string> moved = [];
-            foreach (ChildPoint child in model.ChildPoints)
+            foreach (ChildPoint child in modelFit.ChildPoints)
             {
                 moved.Add(FormattableString.Invariant($"{child.Path} to {fitted.Placement.Point(child.Point)}"));
             }
@@ -1431,11 +1431,11 @@ internal static class ItemModels
         text.Append(FormattableString.Invariant($"; Hand_R {survey.RightHand?.ToString() ?? "none"}"));
         text.Append("; ").Append(materials);
         text.Append(FormattableString.Invariant(
-            $"; fit rotation {model.Rotation}, scale {fitted.Placement.Scale.X:0.###} (Scale {model.Scale:0.###}{(model.MatchSourceSize ? " of the source's longest side" : " absolute")}), anchor {fitted.AnchorUsed}, offset {model.Offset}"));
+            $"; fit rotation {modelFit.Rotation}, scale {fitted.Placement.Scale.X:0.###} (Scale {modelFit.Scale:0.###}{(modelFit.MatchSourceSize ? " of the source's longest side" : " absolute")}), anchor {fitted.AnchorUsed}, offset {modelFit.Offset}"));
         text.Append(FormattableString.Invariant(
             $"; fitted bounds {fitted.Mesh.Bounds}; collider {fitted.Collider}"));
         text.Append(FormattableString.Invariant(
-            $"; grips {(model.GripRight == null && model.GripLeft == null ? "unchanged" : "set")}"));
+            $"; grips {(modelFit.GripRight == null && modelFit.GripLeft == null ? "unchanged" : "set")}"));
         text.Append(FormattableString.Invariant(
             $"; icon {(dressing.Icon != null ? $"{IconSize} px" : "kept from the clone")}"));
         text.Append(FormattableString.Invariant(
