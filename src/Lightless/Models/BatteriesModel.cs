@@ -65,9 +65,9 @@ internal static class BatteriesModel
         for (var cell = 0; cell < Cells; cell++)
         {
             // Centres the row: cells 0, 1 and 2 sit at -0.029, 0 and 0.029.
-            var y = (cell - ((Cells - 1) * 0.5f)) * pitch;
+            var x = (cell - ((Cells - 1) * 0.5f)) * pitch;
 
-            builder.Lathe(profile, Segments, Placement.At(new Vec3(y, 0f, 0f)));
+            builder.Lathe(profile, Segments, Placement.At(new Vec3(x, 0f, 0f)));
         }
 
         // The sleeve wraps the cells together.

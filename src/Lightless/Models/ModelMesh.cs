@@ -88,15 +88,15 @@ namespace Lightless.Models {
 			}
 
 			for (int i = 0; i < normals.Length; i++) {
-				if (normals[i] is not { } meanInto) {
+				if (normals[i] is not { } bandNormal) {
 					continue;
 				}
 				// A smooth end blends only with a neighbouring band that has a normal. At the
 				// profile's ends, or next to a skipped band, it keeps this band's own normal.
 				ProfilePoint low = profile[i];
 				ProfilePoint high = profile[i + 1];
-				(float, float) normalAtLow = low.Smooth && i > 0 && normals[i - 1] is { } previous ? Blend(previous, meanInto) : meanInto;
-				(float, float) normalAtHigh = high.Smooth && i + 1 < normals.Length && normals[i + 1] is { } next ? Blend(meanInto, next) : meanInto;
+				(float, float) normalAtLow = low.Smooth && i > 0 && normals[i - 1] is { } previous ? Blend(previous, bandNormal) : bandNormal;
+				(float, float) normalAtHigh = high.Smooth && i + 1 < normals.Length && normals[i + 1] is { } next ? Blend(bandNormal, next) : bandNormal;
 				// Each band adds its own rings, so a point shared by two bands gets duplicate
 				// vertices and a crease costs nothing extra.
 				AddBand(low, high, normalAtLow, normalAtHigh, low.Group, segments, placement);
@@ -123,10 +123,10 @@ namespace Lightless.Models {
 			Vec3 h = size * 0.5f;
 			for (int axis = 0; axis < 3; axis++) {
 				for (int sign = -1; sign <= 1; sign += 2) {
-					Vec3 out0 = Axis(axis) * sign;
+					Vec3 outward = Axis(axis) * sign;
 					Vec3 u = Axis((axis + 1) % 3);
 					Vec3 v = Axis((axis + 2) % 3);
-					Vec3 centre = Vec3.Scale(out0, h);
+					Vec3 centre = Vec3.Scale(outward, h);
 					Vec3 eu = Vec3.Scale(u, h);
 					Vec3 ev = Vec3.Scale(v, h);
 					// Corners in order around the face.
@@ -135,7 +135,7 @@ namespace Lightless.Models {
 					// the edges stay sharp.
 					int first = _positions.Count;
 					foreach (Vec3 c in corners) {
-						Add(placement.Point(c), placement.Normal(out0));
+						Add(placement.Point(c), placement.Normal(outward));
 					}
 					// AddTriangle settles the winding, so the corners only need to run around the
 					// face.
