@@ -205,27 +205,27 @@ internal sealed class RefillItem
         cooking.explosionPrefab = null;
 
         var source = ItemCloner.LoadVanilla(ExplosiveSourcePrefabName);
-        var burst = source?.GetComponent<ItemCooking>();
-        CookingBehavior_Explode lantern = null;
-        if (burst != null)
+        var lanternCooking = source?.GetComponent<ItemCooking>();
+        CookingBehavior_Explode lanternExplode = null;
+        if (lanternCooking != null)
         {
-            foreach (var behavior in burst.additionalCookingBehaviors)
+            foreach (var behavior in lanternCooking.additionalCookingBehaviors)
             {
-                if (behavior is CookingBehavior_Explode found2) { lantern = found2; break; }
+                if (behavior is CookingBehavior_Explode explode) { lanternExplode = explode; break; }
             }
         }
 
-        if (burst == null || burst.explosionPrefab == null || lantern == null)
+        if (lanternCooking == null || lanternCooking.explosionPrefab == null || lanternExplode == null)
         {
             Plugin.Log.LogWarning($"{DisplayName}: the Lantern has no cooking explosion in this game build, so the item cannot be cooked.");
             return;
         }
 
         cooking.disableCooking = false;
-        cooking.explosionPrefab = burst.explosionPrefab;
+        cooking.explosionPrefab = lanternCooking.explosionPrefab;
         cooking.additionalCookingBehaviors =
         [
-            new CookingBehavior_Explode { cookedAmountToTrigger = 1, onlyOnce = lantern.onlyOnce, dontRunIfOutOfFuel = false },
+            new CookingBehavior_Explode { cookedAmountToTrigger = 1, onlyOnce = lanternExplode.onlyOnce, dontRunIfOutOfFuel = false },
         ];
     }
 }

@@ -117,8 +117,8 @@ internal static class FlareSync
         ReadKnown();
 
         // Missing or malformed settings come through as null.
-        var settings = SettingsProperty.TryReadRoom(out var raw2)
-            && FlareSettingsCodec.TryUnpack(raw2, out var burnSeconds, out var range)
+        var settings = SettingsProperty.TryReadRoom(out var rawSettings)
+            && FlareSettingsCodec.TryUnpack(rawSettings, out var burnSeconds, out var range)
                 ? ((float, float)?)(burnSeconds, range)
                 : null;
 
@@ -261,15 +261,15 @@ internal static class FlareSettingsCodec
     {
         // Burn time may be zero, range must be above zero; anything else, or not exactly two
         // floats, is refused.
-        if (payload is float[] bytes
-            && bytes.Length == 2
-            && float.IsFinite(bytes[0])
-            && bytes[0] >= 0f
-            && float.IsFinite(bytes[1])
-            && bytes[1] > 0f)
+        if (payload is float[] values
+            && values.Length == 2
+            && float.IsFinite(values[0])
+            && values[0] >= 0f
+            && float.IsFinite(values[1])
+            && values[1] > 0f)
         {
-            burnSeconds = bytes[0];
-            range = bytes[1];
+            burnSeconds = values[0];
+            range = values[1];
             return true;
         }
 

@@ -65,13 +65,13 @@ internal static class FlickerCurve
         var stutterBelow = Math.Min(StutterBelow, threshold);
 
         double cellSeconds;
-        double calmChance;
+        double dipChance;
         double strengthFloor;
 
         if (share < stutterBelow)
         {
             cellSeconds = StutterCellSeconds;
-            calmChance = StutterChance;
+            dipChance = StutterChance;
             strengthFloor = StutterStrengthFloor;
         }
         else
@@ -80,7 +80,7 @@ internal static class FlickerCurve
             // and share 0.15, urgency is 0.5 and the chance is 0.04 + 0.26 * 0.354 ≈ 0.132.
             var urgency = (threshold - share) / (threshold - stutterBelow);
             cellSeconds = CellSeconds;
-            calmChance = CalmChance + ((UrgentChance - CalmChance) * Math.Pow(urgency, 1.5));
+            dipChance = CalmChance + ((UrgentChance - CalmChance) * Math.Pow(urgency, 1.5));
             strengthFloor = CalmStrengthFloor;
         }
 
@@ -93,7 +93,7 @@ internal static class FlickerCurve
         // The hash depends only on seed and cell index, so a dip holds for a whole cell.
         var hash = Mix(phase ^ (ulong)(long)cellIndex);
 
-        if (Unit(hash) >= calmChance)
+        if (Unit(hash) >= dipChance)
         {
             return 1f;
         }
