@@ -104,8 +104,8 @@ internal static class FlareGunItem
             ItemCloner.AddGameText(LocalizedText.GetNameIndex(DisplayName), DisplayName);
             // Keys are built the same way as in FirePromptKey, so every count from 0 to 3 has
             // text.
-            for (int loaded = 0; loaded <= 3; loaded++)
-                ItemCloner.AddGameText(FirePromptKey(loaded), $"fire ({loaded}/{3})");
+            for (int loaded = 0; loaded <= FlareGunRules.MagazineSize; loaded++)
+                ItemCloner.AddGameText(FirePromptKey(loaded), $"fire ({loaded}/{FlareGunRules.MagazineSize})");
             ItemCloner.AddGameText(EmptyPromptKey, "empty");
             ItemCloner.AddGameText(LoadPromptKey, "load flare");
             ItemCloner.AddGameText(FullPromptKey, "full");

@@ -169,8 +169,7 @@ internal static class Flashlight
 		_item.Template.defaultPos = HoldPosition;
 		_item.Template.defaultForward = HoldForward;
 
-		var settings = Plugin.Settings;
-		_template.startingFuel = settings.FlashlightFuelSeconds.Value;
+		_template.startingFuel = Plugin.Settings.FlashlightFuelSeconds.Value;
 		ShapeBeam(_template.lanternLight);
 	}
 
@@ -339,8 +338,8 @@ internal static class Flashlight
 
 		// Range and cone width are measured from where the beam starts.
 		beam.range = range + Vector3.Distance(place, barrel);
-		var width = Vector3.Distance(barrel + direction * WidthDistance, place);
-		beam.spotAngle = Lightless.Lighting.BeamGeometry.ConeAngle(settings.FlashlightBeamWidth.Value, width);
+		var coneDistance = Vector3.Distance(barrel + direction * WidthDistance, place);
+		beam.spotAngle = Lightless.Lighting.BeamGeometry.ConeAngle(settings.FlashlightBeamWidth.Value, coneDistance);
 		beam.innerSpotAngle = beam.spotAngle * InnerConeShare;
 
 		// Intensity grows with the squared distance from the start to the point ReferenceDistance
@@ -414,9 +413,9 @@ internal static class Flashlight
 		aim.Lens.GetSharedMaterials(materials);
 
 		// The lens glows whenever lit; the frame and body darken only while lit and held.
-		var changed = Swap(2, lit, LensGlowMaterial);
-		changed |= Swap(1, lit && held, DarkMetalMaterial);
-		changed |= Swap(0, lit && held, DarkBodyMaterial);
+		var changed = Swap(Models.FlashlightModel.Lens, lit, LensGlowMaterial);
+		changed |= Swap(Models.FlashlightModel.Frame, lit && held, DarkMetalMaterial);
+		changed |= Swap(Models.FlashlightModel.Body, lit && held, DarkBodyMaterial);
 
 		if (changed)
 			aim.Lens.SetSharedMaterials(materials);

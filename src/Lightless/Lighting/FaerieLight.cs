@@ -166,7 +166,7 @@ internal static class FaerieLight
         // not dimmed.
         if (lantern.lit && light.gameObject.activeSelf)
         {
-            lit.Seconds = 1f;
+            lit.Seconds = FaerieRules.RampSeconds;
             // Counted as already logged, so only lightings seen from switch-on are logged.
             lit.Logged = true;
         }

@@ -103,7 +103,7 @@ internal static class FuelFlicker
             {
                 // null clears the property block this mod set; the lens goes back to the shared
                 // (undimmed) material on its own.
-                lens.SetPropertyBlock(null, 2);
+                lens.SetPropertyBlock(null, Models.FlashlightModel.Lens);
             }
         }
 
@@ -132,16 +132,16 @@ internal static class FuelFlicker
         var freeStanding = PhotonNetwork.InRoom &&
             (!lantern.activeByDefault || !item.rig.isKinematic || FaerieLight.Drives(lantern));
 
-        var nearSeed = lantern.GetInstanceID();
+        var seed = lantern.GetInstanceID();
 
         // Min keeps whichever of the fuel and stalker dips is deeper, and the snuff factor scales
         // the result.
         var multiplier = freeStanding && lantern.lit
-            ? Mathf.Min(Multiplier(LanternShare(lantern, item), nearSeed), NearStalker(light.transform.position, nearSeed)) *
+            ? Mathf.Min(Multiplier(LanternShare(lantern, item), seed), NearStalker(light.transform.position, seed)) *
               Stalker.LanternSnuff.Multiplier(lantern)
             : 1f;
 
-        var (flashlightLight, lens) = Items.Flashlight.Parts(lantern);
+        var (spill, lens) = Items.Flashlight.Parts(lantern);
 
         // Only this mod's dimming: when multiplier is 1 the light and lens are left completely
         // untouched, so other mods that change them are unaffected.
@@ -151,10 +151,10 @@ internal static class FuelFlicker
             // compounds the dim.
             light.intensity *= multiplier;
 
-            // The Flashlight's beam light is left alone while the item sits in a backpack.
-            if (flashlightLight != null && item.itemState != ItemState.InBackpack)
+            // The Flashlight's spill light is left alone while the item sits in a backpack.
+            if (spill != null && item.itemState != ItemState.InBackpack)
             {
-                flashlightLight.intensity *= multiplier;
+                spill.intensity *= multiplier;
             }
         }
 
@@ -282,7 +282,7 @@ internal static class FuelFlicker
             // block it has.
             if (DimmedLenses.Remove(lens))
             {
-                lens.SetPropertyBlock(null, 2);
+                lens.SetPropertyBlock(null, Models.FlashlightModel.Lens);
             }
 
             return;
@@ -290,7 +290,7 @@ internal static class FuelFlicker
 
         lens.GetSharedMaterials(MaterialScratch);
         // A lens with fewer than three materials gets null.
-        var material = 2 < MaterialScratch.Count ? MaterialScratch[2] : null;
+        var material = Models.FlashlightModel.Lens < MaterialScratch.Count ? MaterialScratch[Models.FlashlightModel.Lens] : null;
         MaterialScratch.Clear();
 
         // A lens mesh without a base-coloured material in slot 2 is left alone rather than
@@ -308,7 +308,7 @@ internal static class FuelFlicker
         _lensBlock.Clear();
         _lensBlock.SetColor(BaseColorProperty,
             new Color(color.r * multiplier, color.g * multiplier, color.b * multiplier, color.a));
-        lens.SetPropertyBlock(_lensBlock, 2);
+        lens.SetPropertyBlock(_lensBlock, Models.FlashlightModel.Lens);
         DimmedLenses.Add(lens);
     }
 
@@ -400,6 +400,6 @@ internal static class FuelFlicker
         // At the radius edge the share equals the threshold, so the curve returns exactly 1 and
         // the flicker starts without a jump.
         return FlickerCurve.Multiplier(share, NearStalkerThreshold, settings.DreadFlickerDepth.Value,
-            Time.timeAsDouble, seed ^ unchecked((int)0x5F3759DF));
+            Time.timeAsDouble, seed ^ 0x5F3759DF);
     }
 }

@@ -35,8 +35,7 @@ public static class FuelFlickerProbe
                 continue;
             }
 
-            var name = character.characterName;
-            sb.Append(Invariant($"{name}{(character.IsLocal ? " (local)" : "")}: "));
+            sb.Append(Invariant($"{character.characterName}{(character.IsLocal ? " (local)" : "")}: "));
 
             // Only other characters have a published state worth showing. The local character's
             // values are live.

@@ -21,7 +21,7 @@ internal static class StowedLanterns
     /// nothing was published.
     /// </summary>
     private static readonly PublishedProperty<int> Property =
-        PublishedProperty<int>.OfLocalPlayer("Lightless.StowedLantern", -1, static slot => slot);
+        PublishedProperty<int>.OfLocalPlayer("Lightless.StowedLantern", NoSlot, static slot => slot);
 
     private const int NoSlot = -1;
     private const string LightName = "Lightless.StowedLantern";
@@ -83,7 +83,7 @@ internal static class StowedLanterns
         }
 
         Character local = Character.localCharacter;
-        int localLit = -1;
+        int localLit = NoSlot;
         if (local != null && local.player != null)
         {
             // This comes before the burn, so the lantern in hand loses its snuff-on-stash hook
@@ -190,19 +190,19 @@ internal static class StowedLanterns
     {
         int burning = NoSlot;
         CarriedLights.Collect(local, SlotScope.Pockets, CarriedScratch);
-        foreach (CarriedLight held in CarriedScratch)
+        foreach (CarriedLight carried in CarriedScratch)
         {
             // A selected lantern is in the hand, where the game already lights it.
-            if (held.Source.IsSelected || held.Kind != Loadout.LightKind.Lantern) continue;
-            if (held.Source.Slot is not { } slot || held.Data is not { } data) continue;
+            if (carried.Source.IsSelected || carried.Kind != Loadout.LightKind.Lantern) continue;
+            if (carried.Source.Slot is not { } slot || carried.Data is not { } data) continue;
             if (!data.TryGetDataEntry(DataEntryKey.FlareActive, out BoolItemData lit) || !lit.Value) continue;
 
             // While snuffed, fuel is not spent but the lantern still counts as burning. Fuel
             // drains one unit per second: 0.5 left at a 0.016 s frame becomes 0.484.
             if (!LanternSnuff.IsOut(local) && data.TryGetDataEntry(DataEntryKey.Fuel, out FloatItemData fuel))
             {
-                float remaining = Mathf.Max(0f, held.Level.Fuel - Time.deltaTime);
-                held.SetFuel(remaining, remaining <= 0f);
+                float remaining = Mathf.Max(0f, carried.Level.Fuel - Time.deltaTime);
+                carried.SetFuel(remaining, remaining <= 0f);
                 if (remaining <= 0f)
                 {
                     // An emptied lantern goes dark and is not reported as burning.
