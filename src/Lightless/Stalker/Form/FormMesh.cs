@@ -196,10 +196,10 @@ internal static class FormMesh
                 var x = (semiX + toward) * sideFactor;
                 var z = (semiZ + toward) * backFactor - ridge * 0.036f + furrow * 0.017f;
                 var y = -0.10f + (chest + 0.19f) * t;
-                var bruise = Math.Clamp(ribIndent * 0.95f + furrow * 0.92f + armholeIndent * 0.65f, 0f, 1f);
-                var crevice = Math.Clamp(ridge * 0.92f + winged * 0.62f + latissimus * 0.72f + lowBack * 0.45f, 0f, 1f);
-                var colour = Paint(FleshColour, crevice, bruise, 1f - shoulderUp * 0.08f);
-                var group = bruise > 0.5f ? Crevice : crevice > 0.45f ? Bruised : Flesh;
+                var crevice = Math.Clamp(ribIndent * 0.95f + furrow * 0.92f + armholeIndent * 0.65f, 0f, 1f);
+                var bruise = Math.Clamp(ridge * 0.92f + winged * 0.62f + latissimus * 0.72f + lowBack * 0.45f, 0f, 1f);
+                var colour = Paint(FleshColour, bruise, crevice, 1f - shoulderUp * 0.08f);
+                var group = crevice > 0.5f ? Crevice : bruise > 0.45f ? Bruised : Flesh;
                 // v is offset by the pelvis and spine lengths to continue the texture up the
                 // trunk.
                 return (new Vec3(x, y, z), (y + pelvis + spine) * TilePerMetre, colour, group);
@@ -289,11 +289,11 @@ internal static class FormMesh
         var colours = new List<Rgb>(seamCols * (rings - 1) + 2);
         var cavityWeight = new List<float>(seamCols * (rings - 1) + 2);
         var bruiseWeight = new List<float>(seamCols * (rings - 1) + 2);
-        int PickGroup(int a, int wa, int wb)
+        int PickGroup(int v0, int v1, int v2)
         {
-            var cavity = (cavityWeight[a] + cavityWeight[wa] + cavityWeight[wb]) / 3f;
+            var cavity = (cavityWeight[v0] + cavityWeight[v1] + cavityWeight[v2]) / 3f;
             if (cavity > 0.42f) return Crevice;
-            var bruise = (bruiseWeight[a] + bruiseWeight[wa] + bruiseWeight[wb]) / 3f;
+            var bruise = (bruiseWeight[v0] + bruiseWeight[v1] + bruiseWeight[v2]) / 3f;
             return bruise > 0.48f ? Bruised : Flesh;
         }
         var lowPole = positions.Count;
@@ -324,12 +324,12 @@ internal static class FormMesh
                 var sz = ringRadius * MathF.Cos(theta);
                 // The upper head is widened by up to 14% and the lower head narrowed by up to 34%,
                 // which shapes the jaw and crown.
-                var depth = 1f + 0.14f * MathF.Max(0f, sy) - 0.34f * MathF.Max(0f, -sy);
-                var semiX = 0.128f * depth;
-                var centreY = 0.236f;
+                var widthScale = 1f + 0.14f * MathF.Max(0f, sy) - 0.34f * MathF.Max(0f, -sy);
+                var semiX = 0.128f * widthScale;
+                var semiY = 0.236f;
                 var semiZ = 0.146f * (1f + 0.08f * MathF.Max(0f, sy) - 0.18f * MathF.Max(0f, -sy));
                 var x = semiX * sx;
-                var y = 0.22f + centreY * sy;
+                var y = 0.22f + semiY * sy;
                 // This pulls the crown backward by up to 0.042 at the top pole.
                 var z = 0.008f + semiZ * sz - 0.042f * MathF.Max(0f, sy) * MathF.Max(0f, sy);
                 var sidePlane = SmoothBump(MathF.Abs(sx), 0.74f, 0.28f) * SmoothBump(sy, -0.18f, 0.34f)
@@ -368,8 +368,8 @@ internal static class FormMesh
                     // centre line is wiggled by a small sine ridge.
                     var ax = x / 0.056f;
                     var ridge = 0.003f * MathF.Sin(x * 36f);
-                    var az = (y - 0.106f - ridge) / 0.014f;
-                    var d2 = ax * ax + az * az;
+                    var ay = (y - 0.106f - ridge) / 0.014f;
+                    var d2 = ax * ax + ay * ay;
                     noseSlot = MathF.Exp(-d2 * 1.85f);
                     noseRim = MathF.Exp(-d2 * 0.55f);
                 }
@@ -377,16 +377,16 @@ internal static class FormMesh
 
                 var mouthCrevice = FormTexture.SmoothStep(-0.3f, -0.85f, sz) * SmoothBump(sy, -0.35f, 0.4f);
 
-                var bruise = Math.Clamp(MathF.Max(eyeSocket * 1.1f, noseSlot * 1.05f), 0f, 1f);
-                var crevice = Math.Clamp(eyeRim * 0.85f + noseRim * 0.55f + sidePlane * 0.36f + mouthCrevice * 0.48f, 0f, 1f);
-                var colour = Paint(FaceColour, crevice, bruise, 1f - eyeRim * 0.12f - sidePlane * 0.10f);
+                var crevice = Math.Clamp(MathF.Max(eyeSocket * 1.1f, noseSlot * 1.05f), 0f, 1f);
+                var bruise = Math.Clamp(eyeRim * 0.85f + noseRim * 0.55f + sidePlane * 0.36f + mouthCrevice * 0.48f, 0f, 1f);
+                var colour = Paint(FaceColour, bruise, crevice, 1f - eyeRim * 0.12f - sidePlane * 0.10f);
 
                 positions.Add(new Vec3(x, y, z));
                 // v is scaled by 1.15 so that the top pole's v of 1.15 lines up with the rings.
                 uvs.Add(new Vec2(u, v * 1.15f));
                 colours.Add(colour);
-                cavityWeight.Add(bruise);
-                bruiseWeight.Add(crevice);
+                cavityWeight.Add(crevice);
+                bruiseWeight.Add(bruise);
             }
         }
 
@@ -590,7 +590,7 @@ internal static class FormMesh
         var toes = new[] { -0.030f, -0.010f, 0.011f, 0.031f };
         // These values are passed as each toe's ring heights, so they set the toe's length along
         // its axis.
-        var toeRadius = new[] { 0.12f, 0.115f, 0.10f, 0.085f };
+        var toeLengths = new[] { 0.12f, 0.115f, 0.10f, 0.085f };
         for (var i = 0; i < toes.Length; i++)
         {
             var x = left ? -toes[i] : toes[i];
@@ -598,13 +598,13 @@ internal static class FormMesh
             // foot.
             var splay = left ? -(i - 1.5f) * 5f : (i - 1.5f) * 5f;
             var place = Placement.At(new Vec3(x, 0.23f, 0.062f), new Vec3(0f, 0f, splay));
-            var radius = toeRadius[i];
+            var toeLength = toeLengths[i];
             AddTube(model, foot, Rigid(foot), segs: 4,
                 new[]
                 {
                     new TubeRing(0.012f, 0.010f, 0f, Paint(FleshColour, 0.82f, 0f, 0.88f), Bruised),
-                    new TubeRing(0.010f, 0.009f, radius * 0.55f, Paint(FleshColour, 0.88f, 0f, 0.86f), Bruised),
-                    new TubeRing(0.0045f, 0.0045f, radius, Paint(FleshColour, 0.95f, 0.30f, 0.78f), Bruised),
+                    new TubeRing(0.010f, 0.009f, toeLength * 0.55f, Paint(FleshColour, 0.88f, 0f, 0.86f), Bruised),
+                    new TubeRing(0.0045f, 0.0045f, toeLength, Paint(FleshColour, 0.95f, 0.30f, 0.78f), Bruised),
                 },
                 toBone: p => place.Point(p), vOffset: 0f, closeStart: false, closeEnd: true);
         }
@@ -626,7 +626,7 @@ internal static class FormMesh
         var positions = new List<Vec3>(seamCols * rings + 2);
         var uvs = new List<Vec2>(seamCols * rings + 2);
         var colours = new List<Rgb>(seamCols * rings + 2);
-        var rim = new List<int>(seamCols * rings + 2);
+        var groups = new List<int>(seamCols * rings + 2);
         for (var r = 0; r < rings; r++)
         {
             // t runs from 0 to 1 inclusive. rings must be at least 2, or this divides zero by
@@ -640,7 +640,7 @@ internal static class FormMesh
                 positions.Add(offset);
                 uvs.Add(new Vec2(u, v));
                 colours.Add(colour);
-                rim.Add(group);
+                groups.Add(group);
             }
         }
 
@@ -657,8 +657,8 @@ internal static class FormMesh
                 var e = ring1 + c + 1;
                 // Each quad is split into two triangles. Each triangle takes the highest-ranked
                 // group among its three vertices.
-                tris.Add((a, b, d, DominantGroup(rim[a], rim[b], rim[d])));
-                tris.Add((b, e, d, DominantGroup(rim[b], rim[e], rim[d])));
+                tris.Add((a, b, d, DominantGroup(groups[a], groups[b], groups[d])));
+                tris.Add((b, e, d, DominantGroup(groups[b], groups[e], groups[d])));
             }
         }
 
@@ -670,11 +670,11 @@ internal static class FormMesh
             // ring.
             uvs.Add(new Vec2(0.5f, uvs[0].Y));
             colours.Add(colours[0]);
-            rim.Add(rim[0]);
+            groups.Add(groups[0]);
             for (var c = 0; c < segs; c++)
             {
                 // The winding is reversed from the top cap so the bottom cap faces outward.
-                tris.Add((pole, c + 1, c, rim[c]));
+                tris.Add((pole, c + 1, c, groups[c]));
             }
         }
 
@@ -685,10 +685,10 @@ internal static class FormMesh
             positions.Add(new Vec3(0f, yMax, 0f));
             uvs.Add(new Vec2(0.5f, uvs[top0].Y));
             colours.Add(colours[top0]);
-            rim.Add(rim[top0]);
+            groups.Add(groups[top0]);
             for (var c = 0; c < segs; c++)
             {
-                tris.Add((top0 + c, top0 + c + 1, pole, rim[top0 + c]));
+                tris.Add((top0 + c, top0 + c + 1, pole, groups[top0 + c]));
             }
         }
 
@@ -815,12 +815,12 @@ internal static class FormMesh
 
         for (var r = 0; r < rings - 2; r++)
         {
-            var a0 = ringStart + r * seamCols;
-            var a1 = a0 + seamCols;
+            var ring0 = ringStart + r * seamCols;
+            var ring1 = ring0 + seamCols;
             for (var c = 0; c < segs; c++)
             {
-                tris.Add((a0 + c, a0 + c + 1, a1 + c, group));
-                tris.Add((a0 + c + 1, a1 + c + 1, a1 + c, group));
+                tris.Add((ring0 + c, ring0 + c + 1, ring1 + c, group));
+                tris.Add((ring0 + c + 1, ring1 + c + 1, ring1 + c, group));
             }
         }
 
@@ -895,13 +895,13 @@ internal static class FormMesh
     {
         // This is nonzero only close to the back midline, where cosT is between about -0.82 and
         // -1.
-        var rest = FormTexture.SmoothStep(-0.82f, -0.995f, cosT);
+        var midline = FormTexture.SmoothStep(-0.82f, -0.995f, cosT);
         // The ridge height swings between 0.2 and 1.0, with `bumps` cycles along t.
-        var base_ = 0.6f + 0.4f * MathF.Sin(t * bumps * 2f * MathF.PI);
+        var height = 0.6f + 0.4f * MathF.Sin(t * bumps * 2f * MathF.PI);
         // The furrow sits just beside the ridge at cosT ≈ -0.78. It fades by up to 85% right on
         // the ridge.
-        furrow = SmoothBump(cosT, -0.78f, BlendMetres) * (1f - rest * 0.85f);
-        return rest * base_;
+        furrow = SmoothBump(cosT, -0.78f, BlendMetres) * (1f - midline * 0.85f);
+        return midline * height;
     }
 
     /// <summary>The most extreme member of a triangle's vertex set, so a fold is not lost between vertices.</summary>
@@ -926,20 +926,20 @@ internal static class FormMesh
         var blend = MathF.Min(BlendMetres, length * 0.45f);
         return at =>
         {
-            if (parent is { } p && at.Y < blend)
+            if (parent is { } parentBone && at.Y < blend)
             {
                 // The weight toward this bone rises from 0.5 at the joint to 1 at y = blend. Rings
                 // below the joint fall under 0.5; for example, y = -0.04 with a blend of 0.16
                 // gives 0.375.
-                return BoneWeights.Blend((int)p, (int)bone, 0.5f + 0.5f * at.Y / blend);
+                return BoneWeights.Blend((int)parentBone, (int)bone, 0.5f + 0.5f * at.Y / blend);
             }
 
-            if (child is { } cb && at.Y > length - blend)
+            if (child is { } childBone && at.Y > length - blend)
             {
                 // The weight toward the child rises from 0 at length - blend to 0.5 at the joint.
                 // That matches the child's own start value of 0.5, so the two surfaces agree at
                 // the joint.
-                return BoneWeights.Blend((int)bone, (int)cb, 0.5f * (at.Y - (length - blend)) / blend);
+                return BoneWeights.Blend((int)bone, (int)childBone, 0.5f * (at.Y - (length - blend)) / blend);
             }
 
             return BoneWeights.Rigid((int)bone);
