@@ -221,20 +221,20 @@ internal static class FormPoseRules
         var rise = (joints[16] - joints[15]).Normalized();
         // Offsets in metres along the trunk: left down 0.022, right up 0.033, plus any twitch
         // lift. Climbing or limp leaves only the twitch lift.
-        float dropL = !input.Climbing && !input.Limp ? -0.022f : 0f;
-        float dropR = !input.Climbing && !input.Limp ? 0.033f : 0f;
+        float liftL = !input.Climbing && !input.Limp ? -0.022f : 0f;
+        float liftR = !input.Climbing && !input.Limp ? 0.033f : 0f;
         // Shoulder, elbow and hand move by the same offset, so the arm's lengths are unchanged.
         Lift(joints, new[] { FormJoint.ShoulderL, FormJoint.ElbowL, FormJoint.HandL },
-             rise * (dropL + twitch.ShoulderLiftL));
+             rise * (liftL + twitch.ShoulderLiftL));
         Lift(joints, new[] { FormJoint.ShoulderR, FormJoint.ElbowR, FormJoint.HandR },
-             rise * (dropR + twitch.ShoulderLiftR));
+             rise * (liftR + twitch.ShoulderLiftR));
 
         // This comes last on purpose. The hands, and the feet when climbing, go back to their
         // measured points after every stretch, bend and lift, so they stay where the player holds.
         if (input.Climbing)
         {
-            foreach (var hand in new[] { FormJoint.HandL, FormJoint.HandR, FormJoint.FootL, FormJoint.FootR })
-                joints[(int)hand] = raw[(int)hand];
+            foreach (var limbEnd in new[] { FormJoint.HandL, FormJoint.HandR, FormJoint.FootL, FormJoint.FootR })
+                joints[(int)limbEnd] = raw[(int)limbEnd];
         }
         else if (input.Reaching)
         {
@@ -313,13 +313,13 @@ internal static class FormPoseRules
 
         // the head points where the player looks. The player's head-to-chest line is not free: the
         // creature keeps its geometry, so that line cannot carry look pitch and tilt down the chain.
-        var noddingAxis = joints[2] - joints[16];
+        var neckLine = joints[2] - joints[16];
         // A zero-length look falls back to the body's front rather than normalising nothing.
         var aim = look.Length > 0.0001f ? look.Normalized() : front;
         // The skull's up is mostly world up, with a 0.12 share of the neck line; limp uses the
         // neck line alone.
-        var leftAbove = limp ? noddingAxis : Vec3.Up * 0.88f + noddingAxis.Normalized() * 0.12f;
-        var skull = Frame.Look(joints[2], aim, leftAbove);
+        var skullUp = limp ? neckLine : Vec3.Up * 0.88f + neckLine.Normalized() * 0.12f;
+        var skull = Frame.Look(joints[2], aim, skullUp);
 
         // twitches last a third of a second, so they ride the head rather than the player's gaze
         frames[(int)FormBone.Skull] = Twisted(skull, twitch);

@@ -119,14 +119,14 @@ internal static class FormTexture
         var iw = (int)MathF.Floor(w);
         // These weights have zero slope at lattice points, so neighbouring cells meet without a
         // crease.
-        var fu = Fade(x - ix);
-        var fv = Fade(y - iy);
-        var fs = Fade(z - iz);
-        var fr = Fade(w - iw);
+        var fx = Fade(x - ix);
+        var fy = Fade(y - iy);
+        var fz = Fade(z - iz);
+        var fw = Fade(w - iw);
         // Two 3D cells, at w and w + 1, blended along w: 16 corner hashes per sample.
-        float w0 = Lerp3(ix, iy, iz, iw, fu, fv, fs, seed);
-        float w1 = Lerp3(ix, iy, iz, iw + 1, fu, fv, fs, seed);
-        return w0 + (w1 - w0) * fr;
+        float w0 = Lerp3(ix, iy, iz, iw, fx, fy, fz, seed);
+        float w1 = Lerp3(ix, iy, iz, iw + 1, fx, fy, fz, seed);
+        return w0 + (w1 - w0) * fw;
     }
 
     private static float Lerp3(int ix, int iy, int iz, int iw, float fx, float fy, float fz, int seed)

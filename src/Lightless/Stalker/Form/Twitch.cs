@@ -108,8 +108,8 @@ internal static class TwitchRules
     {
         // Burning wins over both speed and climbing.
         if (burning) return TwitchMood.Burning;
-        var gait = climbing ? MovingSpeed * ClimbingSpeedScale : MovingSpeed;
-        return speed > gait ? TwitchMood.Moving : TwitchMood.Still;
+        var threshold = climbing ? MovingSpeed * ClimbingSpeedScale : MovingSpeed;
+        return speed > threshold ? TwitchMood.Moving : TwitchMood.Still;
     }
 
     /// <summary>The movement the form is in right now. Zero outside a fit unless it burns, which adds a tremor; the result is scaled by the strength.</summary>
