@@ -117,15 +117,15 @@ internal static class StalkerSynth
 
         float[] frequencies = [1318.5f, 1396.9f, 1480f, 2093f];
         float[] levels = [1f, 0.9f, StepSeconds, 0.45f];
-        var phase = new double[frequencies.Length];
-        var fm = new double[frequencies.Length];
-        var depth = new float[frequencies.Length];
+        var wobblePhase = new double[frequencies.Length];
+        var sawPhase = new double[frequencies.Length];
+        var wobbleRate = new float[frequencies.Length];
         for (var j = 0; j < frequencies.Length; j++)
         {
             // Random start phases keep the four wobbles from moving in step.
-            phase[j] = random.NextDouble() * Tau;
-            // depth[j] is used as the wobble rate, 6.5 to 8 Hz.
-            depth[j] = 6.5f + ((float)random.NextDouble() * 1.5f);
+            wobblePhase[j] = random.NextDouble() * Tau;
+            // Wobble rates of 6.5 to 8 Hz.
+            wobbleRate[j] = 6.5f + ((float)random.NextDouble() * 1.5f);
         }
 
         var slap = 0f;
@@ -144,12 +144,12 @@ internal static class StalkerSynth
             float sum = 0f;
             for (var j = 0; j < frequencies.Length; j++)
             {
-                var wobble = 1f + (0.012f * (float)Math.Sin(phase[j] + (Tau * depth[j] * t)));
+                var wobble = 1f + (0.012f * (float)Math.Sin(wobblePhase[j] + (Tau * wobbleRate[j] * t)));
                 var hz = frequencies[j] * vibrato * wobble;
                 // Phase is accumulated per sample rather than taken as hz * t, so the moving pitch
                 // stays continuous.
-                fm[j] += Tau * hz / SampleRate;
-                sum += levels[j] * Saw(fm[j]);
+                sawPhase[j] += Tau * hz / SampleRate;
+                sum += levels[j] * Saw(sawPhase[j]);
             }
 
             // Smoothed noise, loud at the onset.
@@ -171,7 +171,7 @@ internal static class StalkerSynth
         var random = new Random(seed);
         // The creak ends by about 0.55 s, leaving room for the 80 ms fade; the second thud's tail
         // is cut at the buffer end.
-        var samples = new float[(int)(0.75 * SampleRate)];
+        var samples = new float[(int)(StepSeconds * SampleRate)];
 
         // A step is two beats, not one: a snap as the heel lands and the heavier
         // thud a few frames later. One stroke read as a single drum hit - the
@@ -209,7 +209,7 @@ internal static class StalkerSynth
     public static float[] Claw(int seed, bool heavy)
     {
         var random = new Random(seed);
-        var samples = new float[(int)(0.6 * SampleRate)];
+        var samples = new float[(int)(ClawSeconds * SampleRate)];
 
         // Next(n) returns 0 to n-1, so light gives 2 or 3 ticks and heavy gives 3 to 5.
         var count = heavy ? 3 + random.Next(3) : 2 + random.Next(2);
@@ -239,8 +239,8 @@ internal static class StalkerSynth
                 pitch: 80f + (20f * (float)random.NextDouble()), decay: 0.04f, gain: 0.5f);
             // The landing thud is drawn only after the scrape although it plays at 2 ms; moving
             // its draws would change every heavy claw.
-            var scrapes = 3 + random.Next(4);
-            for (var i = 0; i < scrapes; i++)
+            var gripTicks = 3 + random.Next(4);
+            for (var i = 0; i < gripTicks; i++)
             {
                 // Ticks fall from mid-scrape to 0.15 s later and may run past its end.
                 var tick = at + (scrape * 0.5f) + (0.15f * (float)random.NextDouble());
@@ -275,8 +275,8 @@ internal static class StalkerSynth
         var band = new Band(frequency, 4f);
         for (var i = 0; i < count; i++)
         {
-            var remaining = (i / (float)SampleRate) / decay;
-            var envelope = MathF.Exp(-remaining);
+            var elapsed = (i / (float)SampleRate) / decay;
+            var envelope = MathF.Exp(-elapsed);
             samples[first + i] +=
                 gain * 6f * band.Process(envelope * ((float)random.NextDouble() * 2f - 1f));
         }
@@ -344,8 +344,8 @@ internal static class StalkerSynth
         var breathPhase = (float)random.NextDouble() * Tau;
         var quiet = new Band(4200f, 3f);
         var hot = new Band(900f, 4f);
-        var sparking = 0f;
-        var sparked = 0f;
+        var hotLevel = 0f;
+        var quietLevel = 0f;
         for (var i = 0; i < source.Length; i++)
         {
             var t = i / (float)SampleRate;
@@ -360,20 +360,20 @@ internal static class StalkerSynth
             if (random.NextDouble() < 30.0 / SampleRate)
             {
                 // Quiet sparks start at 0.6 to 1.0, hot ones at 0.7 to 1.0.
-                sparked = ClawSeconds + (0.4f * (float)random.NextDouble());
+                quietLevel = ClawSeconds + (0.4f * (float)random.NextDouble());
             }
 
             if (random.NextDouble() < 3.0 / SampleRate)
             {
-                sparking = 0.7f + (0.3f * (float)random.NextDouble());
+                hotLevel = 0.7f + (0.3f * (float)random.NextDouble());
             }
 
             // Quiet sparks fall to 1/e in about 25 samples (0.6 ms), hot ones in about 125 samples
             // (2.8 ms).
-            sparked *= 0.96f;
-            sparking *= 0.992f;
-            var quietSpark = quiet.Process(sparked * ((float)random.NextDouble() * 2f - 1f));
-            var hotSpark = hot.Process(sparking * ((float)random.NextDouble() * 2f - 1f));
+            quietLevel *= 0.96f;
+            hotLevel *= 0.992f;
+            var quietSpark = quiet.Process(quietLevel * ((float)random.NextDouble() * 2f - 1f));
+            var hotSpark = hot.Process(hotLevel * ((float)random.NextDouble() * 2f - 1f));
 
             source[i] = (0.45f * swell * (white - pinkish))
                 + (2.2f * quietSpark)
@@ -423,9 +423,9 @@ internal static class StalkerSynth
             // Glide from the root down to glideTo, with a slight flutter.
             var progress = t / (usable / (float)SampleRate);
             // The glide is exponential, so 600 to 190 Hz passes about 338 Hz halfway.
-            var speed = root * MathF.Pow(glideTo / root, progress)
+            var hz = root * MathF.Pow(glideTo / root, progress)
                 * (1f + 0.03f * MathF.Sin(Tau * flutter * t));
-            phase += Tau * speed / SampleRate;
+            phase += Tau * hz / SampleRate;
 
             tooth += 0.3f * ((float)random.NextDouble() * 2f - 1f - tooth);
             var sharp = Saw(phase) + (0.35f * tooth);
@@ -440,7 +440,7 @@ internal static class StalkerSynth
 
             // Envelope has a 40 ms attack, a 1.1 s decay, and a 0.25 s ramp reaching zero exactly
             // at 2.4 s.
-            var band = MathF.Min(1f, t / 0.04f) * MathF.Exp(-t / 1.1f)
+            var envelope = MathF.Min(1f, t / 0.04f) * MathF.Exp(-t / 1.1f)
                 * Math.Min(1f, ((usable / (float)SampleRate) - t) / 0.25f);
 
             // A low-pass closing from 6 kHz to 900 Hz.
@@ -450,7 +450,7 @@ internal static class StalkerSynth
             var keep = 1f - MathF.Exp(-Tau * cut / SampleRate);
 
             dust += keep * (bite - dust);
-            samples[i] = band * dust * 4f;
+            samples[i] = envelope * dust * 4f;
         }
 
         // Echo repeats the dry scream, so the second repeat is 0.09 of it, not an echo of an echo.
@@ -559,7 +559,7 @@ internal static class StalkerSynth
         // Centre is 320 to 580 Hz at Q 9, narrow enough to ring after each pulse.
         var band = new Band(320f + (260f * (float)random.NextDouble()), 9f);
 
-        var run = 28f + (14f * (float)random.NextDouble());
+        var rate = 28f + (14f * (float)random.NextDouble());
         var until = 0f;
         var rung = 0f;
         for (var i = 0; i < count; i++)
@@ -570,7 +570,7 @@ internal static class StalkerSynth
             {
                 // Pulse rate rises 40% by the end, with each gap jittered ±20%; e.g. rate 35 goes
                 // from about 29 ms gaps to about 20 ms.
-                until = (0.8f + (0.4f * (float)random.NextDouble())) / (run * (1f + (0.4f * progress)));
+                until = (0.8f + (0.4f * (float)random.NextDouble())) / (rate * (1f + (0.4f * progress)));
                 rung = 1f;
             }
 
@@ -606,7 +606,7 @@ internal static class StalkerSynth
     {
         var first = (int)(start * SampleRate);
         var count = (int)(seconds * SampleRate);
-        var rising = 0d;
+        var tonePhase = 0d;
         var beat = 0d;
         var hiss = 0f;
         // A blast that would overrun the buffer is cut at its end.
@@ -622,12 +622,12 @@ internal static class StalkerSynth
             var slide = 1f - (0.03f * MathF.Max(0f, (t - (seconds - 0.3f)) / 0.3f));
             var flutter = 1f + (0.004f * MathF.Sin(11f * MathF.PI * t));
             var hz = pitch * slide * flutter;
-            rising += Tau * hz / SampleRate;
+            tonePhase += Tau * hz / SampleRate;
             // Two oscillators 6 Hz apart beat six times a second.
             beat += Tau * (hz + 6f) / SampleRate;
 
             hiss += 0.15f * ((float)random.NextDouble() * 2f - 1f - hiss);
-            samples[first + i] += amplitude * (ClawSeconds * (float)Math.Sin(rising)
+            samples[first + i] += amplitude * (ClawSeconds * (float)Math.Sin(tonePhase)
                 + (0.4f * (float)Math.Sin(beat)) + (0.25f * hiss));
         }
     }
