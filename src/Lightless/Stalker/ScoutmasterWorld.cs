@@ -67,13 +67,13 @@ internal sealed class ScoutmasterWorld : IStalkerWorld
         if (character == null) return "holds nothing, lantern lit -, light active -, light level 0.00";
 
         var item = character.data.currentItem;
-        var typed = item != null && item.TryGetComponent<Lantern>(out var lantern) ? lantern : null;
+        var heldLantern = item != null && item.TryGetComponent<Lantern>(out var lantern) ? lantern : null;
         return string.Format(
             CultureInfo.InvariantCulture,
             "holds {0}, lantern lit {1}, light active {2}, light level {3:0.00}",
             item != null ? item.UIData.itemName : "nothing",
-            typed != null ? typed.lit.ToString() : "-",
-            typed != null && typed.lanternLight != null ? typed.lanternLight.isActiveAndEnabled.ToString() : "-",
+            heldLantern != null ? heldLantern.lit.ToString() : "-",
+            heldLantern != null && heldLantern.lanternLight != null ? heldLantern.lanternLight.isActiveAndEnabled.ToString() : "-",
             LitQuery.LightLevel(character));
     }
 }

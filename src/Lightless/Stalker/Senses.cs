@@ -49,13 +49,13 @@ internal sealed class Senses
         var alive = !character.isBot && !data.dead && !data.passedOut && !data.fullyPassedOut && !character.warping;
 
         var item = data.currentItem;
-        Vector3? lit = null;
+        Vector3? heldFlame = null;
         // Clears the reused list before refilling it for this frame.
         keys.Clear();
         if (item != null && item.data != null && Lights.IsEnclosedLantern(item, out var lantern) && lantern.lit)
         {
             keys.Add(item.data.guid);
-            lit = Vectors.ToNumerics(lantern.lanternLight != null ? lantern.lanternLight.transform.position : item.transform.position);
+            heldFlame = Vectors.ToNumerics(lantern.lanternLight != null ? lantern.lanternLight.transform.position : item.transform.position);
         }
 
         // A stowed lantern's item counts as well as the one in hand.
@@ -80,7 +80,7 @@ internal sealed class Senses
             Alone: !isBody && Hunt.IsAlone(character),
             Snuff: SnuffOf(character),
             OwnLanternKeys: keys,
-            HeldFlame: lit,
+            HeldFlame: heldFlame,
             Wall: data.isClimbing ? Vectors.ToNumerics(data.climbNormal) : null);
     }
 

@@ -462,7 +462,7 @@ internal static class StalkerBodyEffects
     private static AudioClip MakeClip(string name, float[] samples)
     {
         // Mono at 44100 Hz, so a clip lasts samples.Length / 44100 seconds.
-        var clip = Owned.Track(AudioClip.Create("Lightless.StalkerFry." + name, samples.Length, 1, 44100, false));
+        var clip = Owned.Track(AudioClip.Create("Lightless.StalkerFry." + name, samples.Length, 1, StalkerSynth.SampleRate, false));
 
         clip.SetData(samples, 0);
 
@@ -730,14 +730,14 @@ internal static class StalkerBodyEffects
         /*
          * The particle shader first, the plain unlit one if that is missing or unsupported.
          */
-        var particles = Shader.Find(ParticleShaderName);
+        var shader = Shader.Find(ParticleShaderName);
 
-        if (particles == null || !particles.isSupported)
+        if (shader == null || !shader.isSupported)
         {
-            particles = Shader.Find(UnlitShaderName);
+            shader = Shader.Find(UnlitShaderName);
         }
 
-        if (particles == null || !particles.isSupported)
+        if (shader == null || !shader.isSupported)
         {
             _noShader = true;
 
@@ -748,7 +748,7 @@ internal static class StalkerBodyEffects
             return null;
         }
 
-        var material = Owned.Track(new Material(particles)
+        var material = Owned.Track(new Material(shader)
         {
             name = "Lightless.StalkerFry." + name,
         });

@@ -43,7 +43,7 @@ internal static class StalkerCall
     {
         var volume = Plugin.Settings.StalkerCallVolume.Value;
         // A volume of 0 counts as not out, so the drone fades and no whistle plays.
-        var out01 = StalkerBrain.IsOut && volume > 0f;
+        var isOut = StalkerBrain.IsOut && volume > 0f;
 
         // The clips are built once the body exists, so the synthesis does not land on the frame it
         // first appears.
@@ -54,21 +54,21 @@ internal static class StalkerCall
 
         // The whistle plays only on the frame it comes out, and only if it was last out more than
         // 20 s ago. Hidden for 15 s and back again means no whistle.
-        if (out01 && !_wasOut && Time.unscaledTime - _lastOut > SameEncounterSeconds)
+        if (isOut && !_wasOut && Time.unscaledTime - _lastOut > SameEncounterSeconds)
         {
             Ensure();
             var whistle = _whistles[Random.Range(0, _whistles.Length)];
             _whistleSource.PlayOneShot(whistle, volume);
             Plugin.Log.LogInfo("Stalker: the whistle sounds.");
         }
-        if (out01)
+        if (isOut)
         {
             _lastOut = Time.unscaledTime;
         }
-        _wasOut = out01;
+        _wasOut = isOut;
 
-        var fade = out01 ? DroneFadeInPerSecond : DroneFadeOutPerSecond;
-        _drone01 = Mathf.MoveTowards(_drone01, out01 ? 1f : 0f, fade * Time.unscaledDeltaTime);
+        var fade = isOut ? DroneFadeInPerSecond : DroneFadeOutPerSecond;
+        _drone01 = Mathf.MoveTowards(_drone01, isOut ? 1f : 0f, fade * Time.unscaledDeltaTime);
         // Once fully faded the drone stops and nothing is built.
         if (_drone01 <= 0f)
         {
@@ -145,7 +145,7 @@ internal static class StalkerCall
     static AudioClip MakeClip(string name, float[] samples)
     {
         // Mono at 44100 Hz, so 44100 samples last one second. Tracked so Restore destroys it.
-        var clip = Owned.Track(AudioClip.Create(name, samples.Length, 1, 44100, false));
+        var clip = Owned.Track(AudioClip.Create(name, samples.Length, 1, StalkerSynth.SampleRate, false));
         clip.SetData(samples, 0);
         return clip;
     }

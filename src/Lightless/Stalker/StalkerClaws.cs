@@ -107,8 +107,8 @@ internal static class StalkerClaws
         Ensure();
         var camera = cam.transform;
         // The forward vector is flattened so the point is 5 m behind the camera at its height.
-        var backward = new Vector3(camera.forward.x, 0f, camera.forward.z).normalized;
-        Play(camera.position - backward * 5f, volume, heavy);
+        var forward = new Vector3(camera.forward.x, 0f, camera.forward.z).normalized;
+        Play(camera.position - forward * 5f, volume, heavy);
         return $"{(heavy ? "heavy" : "light")} claw strike 5 m behind the camera at volume {volume:0.00}";
     }
 
@@ -178,7 +178,7 @@ internal static class StalkerClaws
         for (var i = 0; i < Seeds.Length; i++)
         {
             var samples = StalkerSynth.Claw(Seeds[i], heavy);
-            clips[i] = Owned.Track(AudioClip.Create($"{HolderName}.{kind}{i}", samples.Length, 1, 44100, false));
+            clips[i] = Owned.Track(AudioClip.Create($"{HolderName}.{kind}{i}", samples.Length, 1, StalkerSynth.SampleRate, false));
             clips[i].SetData(samples, 0);
         }
         return clips;

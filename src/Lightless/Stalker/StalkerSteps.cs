@@ -127,11 +127,11 @@ internal static class StalkerSteps
         Ensure();
 
         var view = camera.transform;
-        var behind = new Vector3(view.forward.x, 0f, view.forward.z).normalized;
+        var forward = new Vector3(view.forward.x, 0f, view.forward.z).normalized;
         // The point is 5 m opposite the flattened view direction and 1.5 m below the camera.
         // Looking straight down flattens the view direction to zero, which puts the step 1.5 m
         // under the camera.
-        var at = view.position - behind * 5f + Vector3.down * 1.5f;
+        var at = view.position - forward * 5f + Vector3.down * 1.5f;
 
         Play(at, volume);
         return $"step 5 m behind the camera at volume {volume:0.00}";
@@ -145,12 +145,12 @@ internal static class StalkerSteps
         var camera = MainCamera.instance != null ? MainCamera.instance.cam : null;
         // The distance reads -1 when there is no camera.
         var distance = camera != null ? Vector3.Distance(camera.transform.position, body.Center) : -1f;
-        var level = body.GetComponentsInChildren<FootStepPlayer>(true).Length;
+        var vanillaFootsteps = body.GetComponentsInChildren<FootStepPlayer>(true).Length;
 
         return $"stalker out {StalkerBrain.IsOut}, speed {_speed:0.00} m/s, on feet {OnFeet(body)}, " +
             $"grounded {body.data.isGrounded} (since {body.data.sinceGrounded:0.00} s), climbing {body.data.isClimbingAnything}, " +
             $"distance {distance:0.0} m, next step in {_untilStep:0.00} s, steps played {_steps}, " +
-            $"vanilla FootStepPlayers on body {level}";
+            $"vanilla FootStepPlayers on body {vanillaFootsteps}";
     }
 
     private static bool OnFeet(Character body) =>
@@ -201,7 +201,7 @@ internal static class StalkerSteps
             for (var i = 0; i < Seeds.Length; i++)
             {
                 var samples = StalkerSynth.Step(Seeds[i]);
-                _clips[i] = Owned.Track(AudioClip.Create($"{HolderName}.Step{i}", samples.Length, 1, 44100, false));
+                _clips[i] = Owned.Track(AudioClip.Create($"{HolderName}.Step{i}", samples.Length, 1, StalkerSynth.SampleRate, false));
                 _clips[i]!.SetData(samples, 0);
             }
         }

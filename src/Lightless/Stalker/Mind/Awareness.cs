@@ -74,7 +74,7 @@ internal static class Awareness
 
         // Starting at NoticeAngle admits only looks within 25°; only larger angles are skipped, so
         // a later character with an equal angle replaces the earlier one.
-        var bestView = NoticeAngle;
+        var bestAngle = NoticeAngle;
         foreach (var character in frame.Characters)
         {
             if (character.IsBody || !character.Valid)
@@ -88,15 +88,15 @@ internal static class Awareness
                 continue;
             }
 
-            var view = Angle(toBody, character.Look);
+            var angle = Angle(toBody, character.Look);
             // The line test runs only for characters that beat the current best.
-            if (view > bestView || !world.ClearLine(character.Head, frame.Body.Head))
+            if (angle > bestAngle || !world.ClearLine(character.Head, frame.Body.Head))
             {
                 continue;
             }
 
             best = character;
-            bestView = view;
+            bestAngle = angle;
         }
 
         return best;

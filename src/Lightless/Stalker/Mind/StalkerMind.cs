@@ -363,8 +363,8 @@ internal sealed class StalkerMind
         }
 
         _twitchUntil = _frame.Now + Range(0.08f, 0.22f);
-        _twitchYaw = Range(-12f, 12f);
-        _twitchPitch = Range(-12f, 12f);
+        _twitchYaw = Range(-TwitchYaw, TwitchYaw);
+        _twitchPitch = Range(-TwitchPitch, TwitchPitch);
         if (sway)
         {
             _sway = Range(-SwayInput, SwayInput);
@@ -540,10 +540,10 @@ internal sealed class StalkerMind
             return;
         }
 
-        (float gMin, float gMax) = AppearRange(_frame.Tuning.AppearMinDistance, _frame.Tuning.AppearMaxDistance);
+        (float nearMin, float nearMax) = AppearRange(_frame.Tuning.AppearMinDistance, _frame.Tuning.AppearMaxDistance);
         // The new spot may lie StuckAppearSlack further out than a normal appearance. If none is
         // found, the encounter ends.
-        if (!TryAppear(target, minDistance: gMin, maxDistance: gMax + StuckAppearSlack))
+        if (!TryAppear(target, minDistance: nearMin, maxDistance: nearMax + StuckAppearSlack))
         {
             Vanish("stuck");
         }
@@ -1440,10 +1440,10 @@ internal sealed class StalkerMind
         // A fall off a cliff scales every player's wait.
         if (CurrentEncounter.Reprieve)
         {
-            float gap = _frame.Tuning.CliffReprieveGapScale;
-            _tracks.Reprieve(gap);
+            float scale = _frame.Tuning.CliffReprieveGapScale;
+            _tracks.Reprieve(scale);
             Log(string.Format(CultureInfo.InvariantCulture,
-                "Stalker: reprieve, every player's wait times {0:0.##}.", gap));
+                "Stalker: reprieve, every player's wait times {0:0.##}.", scale));
         }
 
         // A fried or falling body puts out its fire.
