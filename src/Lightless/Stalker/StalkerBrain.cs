@@ -40,7 +40,7 @@ internal static class StalkerBrain
     public static Character Body => _body;
     public static Character ReachTarget
     {
-        get { var id = _mind?.View.ReachTarget; return id is { } key ? CharacterMap.Find(key) : null; }
+        get { return _mind?.View.ReachTarget is { } key ? CharacterMap.Find(key) : null; }
     }
     public static float ReachForce => _vanilla != null ? _vanilla.reachForce : 0f;
 

@@ -80,7 +80,7 @@ internal static class StalkerForm
     /// One slot per entry of Parts, in the same order, so index 0 is the hip. The buffer is
     /// overwritten on every solve.
     /// </summary>
-    private static readonly Vec3[] Joints = new Vec3[15];
+    private static readonly Vec3[] Joints = new Vec3[FormPoseRules.MeasuredJointCount];
     private static float _nextRescan;
     private static bool _failed;
     private static string _failure = "";
@@ -272,7 +272,7 @@ internal static class StalkerForm
         _holder.layer = layer;
 
         // One bone per FormBone value, named after it; pose i is written to bone i.
-        _bones = new Transform[17];
+        _bones = new Transform[FormPoseRules.BoneCount];
         for (var i = 0; i < _bones.Length; i++)
         {
             var bone = new GameObject(((FormBone)i).ToString());
@@ -317,7 +317,7 @@ internal static class StalkerForm
         _nextRescan = UnityEngine.Time.unscaledTime + RescanSeconds;
         Plugin.Log.LogInfo(
             $"Stalker form: on the Scoutmaster ({_triangles} triangles, " +
-            $"{17} bones, {512}px skin, " +
+            $"{FormPoseRules.BoneCount} bones, {FormTexture.Size}px skin, " +
             $"{_shaderUsed}).");
     }
 
@@ -474,7 +474,7 @@ internal static class StalkerForm
         var pixels = FormTexture.Build();
         // FormTexture.Build must supply at least 512 × 512 RGBA32 texels (1,048,576 bytes) for mip
         // 0.
-        var texture = new Texture2D(512, 512, TextureFormat.RGBA32, true)
+        var texture = new Texture2D(FormTexture.Size, FormTexture.Size, TextureFormat.RGBA32, true)
         {
             name = AssetPrefix + ".Skin",
             wrapMode = TextureWrapMode.Repeat,
@@ -559,7 +559,7 @@ internal static class StalkerForm
         _shaderUsed = shader.name;
 
         // Three materials, indexed like FormMesh.GroupNames and FormMesh.Finishes.
-        var materials = new Material[3];
+        var materials = new Material[FormMesh.GroupCount];
         for (var i = 0; i < materials.Length; i++)
         {
             var material = Owned.Track(new Material(shader)
@@ -649,7 +649,7 @@ internal static class StalkerForm
                 var joints = ReadJointsOrZero(body);
                 var leg = FormPoseRules.LegLength(joints);
                 status.Append($"; Scoutmaster leg {leg:0.###} m " +
-                    $"(form {FormPoseRules.RestLegLength:0.###} m at x{1f})");
+                    $"(form {FormPoseRules.RestLegLength:0.###} m at x{FormPoseRules.BodyScale})");
                 // Joint 0 is the hip, following the order of Parts.
                 var hip = joints[0];
                 status.Append("; parts from hip:");
@@ -674,7 +674,7 @@ internal static class StalkerForm
     {
         var parts = character.refs.ragdoll.partDict;
         // Entries past Parts.Length stay zero.
-        var joints = new Vec3[17];
+        var joints = new Vec3[FormPoseRules.JointCount];
         for (var i = 0; i < Parts.Length; i++)
         {
             joints[i] = parts.TryGetValue(Parts[i], out var part) && part != null

@@ -215,7 +215,7 @@ internal static class StalkerJumpScare
 
         var samples = StalkerSynth.Sting(611);
         // A mono clip at 44100 Hz, one frame per synthesized sample.
-        _sting = Owned.Track(AudioClip.Create($"{HolderName}.Sting", samples.Length, 1, 44100, false));
+        _sting = Owned.Track(AudioClip.Create($"{HolderName}.Sting", samples.Length, 1, StalkerSynth.SampleRate, false));
         _sting.SetData(samples, 0);
     }
 }
