@@ -17,8 +17,8 @@ internal static class GroundRing
         if (count < 2) return minRadius; // A ring of one is this function's minimum: minRadius.
         // Evenly spaced points sit 2·r·sin(π/n) apart, so r = spacing / (2·sin(π/n)). Six items 1
         // m apart give sin(30°) = 0.5 and r = 1 m. Two items give r = spacing / 2.
-        double chord = spacing / (2.0 * Math.Sin(Math.PI / count));
-        return (float)Math.Max(minRadius, chord);
+        double radius = spacing / (2.0 * Math.Sin(Math.PI / count));
+        return (float)Math.Max(minRadius, radius);
     }
 
     public static (float x, float z)[] Offsets(int count, float minRadius, float spacing, float startAngle)

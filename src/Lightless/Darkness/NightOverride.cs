@@ -167,9 +167,9 @@ internal static class NightOverride
         foreach (KeyValuePair<Light, float> entry in DimmedSpecialLights)
         {
             Light original = entry.Key;
-            float color = entry.Value;
+            float intensity = entry.Value;
             if (original != null)
-                original.intensity = color;
+                original.intensity = intensity;
         }
         DimmedSpecialLights.Clear();
     }

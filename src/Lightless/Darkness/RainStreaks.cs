@@ -230,8 +230,8 @@ internal static class RainStreaks
                 float across = (x + 0.5f) / StreakWidth * 2f - 1f;
                 // across spans ±0.875, so alpha across the width runs from about 0.94 at the
                 // centre columns to about 0.05 at the edges.
-                float m = Mathf.Exp(-across * across * 4f) * taper;
-                texture.SetPixel(x, y, new Color(1f, 1f, 1f, m));
+                float alpha = Mathf.Exp(-across * across * 4f) * taper;
+                texture.SetPixel(x, y, new Color(1f, 1f, 1f, alpha));
             }
         }
         // Mipmaps are built from the filled base level.

@@ -155,9 +155,9 @@ internal static class ScoutShade
 
             // Fully lit when a beam covers its center or head, otherwise by
             // the area light level at its center.
-            float node = LitQuery.InAnyBeam(body.Center) || LitQuery.InAnyBeam(body.Head)
+            float lightLevel = LitQuery.InAnyBeam(body.Center) || LitQuery.InAnyBeam(body.Head)
                 ? 1f : LitQuery.AreaLightLevel(body.Center);
-            shade.Update(Mathf.Lerp(darkBrightness, 1f, node));
+            shade.Update(Mathf.Lerp(darkBrightness, 1f, lightLevel));
         }
 
         // Forget destroyed characters.

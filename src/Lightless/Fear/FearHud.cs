@@ -278,14 +278,14 @@ internal static class FearHud
 
         // The inner track uses the native backing's rect when it sits within the outer pip (plus tolerance);
         // otherwise it falls back to the full bar's rect.
-        var innerSpace = bar.backing != null ? Measure(bar.backing.rectTransform, space) : outerBar;
+        var innerCandidate = bar.backing != null ? Measure(bar.backing.rectTransform, space) : outerBar;
         var innerRect = outerBar;
         // The backing's right edge is not checked, because SetMirrored derives the width from the
         // left edge alone.
-        if (innerSpace.xMin >= outer.xMin - TrackTolerance && innerSpace.yMin >= outer.yMin - TrackTolerance
-            && innerSpace.yMax <= outer.yMax + TrackTolerance && innerSpace.xMin <= outerBar.xMin + TrackTolerance)
+        if (innerCandidate.xMin >= outer.xMin - TrackTolerance && innerCandidate.yMin >= outer.yMin - TrackTolerance
+            && innerCandidate.yMax <= outer.yMax + TrackTolerance && innerCandidate.xMin <= outerBar.xMin + TrackTolerance)
         {
-            innerRect = innerSpace;
+            innerRect = innerCandidate;
         }
         SetMirrored(_track!, innerRect, outer, mirror);
 
@@ -305,10 +305,10 @@ internal static class FearHud
         fillTransform.anchoredPosition = new Vector2(fillRect.xMin - outer.xMin, fillRect.yMin - outer.yMin);
         fillTransform.sizeDelta = new Vector2(shown * factor, fillRect.height);
 
-        var tuning = Plugin.Settings;
+        var settings = Plugin.Settings;
         // Both are clamped and ordered so Afraid is never left of Uneasy. A tick at 0 or 1 comes
         // back as NaN.
-        var (uneasyAt, afraidAt) = FearHudStyle.Ticks(tuning.FearUneasyAt.Value, tuning.FearAfraidAt.Value);
+        var (uneasyAt, afraidAt) = FearHudStyle.Ticks(settings.FearUneasyAt.Value, settings.FearAfraidAt.Value);
         PlaceTick(_uneasyTick!, uneasyAt, fillRect, outer, fullWidth, bar.staminaBarOffset, factor);
         PlaceTick(_afraidTick!, afraidAt, fillRect, outer, fullWidth, bar.staminaBarOffset, factor);
     }
@@ -396,13 +396,12 @@ internal static class FearHud
             // difference between the native frame and this image, so sliced borders keep their on-screen size.
             image.sprite = lookAlike.sprite;
             image.type = lookAlike.type;
-            var nativeParent = lookAlike.rectTransform;
             // Read after SetParent, since rect.lossyScale depends on the new parent. A native
             // lossy x of 2 and this image at 1 give a ratio of 0.5, halving the multiplier. A
             // near-zero native scale falls back to a ratio of 1.
-            float nativePivotLossy = Mathf.Abs(nativeParent.lossyScale.x);
-            float parentRatio = nativePivotLossy > 1e-6f
-                ? Mathf.Abs(rect.lossyScale.x) / nativePivotLossy : 1f;
+            float nativeScaleX = Mathf.Abs(lookAlike.rectTransform.lossyScale.x);
+            float parentRatio = nativeScaleX > 1e-6f
+                ? Mathf.Abs(rect.lossyScale.x) / nativeScaleX : 1f;
             image.pixelsPerUnitMultiplier = lookAlike.pixelsPerUnitMultiplier * parentRatio;
         }
 

@@ -62,7 +62,7 @@ internal sealed class FearMeter
         // check.
         float delta = Math.Max(deltaTime, 0f);
         PanicCooldown = Math.Max(PanicCooldown - delta, 0f);
-        bool relentless;
+        bool panicked;
         if (forcedValue >= 0f)
         {
             Value = Clamp01(forcedValue);
@@ -79,15 +79,15 @@ internal sealed class FearMeter
         }
         // Checked after either path, so a forced value of 1 can panic too. During a cooldown the
         // value stays at 1 and the tier at Terrified.
-        relentless = Value >= 1f && tuning.PanicEnabled && PanicCooldown <= 0f;
-        if (relentless)
+        panicked = Value >= 1f && tuning.PanicEnabled && PanicCooldown <= 0f;
+        if (panicked)
         {
             Value = Math.Min(Clamp01(tuning.PanicFallback), Value);
             // Set after this step's countdown, so the full cooldown starts with the next Step.
             PanicCooldown = Math.Max(tuning.PanicCooldown, MinPanicCooldown);
         }
         UpdateTier();
-        return relentless;
+        return panicked;
     }
 
     /// <summary>
