@@ -68,6 +68,6 @@ namespace Lightless.Flares
             return false;
         }
 
-        private static bool ValidSlot(int slot) => slot is >= 0 and <= 2 or 250;
+        private static bool ValidSlot(int slot) => slot is >= 0 and <= 2 or Common.Characters.SlotRules.HandOnlyId;
     }
 }

@@ -69,11 +69,11 @@ namespace Lightless.Flares
 
         public static void AfterItemPromptsUpdated(GUIManager gui)
         {
-            var observed = Character.localCharacter;
+            var localCharacter = Character.localCharacter;
             // Only for the local player, watching themself, holding a gun that is not Ready. The
             // main prompt is shown again, so the off, empty or cooling text stays visible.
-            if (_local == null || _localState == GunState.Ready || observed == null
-                || observed != Character.observedCharacter || observed.data.currentItem != _local
+            if (_local == null || _localState == GunState.Ready || localCharacter == null
+                || localCharacter != Character.observedCharacter || localCharacter.data.currentItem != _local
                 || gui.itemPromptMain == null)
             {
                 return;

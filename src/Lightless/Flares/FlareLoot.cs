@@ -14,12 +14,12 @@ namespace Lightless.Flares
 
         public static void Tick()
         {
-            var s = Plugin.Settings;
-            var wanted = (s.FlareGunEnabled.Value, s.FlareGunLootScale.Value, s.FlareGunFlareLootScale.Value,
+            var settings = Plugin.Settings;
+            var wanted = (settings.FlareGunEnabled.Value, settings.FlareGunLootScale.Value, settings.FlareGunFlareLootScale.Value,
                 Items.FlareGunItem.ItemId);
 
             // Tuple equality: unchanged settings leave the pools alone.
-            if (_applied is { } a && a == wanted) return;
+            if (_applied is { } applied && applied == wanted) return;
 
             _applied = wanted;
             // The game refills the cleared pools and AfterPopulate scales the fresh copy, so
@@ -38,19 +38,19 @@ namespace Lightless.Flares
         {
             if (LootData.AllSpawnWeightData is not { } pools) return;
 
-            var s = Plugin.Settings;
-            var gunOn = s.FlareGunEnabled.Value;
+            var settings = Plugin.Settings;
+            var gunOn = settings.FlareGunEnabled.Value;
 
             if (Items.FlareGunItem.ItemId is { } gunId)
             {
                 // With the gun off, a scale of 0 takes it out of every pool.
-                Scale(pools, gunId, gunOn ? s.FlareGunLootScale.Value : 0f);
+                Scale(pools, gunId, gunOn ? settings.FlareGunLootScale.Value : 0f);
             }
 
             // Flares keep the game's own weight while the gun is off.
             if (gunOn && ItemDatabase.TryGetItem(FlarePrefabName, out var flare))
             {
-                Scale(pools, flare.itemID, s.FlareGunFlareLootScale.Value);
+                Scale(pools, flare.itemID, settings.FlareGunFlareLootScale.Value);
             }
         }
 

@@ -210,16 +210,16 @@ internal static class FlareShots
         // A hand held against a wall would put the Flare inside the geometry,
         // so the muzzle is pulled back to just short of any terrain between
         // the eye and it.
-        var origin = at - eye;
+        var toMuzzle = at - eye;
         // The 1e-6 guard skips the linecast when the muzzle sits on the eye, where normalizing
         // would have no direction.
-        if (origin.sqrMagnitude > 1e-6f
+        if (toMuzzle.sqrMagnitude > 1e-6f
             && Physics.Linecast(eye, at, out var hit, HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap),
                 QueryTriggerInteraction.Ignore))
         {
             // For example, terrain 0.6 m from the eye puts the muzzle 0.35 m along the line. A hit
             // closer than 0.25 m puts the muzzle at the eye.
-            at = eye + origin.normalized * Mathf.Max(0f, hit.distance - WallClearance);
+            at = eye + toMuzzle.normalized * Mathf.Max(0f, hit.distance - WallClearance);
         }
 
         return at;
@@ -273,8 +273,7 @@ internal static class FlareShots
         }
 
         var loaded = FlareMagazine.Loaded(gunData);
-        // 3 is the magazine size, the same figure the logs print.
-        if (loaded >= 3)
+        if (loaded >= FlareGunRules.MagazineSize)
         {
             Refuse(who, "load", "the gun is full");
             return;
@@ -299,7 +298,7 @@ internal static class FlareShots
         }
 
         Plugin.Log.LogInfo($"{Label}: {who} loaded a Flare from slot {request.SlotId} "
-            + $"({FlareMagazine.Loaded(gunData)}/{3}).");
+            + $"({FlareMagazine.Loaded(gunData)}/{FlareGunRules.MagazineSize}).");
     }
 
     private static void Fire(Character shooter, FlareRequest request)
@@ -359,8 +358,8 @@ internal static class FlareShots
         // LookRotation needs a nonzero vector, so a near-zero velocity falls back to forward.
         var rotation = Quaternion.LookRotation(velocity.sqrMagnitude > 1e-6f ? velocity : Vector3.forward);
 
-        var prefab = PhotonNetwork.InstantiateItemRoom(FlarePrefabName, from, rotation, true);
-        if (prefab == null || !prefab.TryGetComponent<Item>(out var item))
+        var spawned = PhotonNetwork.InstantiateItemRoom(FlarePrefabName, from, rotation, true);
+        if (spawned == null || !spawned.TryGetComponent<Item>(out var item))
         {
             Refuse(who, "shot", "could not spawn a Flare");
             return;
@@ -374,11 +373,11 @@ internal static class FlareShots
         // instant it spawns.
         if (GameUtils.instance)
         {
-            GameUtils.instance.IgnoreCollisions(shooter.gameObject, prefab, IgnoreShooterSeconds);
+            GameUtils.instance.IgnoreCollisions(shooter.gameObject, spawned, IgnoreShooterSeconds);
             var held = shooter.data.currentItem;
             if (held != null)
             {
-                GameUtils.instance.IgnoreCollisions(held.gameObject, prefab, IgnoreShooterSeconds);
+                GameUtils.instance.IgnoreCollisions(held.gameObject, spawned, IgnoreShooterSeconds);
             }
         }
 
@@ -387,7 +386,7 @@ internal static class FlareShots
         item.photonView.RPC("SetKinematicRPC", RpcTarget.AllBuffered, false, from, rotation);
         item.photonView.RPC("SetItemInstanceDataRPC", RpcTarget.All, data);
 
-        var shot = prefab.AddComponent<FlareShot>();
+        var shot = spawned.AddComponent<FlareShot>();
         shot.Setup(item, shooter, from, now);
         Flying.Add(shot);
 
@@ -407,9 +406,9 @@ internal static class FlareShots
             + "(gravity {6:0.00} x {7:0.##} in flight"
             + "{8}, drag {9:0.###} zeroed; "
             + "{10:0} m at 45 degrees).",
-            Label, who, FlareMagazine.Loaded(gunData), 3,
+            Label, who, FlareMagazine.Loaded(gunData), FlareGunRules.MagazineSize,
             velocity.magnitude, Vector3.Angle(Vector3.ProjectOnPlane(velocity, Vector3.up), velocity) * Mathf.Sign(velocity.y),
-            gravity, 0.4f,
+            gravity, FlareGunRules.GravityScale,
             item.rig.useGravity ? "" : ", the rigidbody uses none", shot.Damping,
             FlareGunRules.RangeAt45(velocity.magnitude, gravity)));
     }
@@ -452,12 +451,12 @@ internal static class FlareShots
 
         // Each entry is created only when missing, so data that already has one is overwritten and
         // not duplicated.
-        if (!data.TryGetDataEntry<ColorItemData>(DataEntryKey.Color, out var color))
+        if (!data.TryGetDataEntry<ColorItemData>(DataEntryKey.Color, out var colorEntry))
         {
-            color = data.RegisterEntry<ColorItemData>(DataEntryKey.Color, new ColorItemData());
+            colorEntry = data.RegisterEntry<ColorItemData>(DataEntryKey.Color, new ColorItemData());
         }
 
-        color.Value = colour;
+        colorEntry.Value = colour;
 
         if (!data.TryGetDataEntry<BoolItemData>(DataEntryKey.FlareActive, out var lit))
         {
@@ -595,10 +594,10 @@ internal static class FlareShots
 
             Kits.RemoveAt(i);
             // Max never lowers a fuller magazine. For example, 1 loaded becomes 3, and 3 stays 3.
-            var loaded = Mathf.Max(FlareMagazine.Loaded(data), 3);
+            var loaded = Mathf.Max(FlareMagazine.Loaded(data), FlareGunRules.KitFlares);
             FlareMagazine.Write(data, loaded);
             FlareMagazine.SendInventory(scout.player);
-            Plugin.Log.LogInfo($"{Label}: {scout.characterName}'s Flare Gun is loaded ({loaded}/{3}).");
+            Plugin.Log.LogInfo($"{Label}: {scout.characterName}'s Flare Gun is loaded ({loaded}/{FlareGunRules.MagazineSize}).");
         }
     }
 
