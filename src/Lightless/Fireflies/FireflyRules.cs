@@ -170,10 +170,10 @@ internal static class FireflyRules
         var breathPhase = Unit(seed, index, 4);
 
         // Sign and rate are separate draws.
-        var dir = direction < 0.5 ? -1d : 1d;
+        var spin = direction < 0.5 ? -1d : 1d;
         // 0.18 to 0.40 radians per second.
         var rate = 0.18d + 0.22d * speedSeed;
-        var angle = phase * 2d * Math.PI + dir * rate * time;
+        var angle = phase * 2d * Math.PI + spin * rate * time;
 
         // Neighbours differ in rate and phase, so they do not move in lockstep.
         var breath = 0.8d + 0.2d * Math.Sin(time * (0.21d + 0.17d * drift) + breathPhase * 6.283d);
@@ -235,13 +235,13 @@ internal static class FireflyRules
 /// </summary>
 internal readonly struct FireflySight
 {
-    public FireflySight(float angleToCenter, float distance, float LuggageRadius,
+    public FireflySight(float angleToCenter, float distance, float luggageRadius,
         float stalkerDistance, bool open, float fullAngle, float fadeAngle, float range,
         float stalkerRadius)
     {
         AngleToCenter = angleToCenter;
         Distance = distance;
-        this.LuggageRadius = LuggageRadius;
+        LuggageRadius = luggageRadius;
         StalkerDistance = stalkerDistance;
         Open = open;
         FullAngle = fullAngle;

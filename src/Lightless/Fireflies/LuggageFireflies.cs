@@ -115,7 +115,7 @@ internal static class LuggageFireflies
 
             int count = FireflyRules.CountAt(dist, range, countFar, countNear);
             // Swarms this faint, empty or unlit cost no draw calls.
-            if (body.Shown <= 0.003f || count == 0 || brightness <= 0f)
+            if (body.Shown <= FireflyRules.Invisible || count == 0 || brightness <= 0f)
                 continue;
 
             // Past 12 m the quad grows with distance so it stays readable, e.g. at 24 m it is
